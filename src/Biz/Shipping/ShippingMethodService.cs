@@ -1,0 +1,20 @@
+using System.Threading.Tasks;
+using TorroZo.Common.Platform.Biz.Shipping;
+using TorroZo.Data.Platform.Biz.Shipping;
+
+namespace TorroZo.Services.Platform.Biz.Shipping;
+
+public class ShippingMethodService : IOEliteService
+{
+    private readonly ShippingMethodRepository _shippingMethodRepository;
+
+    public ShippingMethodService(ShippingMethodRepository shippingMethodRepository)
+    {
+        _shippingMethodRepository = shippingMethodRepository;
+    }
+
+    public Task<ShippingMethodCollection> GetShippingMethodsAsync(ShippingMethodQuery shippingMethodQuery)
+    {
+        return _shippingMethodRepository.GetShippingMethodsAsync(shippingMethodQuery);
+    }
+}
