@@ -10,15 +10,6 @@ using System.Collections.Concurrent;
 
 namespace TorroZo.Services.Platform.Caching;
 
-public interface ICacheStrategy
-{
-    string GetKey<T>(params string[] keyParts);
-    TimeSpan GetTtl<T>();
-    Task InvalidateAsync<T>(string partialKey);
-    Task InvalidateAllAsync<T>();
-    void RegisterTtl<T>(TimeSpan ttl);
-}
-
 /// <summary>
 /// Builds cache keys and expiry times for each entity type. Expiry overrides set at runtime take
 /// precedence over the built-in table.

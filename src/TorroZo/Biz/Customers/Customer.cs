@@ -1,0 +1,13 @@
+namespace TorroZo.Biz.Customers;
+
+/// <summary>A store customer, who signs in with email and password.</summary>
+public class Customer : BaseEntity
+{
+    public string Email { get; set; } = string.Empty;
+
+    public string PasswordHash { get; set; } = string.Empty;
+
+    public string? FirstName { get; set; }
+
+    public string? LastName { get; set; }
+}
