@@ -45,7 +45,8 @@ public static class PlatformServiceCollectionExtensions
         var cacheOptions = configuration.GetSection("torrozo:cache").Get<CacheOptions>() ?? new CacheOptions();
         var cache = new RedisCacheProvider(appConfig.DataConfig.RedisConnectionString ?? string.Empty);
         services.AddSingleton(cacheOptions)
-            .AddSingleton<IRestme>(new RestmeProviders(("default", cache), (cacheOptions.CacheProviderName, cache)));
+            .AddSingleton<IRestme>(new RestmeProviders(
+                ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", new MemoryQueueProvider())));
 
         services.AddHttpContextAccessor()
             .AddScoped<ITenantContext, HttpTenantContext>()
