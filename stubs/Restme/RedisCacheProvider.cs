@@ -17,7 +17,9 @@ public sealed class RedisCacheProvider : ICacheProvider
 
     public RedisCacheProvider(string connectionString)
     {
-        _connection = new Lazy<ConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(connectionString));
+        // A failed connect is not remembered, so the next call tries again.
+        _connection = new Lazy<ConnectionMultiplexer>(
+            () => ConnectionMultiplexer.Connect(connectionString), LazyThreadSafetyMode.PublicationOnly);
     }
 
     private IDatabase Db => _connection.Value.GetDatabase();
