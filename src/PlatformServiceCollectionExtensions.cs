@@ -65,4 +65,12 @@ public static class PlatformServiceCollectionExtensions
         }
         return services;
     }
+
+    /// <summary>
+    /// The program's request pipeline and the start-up work the code asks for.
+    /// </summary>
+    public static WebApplication UsePlatform(this WebApplication app)
+    {
+        return app;
+    }
 }

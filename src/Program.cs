@@ -10,4 +10,5 @@ var redis = await new RedisStartupProbe().ProbeAsync(
     app.Services.GetRequiredService<IAppConfig>().DataConfig?.RedisConnectionString ?? string.Empty);
 app.Logger.Log(redis.Healthy ? LogLevel.Information : LogLevel.Warning, "Redis startup probe: {Result}", redis);
 
+app.UsePlatform();
 app.Run();

@@ -5,6 +5,6 @@ namespace TorroZo.Data.Platform;
 /// <summary>
 /// The platform's document database; one instance holds the data for the whole program.
 /// </summary>
-public class PlatformDb : MongoDbCentre, ISingletonService
+public partial class PlatformDb : MongoDbCentre, ISingletonService
 {
 }
