@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using TorroZo.Biz.Billing;
 using TorroZo.Biz.Slm;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
@@ -5,6 +7,8 @@ using TorroZo.Common.Security;
 using TorroZo.Restme;
 using TorroZo.Services.Platform.Biz;
 using TorroZo.Services.Platform.Caching;
+using TorroZo.Services.Platform.Security;
+using TorroZo.Services.Platform.Security.RateLimiting;
 using TorroZo.Services.Platform.Slm;
 
 namespace TorroZo.Services.Platform;
@@ -34,13 +38,24 @@ public static class PlatformServiceCollectionExtensions
                     Items = configuration.GetSection("nexus:slm:activation:checklist").Get<SlmChecklistItem[]>() ?? []
                 },
                 UnverifiedTtlDays = configuration.GetValue<int>("nexus:slm:unverifiedTtlDays")
-            }
+            },
+            OriginAuth = configuration.GetSection("nexus:originAuth").Get<OriginAuthConfig>() ?? new OriginAuthConfig(),
+            JsonConfig = ToJson(configuration)?.ToJsonString()
         };
         appConfig.AuthConfig.JwtSecret ??= configuration["TORROZO_AUTH_JWT_SECRET"];
-        services.AddSingleton(appConfig)
-            .AddSingleton<BaseAppConfig>(appConfig)
-            .AddSingleton<IAppConfig>(appConfig)
-            .AddSingleton<ISlmConfigProvider>(appConfig);
+        services.AddSingleton(provider =>
+            {
+                appConfig.Logger = provider.GetRequiredService<ILoggerFactory>().CreateLogger("TorroZo.Platform");
+                return appConfig;
+            })
+            .AddSingleton<BaseAppConfig>(provider => provider.GetRequiredService<PlatformAppConfig>())
+            .AddSingleton<IAppConfig>(provider => provider.GetRequiredService<PlatformAppConfig>())
+            .AddSingleton<ISlmConfigProvider>(provider => provider.GetRequiredService<PlatformAppConfig>())
+            .AddSingleton<IOriginAuthConfigProvider>(provider => provider.GetRequiredService<PlatformAppConfig>())
+            .AddSingleton(configuration.GetSection("billing").Get<BillingConfig>() ?? new BillingConfig())
+            .AddSingleton(AuthenticationRateLimitOptionsFactory.Build(appConfig))
+            .AddSingleton<ClientIpResolver>()
+            .AddSingleton<AuthenticationRateLimiter>();
 
         var cacheOptions = configuration.GetSection("torrozo:cache").Get<CacheOptions>() ?? new CacheOptions();
         var cache = new RedisCacheProvider(appConfig.DataConfig.RedisConnectionString ?? string.Empty);
@@ -48,10 +63,13 @@ public static class PlatformServiceCollectionExtensions
             .AddSingleton<IRestme>(new RestmeProviders(
                 ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", new MemoryQueueProvider())));
 
-        services.AddHttpContextAccessor()
+        services.AddMemoryCache()
+            .AddHttpContextAccessor()
             .AddScoped<ITenantContext, HttpTenantContext>()
             .AddSingleton<IPasswordHasher, PasswordHasher>()
-            .AddHostedService<SlmStartupValidator>();
+            .AddHostedService<SlmStartupValidator>()
+            .AddHttpClient(StorefrontTokenValidator.HttpClientName,
+                client => client.BaseAddress = appConfig.OriginAuth.BaseUrl is { Length: > 0 } url ? new Uri(url) : null);
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
@@ -60,7 +78,7 @@ public static class PlatformServiceCollectionExtensions
         {
             var lifetime = typeof(ISingletonService).IsAssignableFrom(type) ? ServiceLifetime.Singleton : ServiceLifetime.Scoped;
             services.Add(new ServiceDescriptor(type, type, lifetime));
-            foreach (var contract in type.GetInterfaces().Except(ServiceMarkers))
+            foreach (var contract in type.GetInterfaces().Except(ServiceMarkers).Where(i => i.Namespace?.StartsWith("System") != true))
                 services.Add(new ServiceDescriptor(contract, provider => provider.GetRequiredService(type), lifetime));
         }
         return services;
@@ -71,6 +89,27 @@ public static class PlatformServiceCollectionExtensions
     /// </summary>
     public static WebApplication UsePlatform(this WebApplication app)
     {
+        app.UseMiddleware<ApiKeyMiddleware>();
+
+        using var scope = app.Services.CreateScope();
+        var bootstrap = scope.ServiceProvider.GetRequiredService<PermissionBootstrapService>().BootstrapPermissionsAsync().GetAwaiter().GetResult();
+        app.Logger.Log(bootstrap.Success ? LogLevel.Information : LogLevel.Error,
+            "Permission bootstrap: {Permissions} permissions, {Groups} groups, {Templates} role templates; {Outcome}",
+            bootstrap.PermissionsCreated, bootstrap.GroupsCreated, bootstrap.RoleTemplatesCreated, bootstrap.Success ? "done" : bootstrap.Error);
         return app;
+    }
+
+    /// <summary>The settings tree as JSON (for <see cref="BaseAppConfig.JsonConfig"/>); numbered children become arrays.</summary>
+    private static JsonNode? ToJson(IConfiguration section)
+    {
+        var children = section.GetChildren().ToList();
+        if (children.Count == 0)
+            return section is IConfigurationSection { Value: { } value } ? JsonValue.Create(value) : null;
+        if (children.All(c => int.TryParse(c.Key, out _)))
+            return new JsonArray(children.OrderBy(c => int.Parse(c.Key)).Select(ToJson).ToArray());
+        var json = new JsonObject();
+        foreach (var child in children)
+            json[child.Key] = ToJson(child);
+        return json;
     }
 }

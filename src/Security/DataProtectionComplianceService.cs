@@ -357,7 +357,8 @@ public class DataProtectionComplianceService : IOEliteService
     private async Task<byte[]> GenerateCustomerDataExportAsync(DbObjectId customerId, DbObjectId merchantId)
     {
         var customer = await _customerRepository.GetByIdAsync(customerId);
-        var customerContacts = await _contactRepository.GetContactAsync(new ContactQuery(){ AssociatedMerchantId = merchantId });
+        var customerContacts = (await _contactRepository.GetContactsAsync(new ContactQuery(){ AssociatedMerchantId = merchantId }))
+            .FirstOrDefault(c => customer != null && c.PrimaryEmail == customer.Email);
         var customerAddresses = await _addressRepository.GetByCustomerIdAsync(customerId, merchantId);
         var customerOrders = await _salesOrderRepository.SearchAsync(new SalesOrderQuery
         {
@@ -405,7 +406,7 @@ public class DataProtectionComplianceService : IOEliteService
         try
         {
             var paymentTransactions = await _platformDb.PaymentTransactions
-                .Where(pt => pt.OwnerMerchantId == merchantId)
+                .Where(pt => pt.CustomerId == customerId && pt.OwnerMerchantId == merchantId)
                 .ToListAsync();
                 
             return paymentTransactions.Select(pt => new { 
@@ -424,8 +425,9 @@ public class DataProtectionComplianceService : IOEliteService
     {
         try
         {
+            var contactIds = await GetMerchantContactIdsAsync(merchantId);
             var authCredentials =
-                await _platformDb.AuthCredentials.Where(ac => ac.Id != DbObjectId.Empty).FetchAsync();
+                await _platformDb.AuthCredentials.Where(ac => contactIds.Contains(ac.ContactId)).FetchAsync();
             
             return new
             {
@@ -637,7 +639,8 @@ public class DataProtectionComplianceService : IOEliteService
     {
         try
         {
-            var result = await _platformDb.AuthCredentials.Where(ac => ac.Id != DbObjectId.Empty).DeleteAsync();
+            var contactIds = await GetMerchantContactIdsAsync(merchantId);
+            var result = await _platformDb.AuthCredentials.Where(ac => contactIds.Contains(ac.ContactId)).DeleteAsync();
             return (int)result.DeletedCount;
         }
         catch (Exception ex)
@@ -664,7 +667,8 @@ public class DataProtectionComplianceService : IOEliteService
     {
         try
         {
-            var result = await _platformDb.Contacts.Where(c => c.OwnerMerchantId == merchantId).DeleteAsync();
+            var email = (await _customerRepository.GetByIdAsync(customerId))?.Email;
+            var result = await _platformDb.Contacts.Where(c => c.OwnerMerchantId == merchantId && email != null && c.PrimaryEmail == email).DeleteAsync();
             return (int)result.DeletedCount;
         }
         catch (Exception ex)
@@ -710,7 +714,7 @@ public class DataProtectionComplianceService : IOEliteService
     {
         try
         {
-            var result = await _platformDb.PaymentTransactions.Where(pt => pt.OwnerMerchantId == merchantId)
+            var result = await _platformDb.PaymentTransactions.Where(pt => pt.CustomerId == customerId && pt.OwnerMerchantId == merchantId)
                 .DeleteAsync();
             return (int)result.DeletedCount;
         }
@@ -725,7 +729,7 @@ public class DataProtectionComplianceService : IOEliteService
     {
         try
         {
-            var result = await _platformDb.Subscriptions.Where(s => s.OwnerMerchantId == merchantId).DeleteAsync();
+            var result = await _platformDb.Subscriptions.Where(s => s.CustomerId == customerId && s.OwnerMerchantId == merchantId).DeleteAsync();
             return (int)result.DeletedCount;
         }
         catch (Exception ex)
@@ -758,7 +762,7 @@ public class DataProtectionComplianceService : IOEliteService
         {
             // Get customer subscriptions for data export
             var subscriptions = await _platformDb.Subscriptions
-                .Where(s => s.OwnerMerchantId == merchantId)
+                .Where(s => s.CustomerId == customerId && s.OwnerMerchantId == merchantId)
                 .ToListAsync();
 
             return subscriptions;
@@ -787,6 +791,9 @@ public class DataProtectionComplianceService : IOEliteService
             return new { Note = "Customer segment data unavailable" };
         }
     }
+
+    private async Task<List<DbObjectId>> GetMerchantContactIdsAsync(DbObjectId merchantId)
+        => (await _platformDb.Contacts.Where(c => c.OwnerMerchantId == merchantId).ToListAsync()).Select(c => c.Id).ToList();
 
     private async Task<object> GetMerchantSubscriptionsAsync(DbObjectId merchantId)
     {

@@ -87,9 +87,8 @@ public class PermissionBootstrapService : IOEliteService
             // The role templates also store permission Ids, so this step likewise depends on the
             // complete list from step 2.
             await this.SeedRoleTemplatesAsync(createdPermissions);
-            // This reports the number of PlatformRole values, not a count returned by the
-            // repository.
-            result.RoleTemplatesCreated = Enum.GetValues<PlatformRole>().Length;
+            // This reports the active templates stored once seeding is done.
+            result.RoleTemplatesCreated = (await _roleTemplateRepository.GetAllActiveAsync()).Count;
             _platformAppConfig.LogInformation($"Seeded {result.RoleTemplatesCreated} role templates");
 
             result.Success = true;

@@ -492,7 +492,7 @@ public class PermissionService : IOEliteService
 			return false;
 
 		// Prevent deletion of system-protected permissions
-		if (permission.IsSystemProtected || permission.ProtectionLevel >= ProtectionLevel.PlatformProtected)
+		if (permission.IsSystemProtected || permission.ProtectionLevel >= PermissionProtectionLevel.PlatformProtected)
 			throw new InvalidOperationException($"Permission '{permission.Code}' is system-protected and cannot be deleted.");
 
 		// Soft deletion keeps the id resolvable for role templates and user grants that still

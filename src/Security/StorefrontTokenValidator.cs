@@ -45,7 +45,8 @@ public class StorefrontTokenValidator : IStorefrontTokenValidator, IScopedServic
     public const string HttpClientName = "OriginAuth";
 
     // Shared handler; the lifetime check is delegated to ValidateToken (`exp` plus clock skew).
-    private static readonly JwtSecurityTokenHandler TokenHandler = new();
+    // Claims keep their JWT names, so `sub` is read as `sub` below.
+    private static readonly JwtSecurityTokenHandler TokenHandler = new() { MapInboundClaims = false };
 
     // Accepted signing algorithms come from the shared Origin auth defaults.
     private static readonly string[] ValidAlgorithms = OriginAuthJwtDefaults.ValidAlgorithms;

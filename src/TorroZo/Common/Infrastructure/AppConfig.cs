@@ -16,6 +16,9 @@ public class BaseAppConfig : IAppConfig
     public AuthConfig? AuthConfig { get; set; }
 
     public DataConfig? DataConfig { get; set; }
+
+    /// <summary>The whole settings tree as JSON text, for the settings read by their colon path.</summary>
+    public string? JsonConfig { get; set; }
 }
 
 /// <summary>Signing settings of the tokens the platform issues (torrozo:auth).</summary>

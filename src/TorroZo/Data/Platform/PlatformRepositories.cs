@@ -124,4 +124,8 @@ public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db
 {
     public Task<Customer?> GetByEmailAsync(string email)
         => Db.GetQuery<Customer>().Where(c => c.Email == email).FetchAsync();
+
+    public Task<Customer?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
+
+    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
 }

@@ -25,6 +25,8 @@ public abstract class PlatformRepository<T> : IScopedService where T : BaseEntit
     {
         if (entity.Id == DbObjectId.Empty)
             entity.Id = DbObjectId.NewId();
+        if (entity.CreatedOnUtc == default)
+            entity.CreatedOnUtc = DateTime.UtcNow;
         await Db.GetCollection<T>().InsertOneAsync(entity);
         return entity;
     }

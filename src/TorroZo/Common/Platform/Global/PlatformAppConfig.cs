@@ -1,12 +1,26 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using TorroZo.Biz.Slm;
 using TorroZo.Common.Infrastructure;
 
 namespace TorroZo.Common.Platform.Global;
 
 /// <summary>
-/// The platform's settings: the shared ones and the SLM configuration (nexus:slm).
+/// The platform's settings: the shared ones, the SLM configuration (nexus:slm) and Origin Auth
+/// (nexus:originAuth); it also writes the platform's own log lines.
 /// </summary>
-public class PlatformAppConfig : BaseAppConfig, ISlmConfigProvider
+public class PlatformAppConfig : BaseAppConfig, ISlmConfigProvider, IOriginAuthConfigProvider
 {
     public SlmConfig Slm { get; set; } = new();
+
+    public OriginAuthConfig OriginAuth { get; set; } = new();
+
+    /// <summary>Where the log lines go; the program sets it from its logging.</summary>
+    public ILogger Logger { get; set; } = NullLogger.Instance;
+
+    public void LogInformation(string message) => Logger.LogInformation("{Message}", message);
+
+    public void LogWarning(string message) => Logger.LogWarning("{Message}", message);
+
+    public void LogError(string message, Exception? exception = null) => Logger.LogError(exception, "{Message}", message);
 }

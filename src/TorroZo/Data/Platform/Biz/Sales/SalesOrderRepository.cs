@@ -1,0 +1,12 @@
+using TorroZo.Common.Platform.Biz.Sales;
+
+namespace TorroZo.Data.Platform.Biz.Sales;
+
+public class SalesOrderRepository(PlatformDb db) : PlatformRepository<SalesOrder>(db)
+{
+    public Task<List<SalesOrder>> SearchAsync(SalesOrderQuery query)
+        => Db.GetQuery<SalesOrder>()
+            .Where(o => (query.CustomerId == DbObjectId.Empty || o.CustomerId == query.CustomerId)
+                        && (query.MerchantId == DbObjectId.Empty || o.OwnerMerchantId == query.MerchantId))
+            .ToListAsync();
+}
