@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using TorroZo.Services.Platform;
@@ -11,17 +15,38 @@ namespace Platform.Tests;
 internal static class PlatformTestHost
 {
     public static IServiceProvider Start(params (string Key, string? Value)[] overrides)
+        => new ServiceCollection().AddLogging().AddPlatform(Configuration(overrides)).BuildServiceProvider();
+
+    /// <summary>
+    /// The program's web app (its registration and pipeline) on a free loopback port, with the test's own
+    /// endpoints after the pipeline; the client calls it.
+    /// </summary>
+    public static async Task<(WebApplication App, HttpClient Client)> StartWebAsync(Action<WebApplication> endpoints,
+        params (string Key, string? Value)[] overrides)
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.Configuration.AddConfiguration(Configuration(overrides));
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddPlatform(builder.Configuration);
+        var app = builder.Build();
+        app.UsePlatform();
+        endpoints(app);
+        await app.StartAsync();
+        var url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        return (app, new HttpClient { BaseAddress = new Uri(url) });
+    }
+
+    private static IConfiguration Configuration((string Key, string? Value)[] overrides)
     {
         var shipped = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build();
         var stubbed = shipped.AsEnumerable()
             .Where(s => s.Value?.StartsWith(StubHosts.HostsApp.DefaultUrl) == true)
             .Select(s => KeyValuePair.Create(s.Key, (string?)s.Value!.Replace(StubHosts.HostsApp.DefaultUrl, StubHostsServer.Url)));
-        var configuration = new ConfigurationBuilder()
+        return new ConfigurationBuilder()
             .AddConfiguration(shipped)
             .AddInMemoryCollection(stubbed)
             .AddInMemoryCollection(overrides.Select(o => KeyValuePair.Create(o.Key, o.Value)))
             .Build();
-        return new ServiceCollection().AddLogging().AddPlatform(configuration).BuildServiceProvider();
     }
 }
