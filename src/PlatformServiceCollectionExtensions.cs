@@ -1,9 +1,11 @@
+using TorroZo.Biz.Shipping;
 using TorroZo.Biz.Slm;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
 using TorroZo.Restme;
 using TorroZo.Services.Platform.Biz;
+using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
 using TorroZo.Services.Platform.Slm;
 
@@ -52,6 +54,13 @@ public static class PlatformServiceCollectionExtensions
             .AddScoped<ITenantContext, HttpTenantContext>()
             .AddSingleton<IPasswordHasher, PasswordHasher>()
             .AddHostedService<SlmStartupValidator>();
+
+        // Carrier APIs: each named client is sent to the base address its setting gives.
+        foreach (var carrierApi in configuration.GetSection("torrozo:shipping:carrierApis").GetChildren())
+            services.AddHttpClient(carrierApi.Key, client => client.BaseAddress = new Uri(carrierApi.Value!))
+                .AddHttpMessageHandler(() => new CarrierBaseAddressHandler(new Uri(carrierApi.Value!)));
+        services.AddScoped<IShippingProvider, DhlExpressShippingProvider>()
+            .AddScoped<IShippingProvider, RoyalMailShippingProvider>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }

@@ -11,7 +11,6 @@ using System.Net.Http.Json;
 using Microsoft.Extensions.Logging;
 
 using TorroZo.Biz.Shipping;
-using TorroZo.Common.Logging;
 using TorroZo.Common.Platform.Biz.Security;
 using TorroZo.Common.Platform.Tenancy;
 using TorroZo.Common.Security;
@@ -190,11 +189,11 @@ public class CarrierCredentialVault : IScopedService
         // This audit call has no try/catch like AuditAccessAsync, so an audit service exception
         // reaches the caller after the config has been created.
         await _auditService.LogAsync(
-            module: "Shipping",
-            action: "CarrierCredentialStored",
-            entityType: "CarrierConfig",
-            entityId: created.Id.ToString(),
-            operation: "Create",
+            category: "Shipping",
+            eventType: "CarrierCredentialStored",
+            resourceType: "CarrierConfig",
+            resourceId: created.Id.ToString(),
+            action: "Create",
             success: true,
             details: $"carrier={carrierCode};mode={mode};sandbox={isSandbox}");
 
@@ -234,13 +233,13 @@ public class CarrierCredentialVault : IScopedService
             // Access entries use tenant and carrier as the entity id, such as "t1:ups", because no
             // config id exists on the failure path.
             await _auditService.LogAsync(
-                module: "Shipping",
-                action: "CarrierCredentialAccess",
-                entityType: "CarrierConfig",
-                entityId: $"{tenantId}:{carrierCode}",
-                operation: "Read",
+                category: "Shipping",
+                eventType: "CarrierCredentialAccess",
+                resourceType: "CarrierConfig",
+                resourceId: $"{tenantId}:{carrierCode}",
+                action: "Read",
                 success: success,
-                error: error,
+                errorMessage: error,
                 details: $"carrier={carrierCode};mode={mode}");
         }
         catch (Exception ex)

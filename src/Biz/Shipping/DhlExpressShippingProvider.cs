@@ -10,10 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using TorroZo.Biz.Shipping;
-#if !EF_MIGRATIONS
-using TorroZo.Services.Platform.Data;
-#endif
-using TorroZo.Services.Platform.Data.Entities.ShippingCarrier;
 
 namespace TorroZo.Services.Platform.Biz.Shipping;
 

@@ -181,10 +181,11 @@ public class RatingService : IScopedService
             throw new InvalidOperationException("Shipment does not belong to the requesting tenant (BR-07)");
         }
 
-        // Any status other than these three may be locked again, and each lock overwrites the
-        // previous carrier, service, cost and snapshot.
-        if (shipment.ShipmentStatus is ShipmentStatus.LabelCreated
-            or ShipmentStatus.Dispatched or ShipmentStatus.Delivered)
+        // A booked shipment has its label; any status before booking (or a cancelled one) may be
+        // locked again, and each lock overwrites the previous carrier, service, cost and snapshot.
+        if (shipment.ShipmentStatus is ShipmentStatus.Booked or ShipmentStatus.LabelCreated
+            or ShipmentStatus.Dispatched or ShipmentStatus.InTransit or ShipmentStatus.Delivered
+            or ShipmentStatus.Exception)
         {
             throw new InvalidOperationException(
                 $"Carrier assignment is immutable after label creation (BR-16-060); shipment {shipmentId} is {shipment.ShipmentStatus}");

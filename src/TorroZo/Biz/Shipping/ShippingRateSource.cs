@@ -1,0 +1,9 @@
+namespace TorroZo.Biz.Shipping;
+
+/// <summary>Where an order's shipping rate came from.</summary>
+public enum ShippingRateSource
+{
+    Synthesized,
+    AggregatorApi,
+    ZoneRate
+}

@@ -1,0 +1,8 @@
+namespace TorroZo.Biz.Tax;
+
+/// <summary>Whether prices include tax.</summary>
+public enum TaxPricingMode
+{
+    Exclusive,
+    Inclusive
+}
