@@ -13,6 +13,8 @@ public static class HostsApp
             builder.WebHost.UseUrls(DefaultUrl);
         var app = builder.Build();
         app.MapOriginAuth();
+        app.MapDhlExpress();
+        app.MapRoyalMail();
         return app;
     }
 }
