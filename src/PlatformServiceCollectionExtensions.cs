@@ -1,5 +1,5 @@
-using TorroZo.Biz.Shipping;
 using TorroZo.Biz.Slm;
+using TorroZo.Biz.Shipping;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
