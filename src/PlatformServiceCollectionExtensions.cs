@@ -1,11 +1,13 @@
 using System.Text.Json.Nodes;
 using TorroZo.Biz.Billing;
 using TorroZo.Biz.Slm;
+using TorroZo.Biz.Shipping;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
 using TorroZo.Restme;
 using TorroZo.Services.Platform.Biz;
+using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
 using TorroZo.Services.Platform.Security;
 using TorroZo.Services.Platform.Security.RateLimiting;
@@ -70,6 +72,13 @@ public static class PlatformServiceCollectionExtensions
             .AddHostedService<SlmStartupValidator>()
             .AddHttpClient(StorefrontTokenValidator.HttpClientName,
                 client => client.BaseAddress = appConfig.OriginAuth.BaseUrl is { Length: > 0 } url ? new Uri(url) : null);
+
+        // Carrier APIs: each named client is sent to the base address its setting gives.
+        foreach (var carrierApi in configuration.GetSection("torrozo:shipping:carrierApis").GetChildren())
+            services.AddHttpClient(carrierApi.Key, client => client.BaseAddress = new Uri(carrierApi.Value!))
+                .AddHttpMessageHandler(() => new CarrierBaseAddressHandler(new Uri(carrierApi.Value!)));
+        services.AddScoped<IShippingProvider, DhlExpressShippingProvider>()
+            .AddScoped<IShippingProvider, RoyalMailShippingProvider>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
