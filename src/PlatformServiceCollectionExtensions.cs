@@ -1,10 +1,14 @@
+using Microsoft.AspNetCore.SignalR;
 using TorroZo.Biz.Slm;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
+using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
 using TorroZo.Services.Platform.Biz;
 using TorroZo.Services.Platform.Caching;
+using TorroZo.Services.Platform.Communications;
+using TorroZo.Services.Platform.Directory;
 using TorroZo.Services.Platform.Slm;
 
 namespace TorroZo.Services.Platform;
@@ -45,8 +49,16 @@ public static class PlatformServiceCollectionExtensions
         var cacheOptions = configuration.GetSection("torrozo:cache").Get<CacheOptions>() ?? new CacheOptions();
         var cache = new RedisCacheProvider(appConfig.DataConfig.RedisConnectionString ?? string.Empty);
         services.AddSingleton(cacheOptions)
-            .AddSingleton<IRestme>(new RestmeProviders(
+            .AddSingleton<IRestme>(appConfig.Queue = new RestmeProviders(
                 ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", new MemoryQueueProvider())));
+
+        appConfig.RedisCache = new RestmeProviders(("default", cache));
+
+        services.AddMemoryCache();
+        services.AddSignalR();
+        services.AddSingleton<IUserIdProvider, NotificationUserIdProvider>()
+            .AddScoped(typeof(CategoryRepository<>))
+            .AddScoped(typeof(CategoryService<>));
 
         services.AddHttpContextAccessor()
             .AddScoped<ITenantContext, HttpTenantContext>()
@@ -71,6 +83,8 @@ public static class PlatformServiceCollectionExtensions
     /// </summary>
     public static WebApplication UsePlatform(this WebApplication app)
     {
+        app.Services.GetRequiredService<PlatformAppConfig>().Logger = app.Logger;
+        app.MapHub<NotificationHub>("/hubs/notifications");
         return app;
     }
 }

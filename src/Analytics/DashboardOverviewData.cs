@@ -6,7 +6,7 @@ public class DashboardOverviewData
     /// Nested metric objects start non-null, so a freshly created overview can be read or
     /// serialized without null checks.
     /// </summary>
-    public SalesMetricsData Sales { get; set; } = new();
+    public SalesAnalyticsData Sales { get; set; } = new();
     public OrderMetricsData Orders { get; set; } = new();
     public CustomerMetricsData Customers { get; set; } = new();
     public InventoryMetricsData Inventory { get; set; } = new();

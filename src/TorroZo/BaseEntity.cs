@@ -12,4 +12,7 @@ public abstract class BaseEntity
     public EntityStatus Status { get; set; }
 
     public string? Region { get; set; }
+
+    /// <summary>When the entity was first stored (UTC).</summary>
+    public DateTime CreatedAt { get; set; }
 }

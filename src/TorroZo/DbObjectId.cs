@@ -41,6 +41,12 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>
 
     public override string ToString() => _value ?? new string('0', 24);
 
+    /// <summary>Whether this is the empty id.</summary>
+    public bool IsNullOrEmpty() => _value == null;
+
+    /// <summary>An id compares with, and passes as, its hexadecimal text.</summary>
+    public static implicit operator string(DbObjectId id) => id.ToString();
+
     public bool Equals(DbObjectId other) => ToString() == other.ToString();
 
     public override bool Equals(object? obj) => obj is DbObjectId other && Equals(other);

@@ -274,9 +274,9 @@ public class DashboardService : IScopedService, IOEliteService
                 ["$project"] = new Dictionary<string, object>
                 {
                     ["_id"] = 1,
-                    ["totalAmount"] = 1,
-                    ["status"] = 1,
-                    ["createdAt"] = 1,
+                    ["totalAmount"] = "$TotalAmount",
+                    ["status"] = "$Status",
+                    ["createdAt"] = "$CreatedAt",
                     ["customerFirstName"] = "$CustomerFirstName",
                     ["customerLastName"] = "$CustomerLastName"
                 }

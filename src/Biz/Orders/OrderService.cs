@@ -35,7 +35,7 @@ public class OrderService : IScopedService, IOEliteService
                 _logger.LogDebug("Cache miss for order {OrderId}, fetching from database", id);
                 return await _repository.GetByIdAsync(id);
             },
-            expiration: TimeSpan.FromMinutes(5));
+            expiry: TimeSpan.FromMinutes(5));
     }
 
     public async Task<Order?> GetByOrderNumberAsync(string orderNumber)
@@ -47,7 +47,7 @@ public class OrderService : IScopedService, IOEliteService
                 _logger.LogDebug("Cache miss for order number {OrderNumber}, fetching from database", orderNumber);
                 return await _repository.GetByOrderNumberAsync(orderNumber);
             },
-            expiration: TimeSpan.FromMinutes(5));
+            expiry: TimeSpan.FromMinutes(5));
     }
 
     public async Task<List<Order>> ListAsync(int page = 1, int pageSize = 20, string? customerId = null, OrderStatus? status = null)
@@ -68,7 +68,7 @@ public class OrderService : IScopedService, IOEliteService
             await _cache.SetAsync(
                 CacheKeys.OrderByOrderNumberKey(result.OrderNumber),
                 result,
-                expiration: TimeSpan.FromMinutes(5));
+                expiry: TimeSpan.FromMinutes(5));
         }
         
         return result;

@@ -36,7 +36,7 @@ public class ProductService : IScopedService, IOEliteService
                 _logger.LogDebug("Cache miss for product {ProductId}, fetching from database", id);
                 return await _repository.GetByIdAsync(id);
             },
-            expiration: TimeSpan.FromMinutes(15));
+            expiry: TimeSpan.FromMinutes(15));
     }
 
     public async Task<List<Product>> ListAsync(int page = 1, int pageSize = 20, string? search = null, string? categoryId = null)

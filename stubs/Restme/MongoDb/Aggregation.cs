@@ -137,9 +137,11 @@ internal static class Aggregation
             result["_id"] = Field(row, "_id")!;
         foreach (var (field, expression) in spec.Where(s => s.Key != "_id" && !IsZero(s.Value)))
         {
-            var value = expression is int or long or bool ? Field(row, field) : Evaluate(row, expression);
-            if (value != null)
-                result[field] = value;
+            // As in MongoDB, a field path that is stored as null projects a null; a missing one projects nothing.
+            var source = expression is int or long or bool ? field : expression is string path && path.StartsWith('$') ? path[1..] : null;
+            var value = source != null ? Field(row, source) : Evaluate(row, expression);
+            if (value != null || (source != null && Exists(row, source)))
+                result[field] = value!;
         }
         return result;
     }
@@ -171,6 +173,13 @@ internal static class Aggregation
         foreach (var part in path.Split('.'))
             current = current is Dictionary<string, object> d && d.TryGetValue(part, out var next) ? next : null;
         return current;
+    }
+
+    private static bool Exists(Dictionary<string, object> document, string path)
+    {
+        var cut = path.LastIndexOf('.');
+        return (cut < 0 ? document : Field(document, path[..cut])) is Dictionary<string, object> parent
+               && parent.ContainsKey(path[(cut + 1)..]);
     }
 
     /// <summary>Whole numbers add up to a long; with any fraction the sum is a decimal.</summary>

@@ -43,6 +43,13 @@ internal sealed class MongoDbCollection(DocumentStore store) : IMongoDbCollectio
     public Task<long> CountDocumentsAsync(Dictionary<string, object> filter)
         => Task.FromResult((long)Documents().Count(d => Aggregation.Matches(d, filter)));
 
+    /// <summary>The stored documents as dictionaries; an entity's Id is their "_id", as MongoDB stores it.</summary>
     private List<Dictionary<string, object>> Documents()
-        => store.ReadAll().Select(d => (Dictionary<string, object>)Aggregation.ToValue(d)!).ToList();
+        => store.ReadAll().Select(d =>
+        {
+            var document = (Dictionary<string, object>)Aggregation.ToValue(d)!;
+            if (document.Remove("Id", out var id))
+                document.TryAdd("_id", id);
+            return document;
+        }).ToList();
 }

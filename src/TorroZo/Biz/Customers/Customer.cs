@@ -10,4 +10,7 @@ public class Customer : BaseEntity
     public string? FirstName { get; set; }
 
     public string? LastName { get; set; }
+
+    /// <summary>The customer group whose price list applies when the customer has none of its own.</summary>
+    public string? CustomerGroupId { get; set; }
 }

@@ -1,3 +1,5 @@
+using TorroZo.Restme;
+
 namespace TorroZo.Common.Infrastructure;
 
 /// <summary>
@@ -8,6 +10,9 @@ public interface IAppConfig
     AuthConfig? AuthConfig { get; }
 
     DataConfig? DataConfig { get; }
+
+    /// <summary>The Restme host whose "default" queue provider carries the app's messages.</summary>
+    IRestme? Queue { get; }
 }
 
 /// <summary>The settings every TorroZo application shares.</summary>
@@ -16,6 +21,8 @@ public class BaseAppConfig : IAppConfig
     public AuthConfig? AuthConfig { get; set; }
 
     public DataConfig? DataConfig { get; set; }
+
+    public IRestme? Queue { get; set; }
 }
 
 /// <summary>Signing settings of the tokens the platform issues (torrozo:auth).</summary>

@@ -117,6 +117,7 @@ public class CategoryRepository(PlatformDb db) : PlatformRepository<Category>(db
 /// <summary>Customers, found by their exact email.</summary>
 public interface ICustomerRepository
 {
+    Task<Customer?> GetByIdAsync(string id);
     Task<Customer?> GetByEmailAsync(string email);
 }
 

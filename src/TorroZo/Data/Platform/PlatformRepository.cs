@@ -20,11 +20,13 @@ public abstract class PlatformRepository<T> : IScopedService where T : BaseEntit
             ? await Db.GetQuery<T>().Where(e => e.Id == objectId).FetchAsync()
             : null;
 
-    /// <summary>Stores the entity, giving it a new id when it has none.</summary>
+    /// <summary>Stores the entity, giving it a new id and creation time when it has none.</summary>
     public async Task<T> CreateAsync(T entity)
     {
         if (entity.Id == DbObjectId.Empty)
             entity.Id = DbObjectId.NewId();
+        if (entity.CreatedAt == default)
+            entity.CreatedAt = DateTime.UtcNow;
         await Db.GetCollection<T>().InsertOneAsync(entity);
         return entity;
     }

@@ -1,0 +1,19 @@
+namespace TorroZo.Common.Platform.Directory;
+
+/// <summary>A currency with its ISO 4217 code.</summary>
+public class Currency : BaseEntity
+{
+    public string Name { get; set; } = string.Empty;
+
+    public string ThreeLetterCode { get; set; } = string.Empty;
+}
+
+/// <summary>Currencies.</summary>
+public class CurrencyCollection : List<Currency>
+{
+}
+
+/// <summary>One page (from 0) of currencies in the order of <see cref="DirectoryQuery.Sort"/>.</summary>
+public class CurrencyQuery : DirectoryQuery
+{
+}

@@ -1,0 +1,10 @@
+using TorroZo.Common.Platform.Biz.Sales;
+
+namespace TorroZo.Data.Platform.Biz.Sales;
+
+/// <summary>Sales orders, per merchant.</summary>
+public class SalesOrderRepository(PlatformDb db) : PlatformRepository<SalesOrder>(db)
+{
+    public Task<SalesOrder?> GetByOrderNumberAsync(string orderNumber, DbObjectId merchantId)
+        => Db.GetQuery<SalesOrder>().Where(o => o.OrderNumber == orderNumber && o.OwnerMerchantId == merchantId).FetchAsync();
+}
