@@ -187,7 +187,7 @@ internal static class Aggregation
     {
         var numbers = values.Where(v => v is int or long or decimal or double).ToList();
         var total = numbers.Sum(Convert.ToDecimal);
-        return numbers.All(v => v is int or long) ? (long)total : total;
+        return numbers.All(v => v is int or long) ? (object)(long)total : total;
     }
 
     /// <summary>Orders null first, then numbers by value, then any other comparable values of one type.</summary>
