@@ -1,16 +1,20 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.SignalR;
 using TorroZo.Biz.Billing;
 using TorroZo.Biz.Slm;
 using TorroZo.Biz.Shipping;
 using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
+using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
 using TorroZo.Services.Platform.Biz;
 using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
 using TorroZo.Services.Platform.Security;
 using TorroZo.Services.Platform.Security.RateLimiting;
+using TorroZo.Services.Platform.Communications;
+using TorroZo.Services.Platform.Directory;
 using TorroZo.Services.Platform.Slm;
 
 namespace TorroZo.Services.Platform;
@@ -62,11 +66,18 @@ public static class PlatformServiceCollectionExtensions
         var cacheOptions = configuration.GetSection("torrozo:cache").Get<CacheOptions>() ?? new CacheOptions();
         var cache = new RedisCacheProvider(appConfig.DataConfig.RedisConnectionString ?? string.Empty);
         services.AddSingleton(cacheOptions)
-            .AddSingleton<IRestme>(new RestmeProviders(
+            .AddSingleton<IRestme>(appConfig.Queue = new RestmeProviders(
                 ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", new MemoryQueueProvider())));
 
-        services.AddMemoryCache()
-            .AddHttpContextAccessor()
+        appConfig.RedisCache = new RestmeProviders(("default", cache));
+
+        services.AddMemoryCache();
+        services.AddSignalR();
+        services.AddSingleton<IUserIdProvider, NotificationUserIdProvider>()
+            .AddScoped(typeof(CategoryRepository<>))
+            .AddScoped(typeof(CategoryService<>));
+
+        services.AddHttpContextAccessor()
             .AddScoped<ITenantContext, HttpTenantContext>()
             .AddSingleton<IPasswordHasher, PasswordHasher>()
             .AddHostedService<SlmStartupValidator>()
@@ -105,6 +116,7 @@ public static class PlatformServiceCollectionExtensions
         app.Logger.Log(bootstrap.Success ? LogLevel.Information : LogLevel.Error,
             "Permission bootstrap: {Permissions} permissions, {Groups} groups, {Templates} role templates; {Outcome}",
             bootstrap.PermissionsCreated, bootstrap.GroupsCreated, bootstrap.RoleTemplatesCreated, bootstrap.Success ? "done" : bootstrap.Error);
+        app.MapHub<NotificationHub>("/hubs/notifications");
         return app;
     }
 

@@ -17,4 +17,7 @@ public abstract class BaseEntity
     public DateTime CreatedOnUtc { get; set; }
 
     public DateTime? ModifiedOnUtc { get; set; }
+
+    /// <summary>When the entity was first stored (UTC), under the name some callers read.</summary>
+    public DateTime CreatedAt { get; set; }
 }

@@ -137,9 +137,11 @@ internal static class Aggregation
             result["_id"] = Field(row, "_id")!;
         foreach (var (field, expression) in spec.Where(s => s.Key != "_id" && !IsZero(s.Value)))
         {
-            var value = expression is int or long or bool ? Field(row, field) : Evaluate(row, expression);
-            if (value != null)
-                result[field] = value;
+            // As in MongoDB, a field path that is stored as null projects a null; a missing one projects nothing.
+            var source = expression is int or long or bool ? field : expression is string path && path.StartsWith('$') ? path[1..] : null;
+            var value = source != null ? Field(row, source) : Evaluate(row, expression);
+            if (value != null || (source != null && Exists(row, source)))
+                result[field] = value!;
         }
         return result;
     }
@@ -173,12 +175,19 @@ internal static class Aggregation
         return current;
     }
 
+    private static bool Exists(Dictionary<string, object> document, string path)
+    {
+        var cut = path.LastIndexOf('.');
+        return (cut < 0 ? document : Field(document, path[..cut])) is Dictionary<string, object> parent
+               && parent.ContainsKey(path[(cut + 1)..]);
+    }
+
     /// <summary>Whole numbers add up to a long; with any fraction the sum is a decimal.</summary>
     private static object Sum(IEnumerable<object?> values)
     {
         var numbers = values.Where(v => v is int or long or decimal or double).ToList();
         var total = numbers.Sum(Convert.ToDecimal);
-        return numbers.All(v => v is int or long) ? (long)total : total;
+        return numbers.All(v => v is int or long) ? (object)(long)total : total;
     }
 
     /// <summary>Orders null first, then numbers by value, then any other comparable values of one type.</summary>

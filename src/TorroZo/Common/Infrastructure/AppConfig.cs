@@ -1,3 +1,5 @@
+using TorroZo.Restme;
+
 namespace TorroZo.Common.Infrastructure;
 
 /// <summary>
@@ -8,6 +10,9 @@ public interface IAppConfig
     AuthConfig? AuthConfig { get; }
 
     DataConfig? DataConfig { get; }
+
+    /// <summary>The Restme host whose "default" queue provider carries the app's messages.</summary>
+    IRestme? Queue { get; }
 }
 
 /// <summary>The settings every TorroZo application shares.</summary>
@@ -19,6 +24,8 @@ public class BaseAppConfig : IAppConfig
 
     /// <summary>The whole settings tree as JSON text, for the settings read by their colon path.</summary>
     public string? JsonConfig { get; set; }
+
+    public IRestme? Queue { get; set; }
 }
 
 /// <summary>Signing settings of the tokens the platform issues (torrozo:auth).</summary>

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using TorroZo.Biz.Slm;
 using TorroZo.Common.Infrastructure;
+using TorroZo.Restme;
 
 namespace TorroZo.Common.Platform.Global;
 
@@ -18,7 +19,10 @@ public class PlatformAppConfig : BaseAppConfig, ISlmConfigProvider, IOriginAuthC
     /// <summary>Where the log lines go; the program sets it from its logging.</summary>
     public ILogger Logger { get; set; } = NullLogger.Instance;
 
-    public void LogInformation(string message) => Logger.LogInformation("{Message}", message);
+    /// <summary>The Restme host whose "default" cache provider is the Redis cache.</summary>
+    public IRestme? RedisCache { get; set; }
+
+    public void LogInformation(string template, params object[] args) => Logger.LogInformation(template, args);
 
     public void LogWarning(string message) => Logger.LogWarning("{Message}", message);
 
