@@ -3,8 +3,12 @@ using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
 using TorroZo.Restme;
+using TorroZo.Restme.Abstractions;
 using TorroZo.Services.Platform.Biz;
+using TorroZo.Services.Platform.Biz.Orion;
 using TorroZo.Services.Platform.Caching;
+using TorroZo.Services.Platform.ProductFeeds;
+using TorroZo.Services.Platform.ProductFeeds.Taxonomy;
 using TorroZo.Services.Platform.Slm;
 
 namespace TorroZo.Services.Platform;
@@ -44,14 +48,25 @@ public static class PlatformServiceCollectionExtensions
 
         var cacheOptions = configuration.GetSection("torrozo:cache").Get<CacheOptions>() ?? new CacheOptions();
         var cache = new RedisCacheProvider(appConfig.DataConfig.RedisConnectionString ?? string.Empty);
+        var queue = new MemoryQueueProvider();
         services.AddSingleton(cacheOptions)
             .AddSingleton<IRestme>(new RestmeProviders(
-                ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", new MemoryQueueProvider())));
+                ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", queue),
+                ("default", new MemoryColumnarProvider())))
+            .AddSingleton<IQueueProvider>(queue);
 
         services.AddHttpContextAccessor()
             .AddScoped<ITenantContext, HttpTenantContext>()
             .AddSingleton<IPasswordHasher, PasswordHasher>()
             .AddHostedService<SlmStartupValidator>();
+
+        services.AddMemoryCache()
+            .AddScoped<ISystemScope, HttpSystemScope>()
+            .AddSingleton(configuration.GetSection("nexus:dataPlane").Get<DataPlaneOptions>() ?? new DataPlaneOptions())
+            .AddHostedService<DataPlaneSchemaStartup>()
+            .AddScoped<IProductFeedBillingService, ProductFeedBillingService>()
+            .AddScoped<IPlatformTaxonomyService, PlatformTaxonomyService>()
+            .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }

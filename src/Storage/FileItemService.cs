@@ -1,3 +1,4 @@
+using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Storage;
 using TorroZo.Data.Platform.Storage;
 

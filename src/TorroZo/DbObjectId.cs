@@ -41,6 +41,11 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>
 
     public override string ToString() => _value ?? new string('0', 24);
 
+    /// <summary>Whether this is the empty id (no id given).</summary>
+    public bool IsNullOrEmpty() => this == Empty;
+
+    public bool IsNotNullOrEmpty() => !IsNullOrEmpty();
+
     public bool Equals(DbObjectId other) => ToString() == other.ToString();
 
     public override bool Equals(object? obj) => obj is DbObjectId other && Equals(other);

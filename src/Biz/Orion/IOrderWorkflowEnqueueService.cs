@@ -1,3 +1,4 @@
+using TorroZo.Biz.Orders;
 using TorroZo.Services.Platform.Biz.Orion.Contracts;
 
 namespace TorroZo.Services.Platform.Biz.Orion;

@@ -42,7 +42,7 @@ public class MongoDbCentre
 /// The documents of one collection, in insertion order, each kept as its type and JSON text so that
 /// no caller shares an instance with the store.
 /// </summary>
-internal sealed class DocumentStore
+internal sealed partial class DocumentStore
 {
     private readonly List<(Type Type, string Json)> _documents = [];
 

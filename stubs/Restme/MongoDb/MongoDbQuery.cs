@@ -13,7 +13,7 @@ public sealed record DeleteResult(long DeletedCount);
 /// <summary>
 /// A query over one collection; each call narrows or orders it and returns the same query.
 /// </summary>
-public sealed class MongoDbQuery<T> where T : class
+public sealed partial class MongoDbQuery<T> where T : class
 {
     private readonly DocumentStore _store;
     private readonly List<Func<T, bool>> _filters = [];

@@ -1,0 +1,6 @@
+namespace TorroZo.Services.Platform.Biz.Orion.Contracts;
+
+/// <summary>A workflow Orion started.</summary>
+public class OrionStartWorkflowResponse
+{
+}

@@ -1,0 +1,6 @@
+namespace TorroZo.Services.Platform.Biz.Orion.Contracts;
+
+/// <summary>The products a storefront search found.</summary>
+public class ProductSearchResult
+{
+}

@@ -1,0 +1,6 @@
+namespace TorroZo.Services.Platform.Biz.Orion.Contracts;
+
+/// <summary>A webhook endpoint an event is fanned out to.</summary>
+public class WebhookDeliveryTarget
+{
+}

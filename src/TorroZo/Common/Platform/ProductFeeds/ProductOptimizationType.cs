@@ -1,0 +1,9 @@
+namespace TorroZo.Common.Platform.ProductFeeds;
+
+/// <summary>What a product optimisation improves.</summary>
+public enum ProductOptimizationType
+{
+    Title,
+    Description,
+    Keywords
+}
