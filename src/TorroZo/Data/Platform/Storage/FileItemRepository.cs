@@ -30,10 +30,11 @@ public class FileItemRepository(PlatformDb db) : PlatformRepository<FileItem>(db
     /// <summary>Stores the item with the stream's content.</summary>
     public async Task<FileItem?> CreateFileItemAsync(FileItem fileItem, Stream data)
     {
+        if (fileItem.Id.IsNullOrEmpty())
+            fileItem.Id = DbObjectId.NewId();
         fileItem.LastTimeModifiedUtc = DateTime.UtcNow;
-        await CreateAsync(fileItem);
         await SaveContentAsync(fileItem, data);
-        return fileItem;
+        return await CreateAsync(fileItem);
     }
 
     /// <summary>Replaces the stored item, and its content when a stream is given; null when there is none.</summary>
