@@ -170,7 +170,7 @@ namespace TorroZo.Services.Platform.ProductFeeds
                     FreeProductAllowance = includedProducts,
                     BillableProducts = billableProducts,
                     IsCurrent = currentPeriod.Year == DateTime.UtcNow.Year && currentPeriod.Month == DateTime.UtcNow.Month,
-                    Status = currentPeriod < DateTime.UtcNow ? ProductFeedBillingPeriodStatus.Completed : ProductFeedBillingPeriodStatus.Active
+                    Status = periodStart.AddMonths(1) <= DateTime.UtcNow ? ProductFeedBillingPeriodStatus.Completed : ProductFeedBillingPeriodStatus.Active
                 };
 
                 billingHistory.Add(billingPeriod);

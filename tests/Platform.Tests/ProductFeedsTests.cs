@@ -35,7 +35,8 @@ public class ProductFeedsTests
             usage.UsageByOperation["price_update"], usage.EstimatedCharges));
         var history = await billing.GetBillingHistoryAsync(channel.Id);
         Assert.Equal(13, history.Count);
-        Assert.True(history[^1].IsCurrent);
+        Assert.Equal((true, ProductFeedBillingPeriodStatus.Active), (history[^1].IsCurrent, history[^1].Status));
+        Assert.Equal((false, ProductFeedBillingPeriodStatus.Completed), (history[^2].IsCurrent, history[^2].Status));
 
         await billing.CalculateBillingAsync(channel.Id, DateTime.UtcNow);
         Assert.NotNull((await services.GetRequiredService<IProductFeedRepository>().GetByIdAsync(channel.Id))!.LastBillingCalculationUtc);
