@@ -8,13 +8,17 @@ using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Security;
 using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
+using TorroZo.Restme.Abstractions;
 using TorroZo.Services.Platform.Biz;
+using TorroZo.Services.Platform.Biz.Orion;
 using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
-using TorroZo.Services.Platform.Security;
-using TorroZo.Services.Platform.Security.RateLimiting;
 using TorroZo.Services.Platform.Communications;
 using TorroZo.Services.Platform.Directory;
+using TorroZo.Services.Platform.ProductFeeds.Taxonomy;
+using TorroZo.Services.Platform.ProductFeeds;
+using TorroZo.Services.Platform.Security.RateLimiting;
+using TorroZo.Services.Platform.Security;
 using TorroZo.Services.Platform.Slm;
 
 namespace TorroZo.Services.Platform;
@@ -65,9 +69,12 @@ public static class PlatformServiceCollectionExtensions
 
         var cacheOptions = configuration.GetSection("torrozo:cache").Get<CacheOptions>() ?? new CacheOptions();
         var cache = new RedisCacheProvider(appConfig.DataConfig.RedisConnectionString ?? string.Empty);
+        var queue = new MemoryQueueProvider();
         services.AddSingleton(cacheOptions)
             .AddSingleton<IRestme>(appConfig.Queue = new RestmeProviders(
-                ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", new MemoryQueueProvider())));
+                ("default", cache), (cacheOptions.CacheProviderName, cache), ("default", queue),
+                ("default", new MemoryColumnarProvider())))
+            .AddSingleton<IQueueProvider>(queue);
 
         appConfig.RedisCache = new RestmeProviders(("default", cache));
 
@@ -90,6 +97,14 @@ public static class PlatformServiceCollectionExtensions
                 .AddHttpMessageHandler(() => new CarrierBaseAddressHandler(new Uri(carrierApi.Value!)));
         services.AddScoped<IShippingProvider, DhlExpressShippingProvider>()
             .AddScoped<IShippingProvider, RoyalMailShippingProvider>();
+
+        services.AddMemoryCache()
+            .AddScoped<ISystemScope, HttpSystemScope>()
+            .AddSingleton(configuration.GetSection("nexus:dataPlane").Get<DataPlaneOptions>() ?? new DataPlaneOptions())
+            .AddHostedService<DataPlaneSchemaStartup>()
+            .AddScoped<IProductFeedBillingService, ProductFeedBillingService>()
+            .AddScoped<IPlatformTaxonomyService, PlatformTaxonomyService>()
+            .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }

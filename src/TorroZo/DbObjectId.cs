@@ -41,8 +41,10 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>
 
     public override string ToString() => _value ?? new string('0', 24);
 
-    /// <summary>Whether this is the empty id.</summary>
-    public bool IsNullOrEmpty() => _value == null;
+    /// <summary>Whether this is the empty id (no id given).</summary>
+    public bool IsNullOrEmpty() => this == Empty;
+
+    public bool IsNotNullOrEmpty() => !IsNullOrEmpty();
 
     /// <summary>An id compares with, and passes as, its hexadecimal text.</summary>
     public static implicit operator string(DbObjectId id) => id.ToString();
