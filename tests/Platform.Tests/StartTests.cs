@@ -45,6 +45,7 @@ public class StartTests
         Assert.False(exited, output);
         Assert.Contains("Redis startup probe: RedisProbeResult { Healthy = True", output);
         Assert.Contains("SLM config valid", output);
+        Assert.Contains("Permission bootstrap: 33 permissions, 11 groups, 3 role templates; done", output);
     }
 
     [Fact]
