@@ -106,6 +106,11 @@ public static class PlatformServiceCollectionExtensions
             .AddScoped<IPlatformTaxonomyService, PlatformTaxonomyService>()
             .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
 
+        // Omni-channel services that implement their interface without a marker.
+        services.AddScoped<OmniChannel.IOeSterlingBillingService, OmniChannel.OeSterlingBillingService>()
+            .AddScoped<OmniChannel.ISalesChannelService, OmniChannel.SalesChannelService>()
+            .AddScoped<OmniChannel.ISalesChannelStockAllocationService, OmniChannel.SalesChannelStockAllocationService>();
+
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
                         && ServiceMarkers.Any(m => m.IsAssignableFrom(t)));

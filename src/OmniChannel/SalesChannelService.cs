@@ -99,7 +99,7 @@ public class SalesChannelService : ISalesChannelService
             }
 
             // Validate tenant access for associated merchant
-            ValidateTenantAccess(existingChannel, requestContext);
+            if (requestContext != null) ValidateTenantAccess(existingChannel, requestContext);
             
             await ValidateDeleteConstraints(channelId);
             

@@ -1,0 +1,6 @@
+namespace TorroZo.Common.Platform.OmniChannel;
+
+/// <summary>A page of OeSterling accounts.</summary>
+public class OeSterlingAccountCollection : BaseEntityCollection<OeSterlingAccount>
+{
+}

@@ -1,0 +1,10 @@
+namespace TorroZo.Common.Platform.OmniChannel;
+
+/// <summary>What an OeSterling usage event charges for.</summary>
+public enum OeSterlingUsageType
+{
+    ApiCall,
+    Storage,
+    Transaction,
+    Messaging
+}
