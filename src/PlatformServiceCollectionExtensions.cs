@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.SignalR;
+using TorroZo.Biz.Apex;
 using TorroZo.Biz.Billing;
 using TorroZo.Biz.Slm;
 using TorroZo.Biz.Shipping;
@@ -10,6 +11,7 @@ using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
 using TorroZo.Restme.Abstractions;
 using TorroZo.Services.Platform.Biz;
+using TorroZo.Services.Platform.Biz.Apex;
 using TorroZo.Services.Platform.Biz.Orion;
 using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
@@ -105,6 +107,13 @@ public static class PlatformServiceCollectionExtensions
             .AddScoped<IProductFeedBillingService, ProductFeedBillingService>()
             .AddScoped<IPlatformTaxonomyService, PlatformTaxonomyService>()
             .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
+
+        // Apex M2M: its settings (torrozo:apex), the client and the named HttpClient its calls go through,
+        // and the run that re-drives queued payment setups.
+        services.Configure<ApexIntegrationOptions>(configuration.GetSection("torrozo:apex"))
+            .AddSingleton<IApexM2MClient, ApexM2MClient>()
+            .AddHostedService<MerchantPaymentSetupResumeWorker>()
+            .AddHttpClient("ApexM2M");
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }

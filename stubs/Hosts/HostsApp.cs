@@ -15,6 +15,7 @@ public static class HostsApp
         app.MapOriginAuth();
         app.MapDhlExpress();
         app.MapRoyalMail();
+        app.MapApex();
         return app;
     }
 }

@@ -11,5 +11,5 @@ namespace TorroZo.Services.Platform.Biz.Payments
     /// <param name="Config">Config returned by the operation, if any</param>
     public sealed record GatewayConfigResult(
         GatewayConfigOutcome Outcome,
-        MerchantGatewayConfig Config);
+        MerchantGatewayConfig? Config = null);
 }

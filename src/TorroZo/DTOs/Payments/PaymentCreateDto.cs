@@ -1,0 +1,24 @@
+using TorroZo.Biz.Payments;
+
+namespace TorroZo.DTOs.Payments;
+
+/// <summary>A new payment for an order; it starts Pending.</summary>
+public class PaymentCreateDto
+{
+    public string? OrderId { get; set; }
+
+    public string? CustomerId { get; set; }
+
+    public decimal Amount { get; set; }
+
+    public string Currency { get; set; } = "GBP";
+
+    public Payment ToEntity() => new()
+    {
+        OrderId = OrderId,
+        CustomerId = CustomerId,
+        Amount = Amount,
+        Currency = Currency,
+        Status = PaymentStatus.Pending
+    };
+}
