@@ -9,8 +9,6 @@ public class Payment : BaseEntity
 
     public decimal Amount { get; set; }
 
-    public string Currency { get; set; } = "GBP";
-
     public new PaymentStatus Status { get; set; }
 
     public string? TransactionId { get; set; }

@@ -11,14 +11,11 @@ public class PaymentCreateDto
 
     public decimal Amount { get; set; }
 
-    public string Currency { get; set; } = "GBP";
-
     public Payment ToEntity() => new()
     {
         OrderId = OrderId,
         CustomerId = CustomerId,
         Amount = Amount,
-        Currency = Currency,
         Status = PaymentStatus.Pending
     };
 }
