@@ -106,6 +106,18 @@ public static class PlatformServiceCollectionExtensions
             .AddScoped<IPlatformTaxonomyService, PlatformTaxonomyService>()
             .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
 
+        // Sales and customer services that carry no service marker.
+        foreach (var type in new[]
+                 {
+                     typeof(Biz.Sales.AdvancedInventoryService), typeof(Biz.Sales.OrderFulfillmentService),
+                     typeof(Biz.Sales.PricingDiscountService), typeof(Biz.Sales.QuoteEstimateService),
+                     typeof(Biz.Sales.ReturnsRefundsService), typeof(Biz.Sales.SupplierPurchaseOrderService),
+                     typeof(Biz.Sales.WarehouseLocationService), typeof(Biz.Customers.CustomerSegmentationService),
+                     typeof(Biz.Customers.CustomerSupportService), typeof(Biz.Customers.LoyaltyRewardsService),
+                     typeof(Biz.Customers.ReviewRatingService)
+                 })
+            services.AddScoped(type);
+
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
                         && ServiceMarkers.Any(m => m.IsAssignableFrom(t)));

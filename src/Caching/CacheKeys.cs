@@ -34,6 +34,8 @@ public static class CacheKeys
 
     public const string TenantById              = "tenant:";
 
+    public const string DashboardRecentOrders   = "dashboard_recent_orders:";
+
     /// <summary>
     /// For productId "42" this returns "product:42". PlatformCacheService then adds its own prefix,
     /// giving "helios_core:product:42" with the default options.
@@ -66,6 +68,14 @@ public static class CacheKeys
     /// keep building it the same way.
     /// </summary>
     public static string TenantByIdKey(string tenantId)                     => TenantById          + tenantId;
+
+    /// <summary>The tenant-scoped keys: for tenant "t1" and customer "42", "customer:t1:42".</summary>
+    public static string CustomerByIdKey(CacheTenantSegment tenant, string customerId)       => CacheKeyFormat.Compose(CustomerById, tenant, customerId);
+    public static string CustomerByEmailKey(CacheTenantSegment tenant, string normalizedEmail) => CacheKeyFormat.Compose(CustomerByEmail, tenant, normalizedEmail);
+    public static string DashboardRecentOrdersKey(CacheTenantSegment tenant)                 => CacheKeyFormat.Compose(DashboardRecentOrders, tenant);
+
+    /// <summary>An email as it is keyed: trimmed and lower-cased; empty for none.</summary>
+    public static string NormalizeCustomerEmail(string? email)               => (email ?? string.Empty).Trim().ToLowerInvariant();
 }
 
 /// <summary>

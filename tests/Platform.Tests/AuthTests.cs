@@ -17,7 +17,7 @@ public class AuthTests
     private static async Task<(IAuthService Auth, Customer Customer)> StartWithCustomerAsync(params (string, string?)[] settings)
     {
         var services = PlatformTestHost.Start(settings);
-        var customer = await services.GetRequiredService<CustomerRepository>().CreateAsync(new Customer
+        var customer = await services.GetRequiredService<ICustomerRepository>().CreateAsync(new Customer
         {
             Email = "ann@shop.test",
             PasswordHash = services.GetRequiredService<IPasswordHasher>().HashPassword("pa55word")

@@ -64,7 +64,7 @@ public class PricingTests
     {
         var services = PlatformTestHost.Start();
         var prices = services.GetRequiredService<PriceListService>();
-        var customers = services.GetRequiredService<CustomerRepository>();
+        var customers = services.GetRequiredService<ICustomerRepository>();
         var shirt = new Product { Id = DbObjectId.NewId(), Price = 30 };
         var hat = new Product { Id = DbObjectId.NewId(), Price = 12 };
         var own = await customers.CreateAsync(new Customer { CustomerGroupId = "wholesale" });

@@ -125,9 +125,9 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
                 // The audit write is waited on for at most five seconds; a timeout makes Wait
                 // return false and the 409 is still thrown.
                 _auditService.LogAsync(AuditCategory, "customer.erasure.hard_delete_rejected", "customer",
-                    customerId, outcome: "hard_delete_rejected", success: false,
-                    reason: "Customer has associated orders — financial records are retained per Art. 6(1)(c)/(f).",
-                    afterStateJson: JsonSerializer.Serialize(new { customerId, reason = "has_orders" }))
+                    customerId, action: "hard_delete_rejected", success: false,
+                    errorMessage: "Customer has associated orders — financial records are retained per Art. 6(1)(c)/(f).",
+                    newValues: JsonSerializer.Serialize(new { customerId, reason = "has_orders" }))
                     .Wait(TimeSpan.FromSeconds(5));
                 throw new TorroZoException("Cannot hard-delete: customer has associated orders.", "HARD_DELETE_WITH_ORDERS", null, 409);
             }
@@ -154,8 +154,8 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
             throw new TorroZoException("Could not create erasure job.", "JOB_CREATION_FAILED", null, 500);
 
         _auditService.LogAsync(AuditCategory, "customer.erasure.requested", "customer", customerId,
-            outcome: "erasure_requested", success: true,
-            afterStateJson: JsonSerializer.Serialize(new { requestId, customerId, legalBasis, hardDelete, requestedBy }))
+            action: "erasure_requested", success: true,
+            newValues: JsonSerializer.Serialize(new { requestId, customerId, legalBasis, hardDelete, requestedBy }))
             .Wait(TimeSpan.FromSeconds(5));
 
         _logger.LogInformation("Erasure job created: {RequestId} for customer {CustomerId} (hardDelete={HardDelete})", requestId, customerId, hardDelete);
@@ -361,8 +361,8 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
 
             // success is true only when FailedSteps is empty.
             _auditService.LogAsync(AuditCategory, "customer.erasure.completed", "customer", customer.Id.ToString(),
-                outcome: "erasure_completed", success: job.FailedSteps.Count == 0,
-                afterStateJson: JsonSerializer.Serialize(new { requestId = job.RequestId, customerId = customer.Id.ToString(), failedSteps = job.FailedSteps }))
+                action: "erasure_completed", success: job.FailedSteps.Count == 0,
+                newValues: JsonSerializer.Serialize(new { requestId = job.RequestId, customerId = customer.Id.ToString(), failedSteps = job.FailedSteps }))
                 .Wait(TimeSpan.FromSeconds(5));
 
             _logger.LogInformation("Erasure completed for customer {CustomerId}, request {RequestId}", customer.Id, job.RequestId);
@@ -418,6 +418,9 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
                 await _cacheService.RemoveAsync(byEmailKey);
             }
             await _cacheService.RemoveAsync(dashboardRecentOrdersKey);
+            // CustomerService caches the customer under the untenanted keys.
+            await _cacheService.RemoveAsync(CacheKeys.CustomerByIdKey(customer.Id.ToString()));
+            await _cacheService.RemoveAsync(CacheKeys.CustomerByEmailKey(preErasureEmail));
         }
         catch (Exception ex)
         {

@@ -47,7 +47,7 @@ public class WishlistService : IOEliteService
         }
 
         // Get product for validation
-        var product = await _productService.GetByIdAsync(request.ProductId, merchantId);
+        var product = await _productService.GetByIdAsync(request.ProductId.ToString());
         // The product is looked up only when no entry exists, so a listed product that was later
         // removed still returns its old entry.
         if (product == null)

@@ -11,6 +11,7 @@ public interface IOrderRepository
     Task<Order> CreateAsync(Order order);
     Task<bool> UpdateAsync(Order order);
     Task<bool> DeleteAsync(string id);
+    Task<List<Order>> GetByCustomerIdAsync(string customerId, int page, int pageSize);
 }
 
 public class OrderRepository(PlatformDb db) : PlatformRepository<Order>(db), IOrderRepository
@@ -20,4 +21,7 @@ public class OrderRepository(PlatformDb db) : PlatformRepository<Order>(db), IOr
 
     public Task<List<Order>> ListAsync(int page, int pageSize, string? customerId, OrderStatus? status)
         => PageAsync(page, pageSize, o => (customerId == null || o.CustomerId == customerId) && (status == null || o.Status == status));
+
+    public Task<List<Order>> GetByCustomerIdAsync(string customerId, int page, int pageSize)
+        => PageAsync(page, pageSize, o => o.CustomerId == customerId);
 }

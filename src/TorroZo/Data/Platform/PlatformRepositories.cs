@@ -114,19 +114,14 @@ public class CategoryRepository(PlatformDb db) : PlatformRepository<Category>(db
         => (int)await Db.GetQuery<Category>().Where(c => Matches(search, c.Name)).CountAsync();
 }
 
-/// <summary>Customers, found by their exact email.</summary>
+/// <summary>Customers, found by their exact email; a search matches the email or a name.</summary>
 public interface ICustomerRepository
 {
     Task<Customer?> GetByIdAsync(string id);
     Task<Customer?> GetByEmailAsync(string email);
-}
-
-public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db), ICustomerRepository
-{
-    public Task<Customer?> GetByEmailAsync(string email)
-        => Db.GetQuery<Customer>().Where(c => c.Email == email).FetchAsync();
-
-    public Task<Customer?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
-
-    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
+    Task<List<Customer>> ListAsync(int page, int pageSize, string? search);
+    Task<Customer> CreateAsync(Customer customer);
+    Task<bool> UpdateAsync(Customer customer);
+    Task<bool> DeleteAsync(string id);
+    void BindTenant(string tenantId);
 }

@@ -15,9 +15,14 @@ public abstract class PlatformRepository<T> : IScopedService where T : BaseEntit
 
     protected PlatformDb Db { get; }
 
+    private string? _tenantId;
+
+    /// <summary>From now on, a read by id finds only entities of this tenant (their Region).</summary>
+    public void BindTenant(string tenantId) => _tenantId = tenantId;
+
     public async Task<T?> GetByIdAsync(string id)
         => DbObjectId.TryParse(id, out var objectId)
-            ? await Db.GetQuery<T>().Where(e => e.Id == objectId).FetchAsync()
+            ? await Db.GetQuery<T>().Where(e => e.Id == objectId && (_tenantId == null || e.Region == _tenantId)).FetchAsync()
             : null;
 
     /// <summary>Stores the entity, giving it a new id and creation time when it has none.</summary>

@@ -1,0 +1,17 @@
+using TorroZo.Biz.Customers;
+
+namespace TorroZo.Data.Platform.Accounts;
+
+/// <summary>The store's customers; a search matches the email or a name.</summary>
+public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db), ICustomerRepository
+{
+    public Task<Customer?> GetByEmailAsync(string email)
+        => Db.GetQuery<Customer>().Where(c => c.Email == email).FetchAsync();
+
+    public Task<Customer?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
+
+    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
+
+    public Task<List<Customer>> ListAsync(int page, int pageSize, string? search)
+        => PageAsync(page, pageSize, c => Matches(search, c.Email, c.FirstName, c.LastName));
+}
