@@ -9,5 +9,7 @@ public enum SalesChannelType
     Unknown,
     Online,
     Marketplace,
-    Retail
+    Retail,
+    Website,
+    PointOfSale
 }

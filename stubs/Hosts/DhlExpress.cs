@@ -147,7 +147,7 @@ public static class DhlExpress
             lock (booking)
             {
                 if (!booking.Cancelled && booking.Checkpoints.Count < Route.Length)
-                    booking.Checkpoints.Add(DateTime.UtcNow.AddTicks(-(DateTime.UtcNow.Ticks % TimeSpan.TicksPerSecond)));
+                    booking.Checkpoints.Add(DateTime.UnixEpoch.AddSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
                 var events = booking.Checkpoints.Select((at, i) => new
                 {
                     typeCode = Route[i].Code,

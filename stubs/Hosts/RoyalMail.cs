@@ -81,7 +81,7 @@ public static class RoyalMail
             lock (booking)
             {
                 if (!booking.Cancelled && booking.Events.Count < Route.Length)
-                    booking.Events.Add(DateTime.UtcNow.AddTicks(-(DateTime.UtcNow.Ticks % TimeSpan.TicksPerSecond)));
+                    booking.Events.Add(DateTime.UnixEpoch.AddSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
                 var events = booking.Events.Select((at, i) => new
                 {
                     eventCode = Route[i].Code,
