@@ -26,7 +26,7 @@ public class ContactService : IOEliteService
         return _contactRepository.GetContactsAsync(query);
     }
 
-    public Task<Contact?> GetContactByEmailAsync(string email, DbObjectId? ownerMerchantId)
+    public Task<Contact?> GetContactByEmailAsync(string email, DbObjectId? ownerMerchantId = null)
     {
         return _contactRepository.GetContactAsync(new ContactQuery()
         {

@@ -1,5 +1,6 @@
 using TorroZo.Common.Platform.Biz.Customers;
 using TorroZo.Common.Platform.Directory;
+using TorroZo.Data.Platform;
 using TorroZo.Data.Platform.Accounts;
 
 namespace TorroZo.Services.Platform.Accounts;

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Caching.Memory;
 using TorroZo.Data.Platform.Accounts;
 using TorroZo.Common.Infrastructure;
+using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Platform.Security;
 using System;

@@ -6,7 +6,6 @@ using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Global;
 using TorroZo.Common.Platform.Security;
 using TorroZo.Data.Platform.Accounts;
-using ContactService = TorroZo.Services.Accounts.ContactService;
 using Microsoft.AspNetCore.Identity;
 using TorroZo.Common.Infrastructure;
 using DbObjectId = MongoDB.Bson.ObjectId;

@@ -774,6 +774,7 @@ public class NativeAuthService : IOEliteService
     private async Task RecordFailedLoginAttempt(AuthCredentials authCredentials)
     {
         await authCredentialsRepository.RecordFailedLoginAttemptAsync(authCredentials.Id, authCredentials.AccessFailedCount);
+        authCredentials.AccessFailedCount++;
     }
 
     private async Task RecordSuccessfulLogin(AuthCredentials authCredentials)

@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TorroZo;
-using TorroZo.Common.Platform.Core.Accounts;
+using TorroZo.Common.Platform.Accounts;
+using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Directory;
-using TorroZo.Data.Platform.Core.Accounts;
+using TorroZo.Data.Platform.Accounts;
 using TorroZo.Data.Platform.Directory;
 
 namespace TorroZo.Services.Platform.Core.Accounts;

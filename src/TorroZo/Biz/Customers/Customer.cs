@@ -1,3 +1,6 @@
+using TorroZo.Common.Platform.Biz.Customers;
+using TorroZo.Common.Platform.Directory;
+
 namespace TorroZo.Biz.Customers;
 
 /// <summary>A store customer, who signs in with email and password.</summary>
@@ -13,4 +16,10 @@ public class Customer : BaseEntity
 
     /// <summary>The customer group whose price list applies when the customer has none of its own.</summary>
     public string? CustomerGroupId { get; set; }
+
+    /// <summary>The merchant the customer buys from.</summary>
+    public DbObjectId OwnerMerchantId { get; set; }
+
+    /// <summary>The merchant's customer groups the customer is in.</summary>
+    public List<Tag<CustomerGroupData>>? CustomerGroups { get; set; }
 }

@@ -129,4 +129,7 @@ public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db
     public Task<Customer?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
 
     public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
+
+    public Task<List<Customer>> GetByMerchantAsync(DbObjectId merchantId)
+        => Db.GetQuery<Customer>().Where(c => c.OwnerMerchantId == merchantId).ToListAsync();
 }

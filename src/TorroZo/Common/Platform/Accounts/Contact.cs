@@ -5,6 +5,10 @@ public class Contact : BaseEntity
 {
     public string? PrimaryEmail { get; set; }
 
+    public string? FirstName { get; set; }
+
+    public string? LastName { get; set; }
+
     /// <summary>The merchant whose records hold this contact.</summary>
     public DbObjectId OwnerMerchantId { get; set; }
 

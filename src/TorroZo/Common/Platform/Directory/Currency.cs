@@ -6,6 +6,12 @@ public class Currency : BaseEntity
     public string Name { get; set; } = string.Empty;
 
     public string ThreeLetterCode { get; set; } = string.Empty;
+
+    /// <summary>The symbol shown with amounts, e.g. "£".</summary>
+    public string? Display { get; set; }
+
+    /// <summary>How many units of this currency one pound sterling buys.</summary>
+    public decimal RateToOeSterling { get; set; }
 }
 
 /// <summary>Currencies.</summary>

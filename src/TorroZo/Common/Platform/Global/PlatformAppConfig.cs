@@ -16,6 +16,9 @@ public class PlatformAppConfig : BaseAppConfig, ISlmConfigProvider, IOriginAuthC
 
     public OriginAuthConfig OriginAuth { get; set; } = new();
 
+    /// <summary>The token-signing settings (torrozo:auth) under the name the sign-in code reads.</summary>
+    public AuthConfig? AuthenticationConfig => AuthConfig;
+
     /// <summary>Where the log lines go; the program sets it from its logging.</summary>
     public ILogger Logger { get; set; } = NullLogger.Instance;
 
