@@ -9,6 +9,7 @@ using TorroZo.Common.Security;
 using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
 using TorroZo.Restme.Abstractions;
+using TorroZo.Services.Platform.Accounts;
 using TorroZo.Services.Platform.Biz;
 using TorroZo.Services.Platform.Biz.Orion;
 using TorroZo.Services.Platform.Biz.Shipping;
@@ -131,6 +132,9 @@ public static class PlatformServiceCollectionExtensions
         app.Logger.Log(bootstrap.Success ? LogLevel.Information : LogLevel.Error,
             "Permission bootstrap: {Permissions} permissions, {Groups} groups, {Templates} role templates; {Outcome}",
             bootstrap.PermissionsCreated, bootstrap.GroupsCreated, bootstrap.RoleTemplatesCreated, bootstrap.Success ? "done" : bootstrap.Error);
+        var subscriptions = scope.ServiceProvider.GetRequiredService<TorroZoSubscriptionBootstrapService>().InitializeSubscriptionSystemAsync().GetAwaiter().GetResult();
+        app.Logger.LogInformation("Subscription bootstrap: merchant {MerchantId}, {Created} tier products created, {Existing} present",
+            subscriptions.TorroZoMerchantId, subscriptions.TotalProductsCreated, subscriptions.TotalProductsExisting);
         app.MapHub<NotificationHub>("/hubs/notifications");
         return app;
     }

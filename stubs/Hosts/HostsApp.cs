@@ -13,6 +13,7 @@ public static class HostsApp
             builder.WebHost.UseUrls(DefaultUrl);
         var app = builder.Build();
         app.MapOriginAuth();
+        app.MapOriginAuthEnrolment();
         app.MapDhlExpress();
         app.MapRoyalMail();
         return app;
