@@ -12,7 +12,8 @@ namespace Platform.Tests;
 /// </summary>
 public sealed class SmtpSink : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("smtp-sink").FullName;
+    // aiosmtpd makes the Maildir (tmp/, new/, cur/) itself when the folder does not exist yet.
+    private readonly string _dir = Path.Combine(Directory.CreateTempSubdirectory("smtp-sink").FullName, "mail");
     private readonly Process _server;
 
     public SmtpSink()
