@@ -18,10 +18,6 @@ public abstract class BaseEntity
 
     public DateTime? ModifiedOnUtc { get; set; }
 
-    /// <summary>When the entity was last changed, under the name some callers read (the same value as <see cref="ModifiedOnUtc"/>).</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
-    public DateTime? UpdatedOnUtc { get => ModifiedOnUtc; set => ModifiedOnUtc = value; }
-
     /// <summary>When the entity was first stored (UTC), under the name some callers read.</summary>
     public DateTime CreatedAt { get; set; }
 }

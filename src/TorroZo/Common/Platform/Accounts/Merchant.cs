@@ -37,4 +37,6 @@ public class Merchant : BaseEntity
     /// <summary>The contact who owns the account, and the tenant it belongs to.</summary>
     public DbObjectId? OwnerId { get; set; }
     public DbObjectId? TenantId { get; set; }
+
+    public DateTime? UpdatedOnUtc { get; set; }
 }

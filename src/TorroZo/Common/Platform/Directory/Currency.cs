@@ -12,6 +12,8 @@ public class Currency : BaseEntity
 
     /// <summary>How many units of this currency one pound sterling buys.</summary>
     public decimal RateToOeSterling { get; set; }
+
+    public DateTime? UpdatedOnUtc { get; set; }
 }
 
 /// <summary>Currencies.</summary>

@@ -12,6 +12,8 @@ public class Product : BaseEntity
     public string? FullDescription { get; set; }
 
     public ProductType ProductType { get; set; }
+
+    public DateTime? UpdatedOnUtc { get; set; }
 }
 
 /// <summary>Which catalogue products to read: a merchant's, whose names hold the keywords, one page of them.</summary>
