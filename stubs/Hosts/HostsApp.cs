@@ -14,6 +14,7 @@ public static class HostsApp
         var app = builder.Build();
         app.MapOriginAuth();
         app.MapOriginAuthGdpr();
+        app.MapOriginAuthEnrolment();
         app.MapDhlExpress();
         app.MapRoyalMail();
         app.MapApex();

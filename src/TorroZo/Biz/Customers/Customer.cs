@@ -1,4 +1,5 @@
 using TorroZo.DTOs.Customers;
+using TorroZo.Common.Platform.Biz.Customers;
 
 namespace TorroZo.Biz.Customers;
 
@@ -33,4 +34,6 @@ public class Customer : BaseEntity
 
     /// <summary>The request id of the last erasure run on the customer.</summary>
     public string? LastErasureRequestId { get; set; }
+    /// <summary>The merchant's customer groups the customer is in.</summary>
+    public List<TorroZo.Common.Platform.Directory.Tag<CustomerGroupData>>? CustomerGroups { get; set; }
 }

@@ -14,4 +14,7 @@ public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db
 
     public Task<List<Customer>> ListAsync(int page, int pageSize, string? search)
         => PageAsync(page, pageSize, c => Matches(search, c.Email, c.FirstName, c.LastName));
+
+    public Task<List<Customer>> GetByMerchantAsync(DbObjectId merchantId)
+        => Db.GetQuery<Customer>().Where(c => c.OwnerMerchantId == merchantId).ToListAsync();
 }
