@@ -10,6 +10,7 @@ using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
 using TorroZo.Restme.Abstractions;
 using TorroZo.Services.Platform.Biz;
+using TorroZo.Services.Platform.Biz.Marketing;
 using TorroZo.Services.Platform.Biz.Orion;
 using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
@@ -105,6 +106,11 @@ public static class PlatformServiceCollectionExtensions
             .AddScoped<IProductFeedBillingService, ProductFeedBillingService>()
             .AddScoped<IPlatformTaxonomyService, PlatformTaxonomyService>()
             .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
+
+        // Marketing services the scan does not take (they carry no marker).
+        services.AddScoped<ABTestingService>()
+            .AddScoped<AnalyticsService>()
+            .AddScoped<ReferralProgramService>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }

@@ -6,6 +6,9 @@ namespace TorroZo;
 public class BaseEntityCollection<T> : List<T>
 {
     public int TotalCount { get; set; }
+
+    /// <summary>The same count as <see cref="TotalCount"/>, under the name some callers read.</summary>
+    public int TotalRecordsCount => TotalCount;
 }
 
 /// <summary>Turns a page of entities into its collection type.</summary>

@@ -13,6 +13,7 @@ using TorroZo.Biz.Customers;
 using TorroZo.Biz.Merchants;
 using TorroZo.Biz.Orders;
 using TorroZo.Common;
+using TorroZo.Common.Infrastructure;
 using TorroZo.Common.Platform.Tenancy;
 using TorroZo.Common.Security;
 using TorroZo.Core;
@@ -168,7 +169,7 @@ public class CampaignSegmentationService : IScopedService
         // All customers and all orders are loaded in one page each and filtered below, so cost
         // grows with the whole collections, not with the account.
         var customers = await _customerRepository.ListAsync(1, int.MaxValue, null);
-        var orders = await _orderRepository.ListAsync(1, int.MaxValue, null, null, null);
+        var orders = await _orderRepository.ListAsync(1, int.MaxValue, null, null);
 
         // Order ids linked from the merchant, kept as case-insensitive strings with blank ids
         // dropped. The set is null when the merchant has no Orders list.

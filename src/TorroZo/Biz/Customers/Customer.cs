@@ -13,4 +13,10 @@ public class Customer : BaseEntity
 
     /// <summary>The customer group whose price list applies when the customer has none of its own.</summary>
     public string? CustomerGroupId { get; set; }
+
+    /// <summary>When the customer was deleted; a deleted customer is opted out of campaigns.</summary>
+    public DateTime? DeletedAt { get; set; }
+
+    /// <summary>What the customer has spent in all.</summary>
+    public decimal TotalSpent { get; set; }
 }

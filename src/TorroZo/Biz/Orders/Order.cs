@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using TorroZo.Data.Platform;
 
 namespace TorroZo.Biz.Orders;
@@ -14,6 +15,14 @@ public class Order : BaseEntity
     public string? CustomerLastName { get; set; }
 
     public new OrderStatus Status { get; set; }
+
+    /// <summary>The same value as <see cref="Status"/>, under the name some callers read.</summary>
+    [JsonIgnore]
+    public OrderStatus OrderStatus { get => Status; set => Status = value; }
+
+    /// <summary>When the order was placed: its <see cref="BaseEntity.CreatedAt"/>, under the name some callers read.</summary>
+    [JsonIgnore]
+    public DateTime OrderDate { get => CreatedAt; set => CreatedAt = value; }
 
     public decimal TotalAmount { get; set; }
 

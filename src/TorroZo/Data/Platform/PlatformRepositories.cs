@@ -119,6 +119,7 @@ public interface ICustomerRepository
 {
     Task<Customer?> GetByIdAsync(string id);
     Task<Customer?> GetByEmailAsync(string email);
+    Task<List<Customer>> ListAsync(int page, int pageSize, string? search);
 }
 
 public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db), ICustomerRepository
@@ -127,6 +128,9 @@ public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db
         => Db.GetQuery<Customer>().Where(c => c.Email == email).FetchAsync();
 
     public Task<Customer?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
+
+    public Task<List<Customer>> ListAsync(int page, int pageSize, string? search)
+        => PageAsync(page, pageSize, c => Matches(search, c.Email, c.FirstName, c.LastName));
 
     public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
 }

@@ -1,0 +1,9 @@
+namespace TorroZo.Common.Platform.Biz.Marketing;
+
+/// <summary>What a marketing automation sends.</summary>
+public enum AutomationType
+{
+    Email,
+    Sms,
+    Push
+}

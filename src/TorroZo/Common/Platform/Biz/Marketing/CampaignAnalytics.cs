@@ -1,0 +1,44 @@
+namespace TorroZo.Common.Platform.Biz.Marketing;
+
+/// <summary>
+/// The e-mail figures of one of a merchant's campaigns over a period: sends, opens, clicks,
+/// conversions, revenue and the rates worked out from them.
+/// </summary>
+public class CampaignAnalytics : BaseEntity
+{
+    public DbObjectId CampaignId { get; set; }
+    public DbObjectId OwnerMerchantId { get; set; }
+    public DateTime PeriodStartUtc { get; set; }
+    public DateTime PeriodEndUtc { get; set; }
+    public int EmailsSent { get; set; }
+    public int EmailsDelivered { get; set; }
+    public int EmailsBounced { get; set; }
+    public int EmailsOpened { get; set; }
+    public int UniqueOpens { get; set; }
+    public int EmailsClicked { get; set; }
+    public int UniqueClicks { get; set; }
+    public int Unsubscribes { get; set; }
+    public int SpamComplaints { get; set; }
+    public int TotalEngagements { get; set; }
+    public int UniqueEngagements { get; set; }
+    public int Conversions { get; set; }
+    public int UniqueConversions { get; set; }
+    public int OrdersGenerated { get; set; }
+    public decimal ConversionValue { get; set; }
+    public string? ConversionCurrencyCode { get; set; }
+    public decimal TotalRevenue { get; set; }
+    public decimal AverageOrderValue { get; set; }
+    public decimal CampaignCost { get; set; }
+    public decimal ROI { get; set; }
+    public decimal DeliveryRate { get; set; }
+    public decimal OpenRate { get; set; }
+    public decimal ClickRate { get; set; }
+    public decimal ClickToOpenRate { get; set; }
+    public decimal ConversionRate { get; set; }
+    public decimal BounceRate { get; set; }
+    public decimal UnsubscribeRate { get; set; }
+    public string? DeviceBreakdownJson { get; set; }
+    public string? EmailClientBreakdownJson { get; set; }
+    public string? GeographicBreakdownJson { get; set; }
+    public DateTime? UpdatedOnUtc { get; set; }
+}

@@ -1,0 +1,19 @@
+namespace TorroZo.Common.Platform.Biz.Marketing;
+
+/// <summary>The automation fields to change; a null field stays as it is.</summary>
+public class UpdateMarketingAutomationRequest
+{
+    public string? Name { get; set; }
+    public string? Description { get; set; }
+    public AutomationStatus? Status { get; set; }
+    public string? TriggerConfigJson { get; set; }
+    public string? ConditionsJson { get; set; }
+    public string? ActionsJson { get; set; }
+    public DbObjectId? TargetSegmentId { get; set; }
+    public bool? IsRecurring { get; set; }
+    public string? RecurrenceScheduleJson { get; set; }
+    public DateTime? StartDateUtc { get; set; }
+    public DateTime? EndDateUtc { get; set; }
+    public int? Priority { get; set; }
+    public List<string>? Tags { get; set; }
+}

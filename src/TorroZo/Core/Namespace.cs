@@ -1,0 +1,4 @@
+// The core namespace, imported by Biz/Campaigns/CampaignSegmentationService.cs; it holds no type yet.
+namespace TorroZo.Core
+{
+}
