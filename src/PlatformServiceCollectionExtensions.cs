@@ -10,7 +10,6 @@ using TorroZo.Data.Platform.Directory;
 using TorroZo.Restme;
 using TorroZo.Restme.Abstractions;
 using TorroZo.Services.Platform.Biz;
-using TorroZo.Services.Platform.Biz.Marketing;
 using TorroZo.Services.Platform.Biz.Orion;
 using TorroZo.Services.Platform.Biz.Shipping;
 using TorroZo.Services.Platform.Caching;
@@ -108,9 +107,9 @@ public static class PlatformServiceCollectionExtensions
             .AddHttpClient<IPlatformTaxonomyLoaderService, PlatformTaxonomyLoaderService>();
 
         // Marketing services the scan does not take (they carry no marker).
-        services.AddScoped<ABTestingService>()
-            .AddScoped<AnalyticsService>()
-            .AddScoped<ReferralProgramService>();
+        services.AddScoped<Biz.Marketing.ABTestingService>()
+            .AddScoped<Biz.Marketing.AnalyticsService>()
+            .AddScoped<Biz.Marketing.ReferralProgramService>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
