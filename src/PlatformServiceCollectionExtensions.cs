@@ -133,6 +133,11 @@ public static class PlatformServiceCollectionExtensions
                  })
             services.AddScoped(type);
 
+        // Marketing services the scan does not take (they carry no marker).
+        services.AddScoped<Biz.Marketing.ABTestingService>()
+            .AddScoped<Biz.Marketing.AnalyticsService>()
+            .AddScoped<Biz.Marketing.ReferralProgramService>();
+
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }
                         && ServiceMarkers.Any(m => m.IsAssignableFrom(t)));

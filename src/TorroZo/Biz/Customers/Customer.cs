@@ -34,6 +34,10 @@ public class Customer : BaseEntity
 
     /// <summary>The request id of the last erasure run on the customer.</summary>
     public string? LastErasureRequestId { get; set; }
+
     /// <summary>The merchant's customer groups the customer is in.</summary>
     public List<TorroZo.Common.Platform.Directory.Tag<CustomerGroupData>>? CustomerGroups { get; set; }
+
+    /// <summary>What the customer has spent in all.</summary>
+    public decimal TotalSpent { get; set; }
 }
