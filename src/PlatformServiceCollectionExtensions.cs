@@ -132,6 +132,7 @@ public static class PlatformServiceCollectionExtensions
             "Permission bootstrap: {Permissions} permissions, {Groups} groups, {Templates} role templates; {Outcome}",
             bootstrap.PermissionsCreated, bootstrap.GroupsCreated, bootstrap.RoleTemplatesCreated, bootstrap.Success ? "done" : bootstrap.Error);
         app.MapHub<NotificationHub>("/hubs/notifications");
+        scope.ServiceProvider.GetRequiredService<Accounts.TorroZoSubscriptionBootstrapService>().InitializeSubscriptionSystemAsync().GetAwaiter().GetResult();
         return app;
     }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Biz.Products;
+using TorroZo.Data.Platform.Accounts;
+using TorroZo.Data.Platform.Biz.Products;
 
 namespace TorroZo.Services.Platform.Accounts;
 
@@ -12,7 +14,8 @@ namespace TorroZo.Services.Platform.Accounts;
 /// 1. TorroZo internal merchant account
 /// 2. Subscription products for each tier (BASIC, PROFESSIONAL, ENTERPRISE)
 /// </summary>
-public class TorroZoSubscriptionBootstrapService : IOEliteService
+public class TorroZoSubscriptionBootstrapService(TorroZo.Data.Platform.PlatformDb db, MerchantRepository merchantRepository,
+	ProductRepository productRepository) : IOEliteService
 {
 	private const string TORROZO_MERCHANT_NAME = "TorroZo Platform";
 	private const string GBP_CURRENCY_ID = "6390f1234567890123456789"; // £ currency ID
@@ -85,29 +88,30 @@ public class TorroZoSubscriptionBootstrapService : IOEliteService
 
 	private async Task<Merchant> GetOrCreateTorroZoMerchantAsync()
 	{
-		// Builds a new merchant with a fresh id on every call and stores nothing, so each run of
-		// the initializer gets a different merchant id.
-		return await Task.FromResult(new Merchant
+		// The stored platform merchant is reused, so each run of the initializer gets the same id.
+		var merchant = await GetTorroZoMerchantAsync() ?? new Merchant
 		{
 			Id = DbObjectId.NewId(),
 			Name = TORROZO_MERCHANT_NAME,
 			Tier = MerchantTier.ENTERPRISE,
 			CreatedOnUtc = DateTime.UtcNow
-		});
+		};
+		await merchantRepository.SaveAsync(merchant);
+		return merchant;
 	}
 
-	private async Task<Merchant> GetTorroZoMerchantAsync()
+	private async Task<Merchant?> GetTorroZoMerchantAsync()
 	{
-		// Always completes with null, so GetSubscriptionProductForTierAsync always returns null.
-		return await Task.FromResult<Merchant>(null);
+		return await db.Merchants.Where(m => m.Name == TORROZO_MERCHANT_NAME).FetchAsync();
 	}
 
 	private async Task<Product?> FindSubscriptionProductByTierAsync(
 		MerchantTier tier,
 		DbObjectId merchantId)
 	{
-		// Always completes with null, so every paid tier goes down the create path.
-		return await Task.FromResult<Product>(null);
+		var name = $"TorroZo {tier} Subscription";
+		return (await productRepository.GetProductsAsync(new ProductQuery { OwnerMerchantId = merchantId, NameKeywords = name }))
+			.FirstOrDefault(p => p.Name == name && p.ProductType == ProductType.SUBSCRIPTION);
 	}
 
 	private async Task<Product> CreateSubscriptionProductAsync(
@@ -126,7 +130,7 @@ public class TorroZoSubscriptionBootstrapService : IOEliteService
 			UpdatedOnUtc = DateTime.UtcNow
 		};
 
-		return await Task.FromResult(product);
+		return await productRepository.CreateAsync(product);
 	}
 
 	/// <summary>

@@ -56,7 +56,8 @@ public class PdfGenerationQueueService : IOEliteService
 			OriginalJob = job,
 			StartedAtUtc = DateTime.UtcNow,
 			CorrelationId = job.CorrelationId,
-			Metadata = job.Metadata
+			Metadata = job.Metadata,
+			RetryCount = job.RetryCount
 		};
 
 		// The record is stored before publishing and nothing below changes it. A failed or skipped

@@ -7,4 +7,7 @@ public class Merchant : BaseEntity
 
     /// <summary>Null until patterns are set; each document type without one uses the built-in default.</summary>
     public NumberGenerationPatterns? NumberGenerationPatterns { get; set; }
+
+    /// <summary>The plan the merchant is on with the platform.</summary>
+    public MerchantTier Tier { get; set; }
 }

@@ -6,6 +6,14 @@ public class Product : BaseEntity
     public string Name { get; set; } = string.Empty;
 
     public DbObjectId OwnerMerchantId { get; set; }
+
+    public string? ShortDescription { get; set; }
+
+    public string? FullDescription { get; set; }
+
+    public ProductType ProductType { get; set; }
+
+    public DateTime UpdatedOnUtc { get; set; }
 }
 
 /// <summary>Which catalogue products to read: a merchant's, whose names hold the keywords, one page of them.</summary>

@@ -1,0 +1,9 @@
+namespace TorroZo.Common.Platform.Biz.Subscriptions;
+
+/// <summary>When a cancellation takes effect.</summary>
+public enum SubscriptionCancellationType
+{
+    Immediate,
+    AtEndOfPeriod,
+    Scheduled
+}
