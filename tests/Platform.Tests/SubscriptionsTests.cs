@@ -194,6 +194,20 @@ public class SubscriptionsTests
     }
 
     [Fact]
+    public async Task The_start_creates_one_subscription_product_per_paid_tier_once()
+    {
+        var (app, _) = await PlatformTestHost.StartWebAsync(_ => { });
+        await using var _app = app;
+        using var scope = app.Services.CreateScope();
+        var bootstrap = scope.ServiceProvider.GetRequiredService<TorroZoSubscriptionBootstrapService>();
+
+        Assert.Equal((true, false), (await bootstrap.GetSubscriptionProductForTierAsync(MerchantTier.BASIC) != null,
+            await bootstrap.GetSubscriptionProductForTierAsync(MerchantTier.FREE) != null));
+        var again = await bootstrap.InitializeSubscriptionSystemAsync();
+        Assert.Equal((0, 3), (again.TotalProductsCreated, again.TotalProductsExisting));
+    }
+
+    [Fact]
     public async Task Tier_changes_are_prorated_applied_now_or_at_period_end_and_can_be_cancelled()
     {
         var (services, subscriptions, merchantId) = await StartAsync();
