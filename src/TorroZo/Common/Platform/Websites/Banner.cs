@@ -28,8 +28,6 @@ public class Banner : BaseEntity
 
     public long Clicks { get; set; }
 
-    public DateTime CreatedOnUtc { get; set; }
-
     public DateTime UpdatedOnUtc { get; set; }
 
     public DbObjectId CreatedBy { get; set; }

@@ -25,8 +25,6 @@ public class WebsiteLayout : BaseEntity
 
     public Dictionary<string, object>? CustomProperties { get; set; }
 
-    public DateTime CreatedOnUtc { get; set; }
-
     public DateTime UpdatedOnUtc { get; set; }
 
     public DbObjectId CreatedBy { get; set; }

@@ -33,8 +33,6 @@ public class WebsitePage : BaseEntity
 
     public List<string>? AllowedRoles { get; set; }
 
-    public DateTime CreatedOnUtc { get; set; }
-
     public DateTime UpdatedOnUtc { get; set; }
 
     public DateTime? PublishedOnUtc { get; set; }

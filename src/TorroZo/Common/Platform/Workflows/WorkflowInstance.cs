@@ -31,8 +31,6 @@ public class WorkflowInstance : BaseEntity
 
     public DateTime? CompletedOnUtc { get; set; }
 
-    public DateTime CreatedOnUtc { get; set; }
-
     public DateTime UpdatedOnUtc { get; set; }
 
     public DbObjectId CreatedBy { get; set; }
