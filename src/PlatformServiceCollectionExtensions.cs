@@ -101,8 +101,7 @@ public static class PlatformServiceCollectionExtensions
         services.AddScoped<IShippingProvider, DhlExpressShippingProvider>()
             .AddScoped<IShippingProvider, RoyalMailShippingProvider>();
 
-        services.AddMemoryCache()
-            .AddScoped<ISystemScope, HttpSystemScope>()
+        services.AddScoped<ISystemScope, HttpSystemScope>()
             .AddSingleton(configuration.GetSection("nexus:dataPlane").Get<DataPlaneOptions>() ?? new DataPlaneOptions())
             .AddHostedService<DataPlaneSchemaStartup>()
             .AddScoped<IProductFeedBillingService, ProductFeedBillingService>()
@@ -121,7 +120,7 @@ public static class PlatformServiceCollectionExtensions
             .AddHostedService<MerchantPaymentSetupResumeWorker>()
             .AddHttpClient("ApexM2M");
 
-        // Sales and customer services that carry no service marker.
+        // Sales, customer and marketing services that carry no service marker.
         foreach (var type in new[]
                  {
                      typeof(Biz.Sales.AdvancedInventoryService), typeof(Biz.Sales.OrderFulfillmentService),
@@ -129,14 +128,10 @@ public static class PlatformServiceCollectionExtensions
                      typeof(Biz.Sales.ReturnsRefundsService), typeof(Biz.Sales.SupplierPurchaseOrderService),
                      typeof(Biz.Sales.WarehouseLocationService), typeof(Biz.Customers.CustomerSegmentationService),
                      typeof(Biz.Customers.CustomerSupportService), typeof(Biz.Customers.LoyaltyRewardsService),
-                     typeof(Biz.Customers.ReviewRatingService)
+                     typeof(Biz.Customers.ReviewRatingService), typeof(Biz.Marketing.ABTestingService),
+                     typeof(Biz.Marketing.AnalyticsService), typeof(Biz.Marketing.ReferralProgramService)
                  })
             services.AddScoped(type);
-
-        // Marketing services the scan does not take (they carry no marker).
-        services.AddScoped<Biz.Marketing.ABTestingService>()
-            .AddScoped<Biz.Marketing.AnalyticsService>()
-            .AddScoped<Biz.Marketing.ReferralProgramService>();
 
         var marked = typeof(PlatformServiceCollectionExtensions).Assembly.GetTypes()
             .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }

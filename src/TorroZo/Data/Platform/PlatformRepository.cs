@@ -25,6 +25,8 @@ public abstract class PlatformRepository<T> : IScopedService where T : BaseEntit
             ? await Db.GetQuery<T>().Where(e => e.Id == objectId && (_tenantId == null || e.Region == _tenantId)).FetchAsync()
             : null;
 
+    public Task<T?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
+
     /// <summary>Stores the entity, giving it a new id and creation time when it has none.</summary>
     public async Task<T> CreateAsync(T entity)
     {
@@ -45,6 +47,8 @@ public abstract class PlatformRepository<T> : IScopedService where T : BaseEntit
     public async Task<bool> DeleteAsync(string id)
         => DbObjectId.TryParse(id, out var objectId)
            && (await Db.GetQuery<T>().Where(e => e.Id == objectId).DeleteAsync()).DeletedCount > 0;
+
+    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
 
     /// <summary>One page (from 1) of the entities the filter matches, in the order they were stored.</summary>
     protected Task<List<T>> PageAsync(int page, int pageSize, Expression<Func<T, bool>> filter)

@@ -8,10 +8,6 @@ public class CustomerRepository(PlatformDb db) : PlatformRepository<Customer>(db
     public Task<Customer?> GetByEmailAsync(string email)
         => Db.GetQuery<Customer>().Where(c => c.Email == email).FetchAsync();
 
-    public Task<Customer?> GetByIdAsync(DbObjectId id) => GetByIdAsync(id.ToString());
-
-    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
-
     public Task<List<Customer>> ListAsync(int page, int pageSize, string? search)
         => PageAsync(page, pageSize, c => Matches(search, c.Email, c.FirstName, c.LastName));
 

@@ -5,8 +5,6 @@ namespace TorroZo.Data.Platform.Directory;
 /// <summary>Merchants' addresses of contacts and customers.</summary>
 public class AddressRepository(PlatformDb db) : PlatformRepository<Address>(db)
 {
-    public Task<Address?> GetByIdAsync(DbObjectId id) => Db.GetQuery<Address>().Where(a => a.Id == id).FetchAsync();
-
     public Task<List<Address>> GetByContactIdAsync(DbObjectId contactId, DbObjectId merchantId)
         => Db.GetQuery<Address>().Where(a => a.OwnerContactId == contactId && a.OwnerMerchantId == merchantId).ToListAsync();
 
@@ -23,6 +21,4 @@ public class AddressRepository(PlatformDb db) : PlatformRepository<Address>(db)
 
     public async Task<bool> ExistsAsync(DbObjectId id, DbObjectId merchantId)
         => await Db.GetQuery<Address>().Where(a => a.Id == id && a.OwnerMerchantId == merchantId).CountAsync() > 0;
-
-    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
 }

@@ -12,5 +12,4 @@ public interface IProductFeedRepository
 
 public class ProductFeedRepository(PlatformDb db) : PlatformRepository<ProductFeed>(db), IProductFeedRepository
 {
-    public Task<ProductFeed?> GetByIdAsync(DbObjectId id) => Db.GetQuery<ProductFeed>().Where(f => f.Id == id).FetchAsync();
 }

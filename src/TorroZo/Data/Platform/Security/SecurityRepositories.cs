@@ -9,8 +9,6 @@ public class PermissionRepository(PlatformDb db) : PlatformRepository<Permission
     public Task<List<Permission>> GetByIdsAsync(List<DbObjectId> ids)
         => Db.GetQuery<Permission>().Where(p => ids.Contains(p.Id)).ToListAsync();
 
-    public Task<Permission?> GetByIdAsync(DbObjectId id) => Db.GetQuery<Permission>().Where(p => p.Id == id).FetchAsync();
-
     public Task<List<Permission>> GetAllActiveAsync()
         => Db.GetQuery<Permission>().Where(p => p.IsActive).OrderBy(p => p.SortOrder).ToListAsync();
 
@@ -55,8 +53,6 @@ public class PermissionRepository(PlatformDb db) : PlatformRepository<Permission
 
 public class PermissionGroupRepository(PlatformDb db) : PlatformRepository<PermissionGroup>(db)
 {
-    public Task<PermissionGroup?> GetByIdAsync(DbObjectId id) => Db.GetQuery<PermissionGroup>().Where(g => g.Id == id).FetchAsync();
-
     public Task<PermissionGroup?> GetByCodeAsync(string code) => Db.GetQuery<PermissionGroup>().Where(g => g.Code == code).FetchAsync();
 
     public Task<List<PermissionGroup>> GetAllActiveAsync()
@@ -77,8 +73,6 @@ public class PermissionGroupRepository(PlatformDb db) : PlatformRepository<Permi
         await base.UpdateAsync(group);
         return group;
     }
-
-    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
 }
 
 public class RolePermissionTemplateRepository(PlatformDb db) : PlatformRepository<RolePermissionTemplate>(db)
@@ -133,9 +127,6 @@ public class PermissionAuditLogRepository(PlatformDb db) : PlatformRepository<Pe
 /// </summary>
 public class StaffImpersonationPermissionRepository(PlatformDb db) : PlatformRepository<StaffImpersonationPermission>(db)
 {
-    public Task<StaffImpersonationPermission?> GetByIdAsync(DbObjectId id)
-        => Db.GetQuery<StaffImpersonationPermission>().Where(p => p.Id == id).FetchAsync();
-
     /// <summary>The active right of the staff member for the merchant, if any.</summary>
     public async Task<StaffImpersonationPermission?> GetPermissionAsync(DbObjectId staffContactId, DbObjectId targetMerchantId)
         => (await ActiveAsync(p => p.StaffContactId == staffContactId && p.TargetMerchantId == targetMerchantId)).FirstOrDefault();

@@ -5,13 +5,8 @@ namespace TorroZo.Data.Platform.Biz.Suppliers;
 /// <summary>Manufacturers; a search matches the name or number, and the country code exactly (ignoring case).</summary>
 public class ManufacturerRepository(PlatformDb db) : PlatformRepository<Manufacturer>(db)
 {
-    public Task<Manufacturer?> GetByIdAsync(DbObjectId id)
-        => Db.GetQuery<Manufacturer>().Where(m => m.Id == id).FetchAsync();
-
     public new async Task<Manufacturer> UpdateAsync(Manufacturer manufacturer)
         => await base.UpdateAsync(manufacturer) ? manufacturer : throw new KeyNotFoundException("Manufacturer not found");
-
-    public Task<bool> DeleteAsync(DbObjectId id) => DeleteAsync(id.ToString());
 
     public Task<List<Manufacturer>> SearchAsync(string? term, string? countryCode, int skip, int limit)
         => Db.GetQuery<Manufacturer>()
