@@ -128,6 +128,7 @@ public class NativeAuthService : IOEliteService
         }
 
         await RecordSuccessfulLogin(authCredentials);
+        authCredentials = (await authCredentialsRepository.GetByContactIdAsync(contact.Id))!;
 
         // Generate JWT token and store refresh token
         var tokenResponse = GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
@@ -171,6 +172,7 @@ public class NativeAuthService : IOEliteService
 
         // Success! Record login and generate tokens
         await RecordSuccessfulLogin(authCredentials);
+        authCredentials = (await authCredentialsRepository.GetByContactIdAsync(contactId))!;
 
         platformAppConfig.LogInformation($"2FA authentication successful for contact {contactId} using {validationResult.Method}");
 

@@ -76,7 +76,9 @@ public class AccountsTests
         Assert.Equal("[\"merchant_owner\",\"admin\"]", claims.FindFirstValue("torrozo:roles"));
         Assert.Contains("\"platform_roles\":[\"MerchantOwner\"]", claims.FindFirstValue("torrozo"));
         Assert.NotEmpty(claims.FindFirstValue("perm_hash")!);
-        Assert.Equal(contact.Id, (await auth.ValidateRefreshTokenAsync(tokens.RefreshToken))!.ContactId);
+        var stored = (await auth.ValidateRefreshTokenAsync(tokens.RefreshToken))!;
+        Assert.Equal((contact.Id, 1), (stored.ContactId, stored.LoginCount));
+        Assert.NotNull(stored.LastLoginUtc);
         Assert.Null(await auth.ValidateRefreshTokenAsync("not-a-stored-token"));
         Assert.Null(await auth.AuthenticateAsync("nobody@shop.test", Password));
     }
@@ -86,6 +88,8 @@ public class AccountsTests
     {
         var (services, _, _) = await StartWithContactAsync();
         var auth = services.GetRequiredService<NativeAuthService>();
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => auth.AuthenticateAsync("ann@shop.test", "Wrong-pass-1"));
+        Assert.NotNull(await auth.AuthenticateAsync("ann@shop.test", Password));
 
         for (var remaining = 4; remaining >= 0; remaining--)
         {
@@ -105,7 +109,8 @@ public class AccountsTests
         var (services, _, contact) = await StartWithContactAsync();
         var auth = services.GetRequiredService<NativeAuthService>();
         var totp = services.GetRequiredService<TotpMfaService>();
-        var secret = (await totp.EnableTotpAsync(contact.Id)).SecretKey;
+        var setup = await totp.EnableTotpAsync(contact.Id);
+        var secret = setup.SecretKey;
         Assert.True(await totp.VerifyTotpSetupAsync(contact.Id, TotpCode(secret)));
 
         var challenge = await Assert.ThrowsAsync<TwoFactorRequiredException>(() => auth.AuthenticateAsync("ann@shop.test", Password));
@@ -115,6 +120,10 @@ public class AccountsTests
         var tokens = await auth.AuthenticateWithTotpAsync(contact.Id, code);
         Assert.Equal(contact.Id.ToString(), Validate(tokens.AccessToken).FindFirstValue("torrozo:user_id"));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => auth.AuthenticateWithTotpAsync(contact.Id, code));
+
+        Assert.NotNull(await auth.AuthenticateWithTotpAsync(contact.Id, setup.BackupCodes![0]));
+        Assert.Equal(9, await totp.GetRemainingBackupCodesAsync(contact.Id));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => auth.AuthenticateWithTotpAsync(contact.Id, setup.BackupCodes[0]));
     }
 
     [Fact]

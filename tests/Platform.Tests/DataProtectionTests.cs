@@ -27,16 +27,16 @@ public class DataProtectionTests
         var db = services.GetRequiredService<PlatformDb>();
         var merchant = new Merchant { Id = DbObjectId.NewId() };
         Insert(db, merchant);
-        var staff = new Contact { Id = DbObjectId.NewId(), PrimaryEmail = "owner@shop.example", OwnerMerchantId = merchant.Id, AssociatedMerchantId = merchant.Id };
+        var staff = new Contact { Id = DbObjectId.NewId(), PrimaryEmail = "owner@shop.example", FirstName = "Olive", LastName = "Owner", OwnerMerchantId = merchant.Id, AssociatedMerchantId = merchant.Id };
         Insert(db, staff);
         Insert(db, new AuthCredentials { Id = DbObjectId.NewId(), ContactId = staff.Id });
         Insert(db, new AuthCredentials { Id = DbObjectId.NewId(), ContactId = DbObjectId.NewId() });
         var ids = new List<DbObjectId>();
         foreach (var email in new[] { "ann@mail.example", "bob@mail.example" })
         {
-            var customer = new Customer { Id = DbObjectId.NewId(), Email = email, FirstName = email[..3] };
+            var customer = new Customer { Id = DbObjectId.NewId(), Email = email, FirstName = email[..3], Phone = "0700 900 000" };
             Insert(db, customer);
-            Insert(db, new Contact { Id = DbObjectId.NewId(), PrimaryEmail = email, OwnerMerchantId = merchant.Id, AssociatedMerchantId = merchant.Id });
+            Insert(db, new Contact { Id = DbObjectId.NewId(), PrimaryEmail = email, FirstName = email[..3], OwnerMerchantId = merchant.Id, AssociatedMerchantId = merchant.Id });
             Insert(db, new SalesOrder { Id = DbObjectId.NewId(), CustomerId = customer.Id, OwnerMerchantId = merchant.Id });
             Insert(db, new Subscription { Id = DbObjectId.NewId(), CustomerId = customer.Id, OwnerMerchantId = merchant.Id });
             Insert(db, new PaymentTransaction { Id = DbObjectId.NewId(), CustomerId = customer.Id, OwnerMerchantId = merchant.Id });
@@ -77,8 +77,9 @@ public class DataProtectionTests
 
         var anonymised = await service.ProcessDataSubjectRequestAsync(Request(shop, "erasure", DataSubjectType.Customer, shop.Bob));
         var bob = await shop.Db.GetQuery<Customer>().Where(c => c.Id == shop.Bob).FetchAsync();
-        Assert.Equal(("anonymization", $"anonymized-{shop.Bob}", $"anonymized-{shop.Bob}"), (anonymised.Method, bob!.Email, bob.FirstName));
-        Assert.Equal("2 → 0", anonymised.RiskReduction);
+        Assert.Equal(("anonymization", $"anonymized-{shop.Bob}", $"anonymized-{shop.Bob}", $"anonymized-{shop.Bob}"), (anonymised.Method, bob!.Email, bob.FirstName, bob.Phone));
+        Assert.Equal(0L, await shop.Db.Contacts.Where(c => c.PrimaryEmail == "bob@mail.example" || c.FirstName == "bob").CountAsync());
+        Assert.Equal("5 → 0", anonymised.RiskReduction);
 
         var erase = Request(shop, "erasure", DataSubjectType.Customer, shop.Ann);
         erase.Metadata["force_hard_deletion"] = "true";
@@ -89,6 +90,8 @@ public class DataProtectionTests
         Assert.Equal((2, 1, 1, 1), (await shop.Db.Contacts.CountAsync(), await shop.Db.SalesOrders.CountAsync(),
             await shop.Db.Subscriptions.CountAsync(), await shop.Db.PaymentTransactions.CountAsync()));
 
+        Assert.Equal("3 → 0", (await service.ProcessDataSubjectRequestAsync(Request(shop, "erasure", DataSubjectType.Merchant, shop.Merchant))).RiskReduction);
+        Assert.All(await shop.Db.Contacts.ToListAsync(), c => Assert.Equal(($"anonymized-{c.Id}", $"anonymized-{c.Id}"), (c.PrimaryEmail, c.FirstName)));
         var merchant = Request(shop, "erasure", DataSubjectType.Merchant, shop.Merchant);
         merchant.Metadata["force_hard_deletion"] = "true";
         await service.ProcessDataSubjectRequestAsync(merchant);
@@ -126,20 +129,21 @@ public class EntitlementTests
     }
 
     [Theory]
-    [InlineData(1, EntitlementState.Allowed, 0, 0, true)]
-    [InlineData(2, EntitlementState.Allowed, 1, 5, true)]
-    [InlineData(3, EntitlementState.Denied, 2, 10, true)]
-    [InlineData(0, EntitlementState.Allowed, 0, 0, false)]
+    [InlineData(2, 1, EntitlementState.Allowed, 0, 0, true, false)]
+    [InlineData(2, 2, EntitlementState.Allowed, 1, 5, true, true)]
+    [InlineData(2, 3, EntitlementState.Denied, 2, 10, true, true)]
+    [InlineData(2, 0, EntitlementState.Allowed, 0, 0, false, false)]
+    [InlineData(4, 1, EntitlementState.Denied, 2, 10, true, false)]
     public async Task Requests_are_weighed_against_the_tiers_allowance_and_the_hard_cap(
-        int requested, EntitlementState state, int overageUnits, int overageGbp, bool hardWarning)
+        int users, int requested, EntitlementState state, int overageUnits, int overageGbp, bool hardWarning, bool spendAlert)
     {
-        var (service, tenantId, _) = await TenantAsync("starter", users: 2);
+        var (service, tenantId, _) = await TenantAsync("starter", users);
 
         var result = await service.CheckAsync(tenantId, EntitlementKind.Users, requested);
 
-        Assert.Equal((state, "starter", 3m, 2m, (decimal)overageUnits, (decimal)overageGbp, hardWarning),
-            (result.State, result.TierName, result.Limit, result.CurrentUsage, result.OverageUnits, result.OverageAmountGbp, result.HardWarning));
-        Assert.Equal(Math.Max(0, 1 - requested), result.Remaining);
+        Assert.Equal((state, "starter", 3m, (decimal)users, (decimal)overageUnits, (decimal)overageGbp, hardWarning, spendAlert),
+            (result.State, result.TierName, result.Limit, result.CurrentUsage, result.OverageUnits, result.OverageAmountGbp, result.HardWarning, result.SpendAlert));
+        Assert.Equal(Math.Max(0, 3 - users - requested), result.Remaining);
     }
 
     [Fact]

@@ -38,9 +38,6 @@ public class OverageConfig
     public int HardCapConsecutiveMonthsRequired { get; set; } = 1;
     public decimal SoftWarningPct { get; set; } = 80m;
     public decimal HardWarningPct { get; set; } = 100m;
-
-    /// <summary>Overage in GBP from which a spend alert is raised; 0 raises none.</summary>
-    public decimal SpendAlertGbp { get; set; }
 }
 
 /// <summary>A configured tier, by name.</summary>

@@ -25,13 +25,18 @@ public interface IOverageCalculator
 /// <summary>Evaluates against the tier's own allowance from 'billing:tiers' and the rules in 'billing:overage'.</summary>
 public sealed class OverageCalculator(BillingConfig config) : IOverageCalculator, ISingletonService
 {
+    /// <summary>The spend alert fires when a check crosses this share of the hard cap.</summary>
+    private const decimal SpendAlertShareOfHardCap = 0.8m;
+
     public OverageEvaluation Evaluate(string tierName, EntitlementKind kind, decimal currentUsage, decimal requestedAmount, int monthsOverCap)
     {
         var rules = config.Overage;
         var tier = config.Tiers.GetValueOrDefault(tierName);
         var allowance = tier is not null && tier.Limits.TryGetAllowance(kind, out var limit) ? limit : 0m;
         var projected = currentUsage + requestedAmount;
-        var usagePct = allowance > 0m ? projected / allowance * 100m : projected > 0m ? decimal.MaxValue : 0m;
+        decimal Pct(decimal usage) => allowance > 0m ? usage / allowance * 100m : usage > 0m ? decimal.MaxValue : 0m;
+        var usagePct = Pct(projected);
+        var spendAlertPct = rules.HardCapPct * SpendAlertShareOfHardCap;
         var overageUnits = Math.Max(0m, projected - allowance);
         var overageAmount = overageUnits * (tier?.OverageUnitPriceGbp.GetValueOrDefault(kind.ToString()) ?? 0m);
         var blocked = string.Equals(rules.HardCapMode, "Block", StringComparison.OrdinalIgnoreCase)
@@ -45,7 +50,7 @@ public sealed class OverageCalculator(BillingConfig config) : IOverageCalculator
             overageAmount,
             usagePct >= rules.SoftWarningPct,
             usagePct >= rules.HardWarningPct,
-            rules.SpendAlertGbp > 0m && overageAmount >= rules.SpendAlertGbp,
+            Pct(currentUsage) < spendAlertPct && usagePct >= spendAlertPct,
             rules.HardCapConsecutiveMonthsRequired);
     }
 }
