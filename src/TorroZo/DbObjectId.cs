@@ -10,7 +10,7 @@ namespace TorroZo;
 /// being the creation time in seconds. The default value is the empty id.
 /// </summary>
 [JsonConverter(typeof(DbObjectIdJsonConverter))]
-public readonly struct DbObjectId : IEquatable<DbObjectId>
+public readonly struct DbObjectId : IEquatable<DbObjectId>, IComparable<DbObjectId>, IComparable
 {
     private readonly string? _value;
 
@@ -54,6 +54,11 @@ public readonly struct DbObjectId : IEquatable<DbObjectId>
     public override bool Equals(object? obj) => obj is DbObjectId other && Equals(other);
 
     public override int GetHashCode() => ToString().GetHashCode();
+
+    /// <summary>Ids order by their hexadecimal text, so by creation time first.</summary>
+    public int CompareTo(DbObjectId other) => string.CompareOrdinal(ToString(), other.ToString());
+
+    public int CompareTo(object? obj) => obj is DbObjectId other ? CompareTo(other) : 1;
 
     public static bool operator ==(DbObjectId left, DbObjectId right) => left.Equals(right);
 

@@ -111,10 +111,11 @@ public class CampaignsTests
         Assert.Equal((2, "alice"), (preview.ReturnedCount, preview.Contacts[0].Name));
         Assert.EndsWith("LIMIT 2; -- read-only SELECT (BR-SEG-011)", preview.ExecutedSql);
 
-        // Linking the account to alice's order scopes its audience to the customers of its orders.
-        account.Orders = [aliceOrder.Id];
+        // Linking the account to alice's order and a guest's scopes its audience to the customers of its orders.
+        account.Orders = [aliceOrder.Id, (await services.GetRequiredService<IOrderRepository>().CreateAsync(new Order())).Id];
         await services.GetRequiredService<IMerchantRepository>().UpdateAsync(account);
         Assert.Equal(["alice@x.test"], (await segmentation.PreviewAsync("all-active-contacts", account.Id)).Contacts.Select(c => c.Email));
+        Assert.Equal(1, (await segmentation.CountAsync("all-active-contacts", account.Id)).RecipientCount);
     }
 
     [Theory]
@@ -174,8 +175,8 @@ public class CampaignsTests
 
         Assert.Equal(2, (await promotions.GetPromotionsByMerchantAsync(Merchant)).TotalCount);
         Assert.Equal(["SPRING"], (await promotions.GetActivePromotionsAsync(Merchant)).Select(p => p.Code));
-        later.Category = "seasonal";
-        await promotions.UpdatePromotionAsync(later, User);
+        await promotions.UpdatePromotionAsync(NewPromotion("LATER", p => (p.Id, p.StartDate, p.Category) = (later.Id, later.StartDate, "seasonal")), User);
+        Assert.Equal(["LATER", "SPRING"], (await promotions.GetPromotionsByMerchantAsync(Merchant)).Items.Select(p => p.Code));
         Assert.Equal(["LATER"], (await promotions.GetPromotionsByMerchantAsync(Merchant, category: "seasonal")).Items.Select(p => p.Code));
 
         var customer = DbObjectId.NewId();

@@ -32,9 +32,12 @@ public class MarketingTests
         Assert.Equal(("Best buyers", "VIP", User), (updated!.Description, updated.Name, updated.UpdatedBy));
 
         Assert.Equal(["VIP"], (await segments.GetSegmentsNeedingRefreshAsync(Merchant, SegmentRefreshFrequency.Daily)).Select(s => s.Name));
-        Assert.NotNull((await segments.RefreshSegmentAsync(vip.Id, Merchant))!.RefreshedOnUtc);
+        var before = DateTime.UtcNow;
+        var refreshed = (await segments.RefreshSegmentAsync(vip.Id, Merchant))!;
+        Assert.Equal((0, 0), (refreshed.PreviousCount, refreshed.NewCount));
+        Assert.InRange(refreshed.RefreshedOnUtc, before, DateTime.UtcNow);
         Assert.Empty(await segments.GetSegmentsNeedingRefreshAsync(Merchant, SegmentRefreshFrequency.Daily));
-        Assert.NotNull((await segments.GetByIdAsync(vip.Id, Merchant))!.LastRefreshedOnUtc);
+        Assert.Equal(refreshed.RefreshedOnUtc, (await segments.GetByIdAsync(vip.Id, Merchant))!.LastRefreshedOnUtc);
         await Assert.ThrowsAsync<InvalidOperationException>(() => segments.RefreshSegmentAsync(frozen.Id, Merchant));
         Assert.NotNull(await segments.RefreshSegmentAsync(frozen.Id, Merchant, forceRefresh: true));
 

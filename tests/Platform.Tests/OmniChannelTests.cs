@@ -89,6 +89,8 @@ public class OmniChannelTests
 
         Assert.Equal(2, (await allocations.GetAllocationsAsync(merchant)).TotalCount);
         Assert.Equal([market, web], (await allocations.GetAllocationsAsync(merchant, sortBy: "AvailableQuantity")).Select(a => a.SalesChannelId));
+        Assert.Equal(new[] { market, web }.OrderBy(id => id.ToString(), StringComparer.Ordinal),
+            (await allocations.GetAllocationsAsync(merchant, sortBy: "SalesChannelId")).Select(a => a.SalesChannelId));
         var updated = await allocations.UpdateAllocationAsync(busy.Id, new UpdateStockAllocationDto { ReorderTriggerQuantity = 40 });
         Assert.Equal(SalesChannelStockStatus.NotAllocated, updated.StockStatus);
         Assert.Equal([busy.Id], (await allocations.GetRestockRequiredAsync(merchant)).Select(a => a.Id));

@@ -14,8 +14,15 @@ namespace Platform.Tests;
 /// </summary>
 internal static class PlatformTestHost
 {
-    public static IServiceProvider Start(params (string Key, string? Value)[] overrides)
-        => new ServiceCollection().AddLogging().AddPlatform(Configuration(overrides)).BuildServiceProvider();
+    public static IServiceProvider Start(params (string Key, string? Value)[] overrides) => Start(_ => { }, overrides);
+
+    /// <summary>The platform with the test's own registrations after the program's (an outside processor's double).</summary>
+    public static IServiceProvider Start(Action<IServiceCollection> replace, params (string Key, string? Value)[] overrides)
+    {
+        var services = new ServiceCollection().AddLogging().AddPlatform(Configuration(overrides));
+        replace(services);
+        return services.BuildServiceProvider();
+    }
 
     /// <summary>
     /// The program's web app (its registration and pipeline) on a free loopback port, with the test's own

@@ -88,6 +88,14 @@ public class SalesTests
         Assert.Equal([created[2].Id, created[1].Id], newestFirst.Select(o => o.Id));
         var byNumber = await orders.SearchOrdersAsync(new SalesOrderSearchParams { SortBy = "order_number", SortOrder = "asc", Page = 2, PageSize = 2 }, shop.Merchant);
         Assert.Equal([created.MaxBy(o => o.OrderNumber)!.Id], byNumber.Select(o => o.Id));
+        var other = await shop.Services.GetRequiredService<TorroZo.Data.Platform.ICustomerRepository>()
+            .CreateAsync(new Customer { Email = "cy@mail.example", OwnerMerchantId = shop.Merchant });
+        var otherOrder = Order(shop, 1);
+        otherOrder.CustomerId = other.Id;
+        await orders.CreateAsync(otherOrder, shop.Merchant);
+        var byCustomer = await orders.SearchOrdersAsync(new SalesOrderSearchParams { SortBy = "customer_id", SortOrder = "asc" }, shop.Merchant);
+        Assert.Equal(byCustomer.Select(o => o.CustomerId.ToString()).Order(StringComparer.Ordinal), byCustomer.Select(o => o.CustomerId.ToString()));
+        Assert.Equal(2, byCustomer.Select(o => o.CustomerId).Distinct().Count());
         Assert.Empty(await orders.SearchOrdersAsync(new SalesOrderSearchParams { CustomerName = "Bob" }, shop.Merchant));
         Assert.Empty(await orders.SearchOrdersAsync(new SalesOrderSearchParams(), DbObjectId.NewId()));
     }

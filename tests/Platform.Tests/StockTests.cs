@@ -54,6 +54,7 @@ public class StockTests
 
         var level = (await stock.GetStockLevelAsync(product, null, merchant.Id))!;
         Assert.Equal((5m, 0m), (level.AvailableQuantity, level.ReservedQuantity));
+        Assert.Equal([5m], (await stock.GetProductStockLevelsAsync(new ProductStockQuery { ProductId = product })).Select(s => s.AvailableQuantity));
         Assert.True(await stock.CheckStockAvailabilityAsync(product, null, 5, merchant.Id));
         Assert.False(await stock.CheckStockAvailabilityAsync(product, null, 6, merchant.Id));
         var history = await stock.GetStockHistoryAsync(level.Id);

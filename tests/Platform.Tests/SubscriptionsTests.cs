@@ -4,6 +4,7 @@ using TorroZo.Common.Platform.Accounts;
 using TorroZo.Common.Platform.Biz.Products;
 using TorroZo.Common.Platform.Biz.Subscriptions;
 using TorroZo.Common.Platform.Directory;
+using TorroZo.Common.Platform.Payments;
 using TorroZo.Data.Platform.Accounts;
 using TorroZo.Data.Platform.Biz.Subscriptions;
 using TorroZo.Restme;
@@ -15,12 +16,26 @@ namespace Platform.Tests;
 
 public class SubscriptionsTests
 {
-    private static async Task<(IServiceProvider Services, SubscriptionService Subscriptions, DbObjectId MerchantId)> StartAsync()
+    private static async Task<(IServiceProvider Services, SubscriptionService Subscriptions, DbObjectId MerchantId)> StartAsync(
+        IPaymentGateway? gateway = null)
     {
-        var services = PlatformTestHost.Start();
+        var services = PlatformTestHost.Start(s => { if (gateway != null) s.AddSingleton(gateway); });
         var merchant = new Merchant { Name = "Shop" };
         await services.GetRequiredService<MerchantRepository>().SaveAsync(merchant);
         return (services, services.GetRequiredService<SubscriptionService>(), merchant.Id);
+    }
+
+    /// <summary>A card processor that declines every charge, so that the failure paths run each time.</summary>
+    private sealed class DecliningGateway : IPaymentGateway
+    {
+        private int _charges;
+
+        public Task<PaymentResult> ProcessPaymentAsync(PaymentRequest request)
+            => Task.FromResult(new PaymentResult { IsSuccess = false, Status = PaymentStatus.Failed, TransactionId = $"declined_{++_charges}" });
+
+        public Task<PaymentResult> RefundPaymentAsync(string transactionId, decimal amount, string? reason = null) => throw new NotSupportedException();
+
+        public Task<PaymentStatus> GetPaymentStatusAsync(string transactionId) => throw new NotSupportedException();
     }
 
     /// <summary>A stored subscription changed as the test needs (as a merchant's settings would set it).</summary>
@@ -122,7 +137,7 @@ public class SubscriptionsTests
             BillingCyclePeriod.Monthly, DateTime.UtcNow.AddMonths(-1).AddDays(-1));
         var due = await StoreAsync(services, created, s =>
         {
-            (s.BillingType, s.RegularRecurringAmount, s.RecurringAmount) = (SubscriptionBillingType.ChargeAutomatically, 50m, 50m);
+            (s.RegularRecurringAmount, s.RecurringAmount) = (50m, 50m);
             s.AppliedOffers = [new SubscriptionAppliedOffer { OfferName = "Launch", IsPercentage = true, DiscountPercentage = 20, DurationBillingCycles = 1 }];
         });
         var periodEnd = due.CurrentPeriodEndUtc;
@@ -151,16 +166,17 @@ public class SubscriptionsTests
     [Fact]
     public async Task A_failed_billing_is_retried_by_hand_and_reactivates_the_subscription_once_paid()
     {
-        var (services, subscriptions, merchantId) = await StartAsync();
+        var (services, subscriptions, merchantId) = await StartAsync(new DecliningGateway());
         var billing = services.GetRequiredService<SubscriptionBillingService>();
         var subscription = await subscriptions.CreateSubscriptionAsync(DbObjectId.NewId(), DbObjectId.NewId(), merchantId, DbObjectId.NewId(),
             BillingCyclePeriod.Monthly, DateTime.UtcNow.AddMonths(-2));
 
         var failed = await billing.ProcessSubscriptionBillingAsync(subscription);
-        Assert.Equal((BillingStatus.Failed, SubscriptionStatus.PastDue), (failed.Status, (await subscriptions.GetByIdAsync(subscription.Id, merchantId))!.Status));
+        Assert.Equal((BillingStatus.Failed, "declined_1", SubscriptionStatus.PastDue),
+            (failed.Status, failed.TransactionId, (await subscriptions.GetByIdAsync(subscription.Id, merchantId))!.Status));
 
         var stillFailed = await billing.RetryFailedBillingAsync(failed.Id, merchantId);
-        Assert.Equal((BillingStatus.Failed, 1), (stillFailed.Status, stillFailed.AttemptCount));
+        Assert.Equal((BillingStatus.Failed, "declined_2", 1), (stillFailed.Status, stillFailed.TransactionId, stillFailed.AttemptCount));
         Assert.True(stillFailed.NextRetryDateUtc > DateTime.UtcNow.AddHours(23));
         await StoreAsync(services, (await subscriptions.GetByIdAsync(subscription.Id, merchantId))!, s => s.BillingType = SubscriptionBillingType.Invoice);
         var paid = await billing.RetryFailedBillingAsync(failed.Id, merchantId);

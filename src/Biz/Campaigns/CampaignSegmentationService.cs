@@ -191,7 +191,8 @@ public class CampaignSegmentationService : IScopedService
 
         var accountCustomerIds = useOrderBasedScope
             ? scopedOrders
-                .Select(o => o.CustomerId.ToString())
+                .Where(o => o.CustomerId != null)
+                .Select(o => o.CustomerId!.ToString())
                 .ToHashSet(StringComparer.OrdinalIgnoreCase)
             : null;
 

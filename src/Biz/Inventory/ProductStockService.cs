@@ -289,6 +289,12 @@ public class ProductStockService : IOEliteService
         DbObjectId merchantId,
         string? reason = null)
     {
+        // Every stock change comes here after its save: the cached levels (keyed by their query
+        // objects) are dropped, so the next read sees the stored levels.
+        var cacheProvider = _config.RedisCache?.GetProvider<TorroZo.Restme.Abstractions.ICacheProvider>("default");
+        if (cacheProvider is not null)
+            await cacheProvider.RemoveAsync($"{typeof(ProductStockQuery).FullName}:*");
+
         // A log number is generated per merchant for every entry. The log is written after the
         // stock save, so a failure here leaves the stock changed with no log entry.
         var operationNumber = await _numberService.GenerateProductStockOperationLogNumberAsync(merchantId);

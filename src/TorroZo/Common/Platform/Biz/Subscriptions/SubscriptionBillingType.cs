@@ -5,5 +5,6 @@ public enum SubscriptionBillingType
 {
     Recurring,
     Invoice,
-    ChargeAutomatically
+    /// <summary>The same value as Recurring: the period is charged to the stored payment method.</summary>
+    ChargeAutomatically = Recurring
 }

@@ -23,7 +23,7 @@ public class PromotionRepository(PlatformDb db) : PlatformRepository<Promotion>(
             .Where(p => p.OwnerMerchantId == merchantId && (isActive == null || p.IsActive == isActive)
                         && (category == null || p.Category == category));
         var total = (int)await query.CountAsync();
-        return (await query.OrderByDescending(p => p.CreatedOnUtc).Skip((page - 1) * limit).Take(limit).ToListAsync(), total);
+        return (await query.OrderByDescending(p => p.CreatedAt).Skip((page - 1) * limit).Take(limit).ToListAsync(), total);
     }
 
     public Task<Promotion?> GetPromotionByCodeAsync(string code, DbObjectId merchantId)
