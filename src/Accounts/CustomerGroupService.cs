@@ -53,6 +53,10 @@ public class CustomerGroupService : IOEliteService
             var count = customers.Count(c => c.CustomerGroups != null &&
                 c.CustomerGroups.Any(g => g.Id == group.Id));
             var tagData = group.TagData;
+            if (tagData != null)
+            {
+                tagData.CustomerCount = count;
+            }
         }
 
         return new PagedResult<Tag<CustomerGroupData>>
