@@ -19,6 +19,7 @@ public class EmailNotificationService : IOEliteService
 {
     private readonly IMemoryCache _cache;
     private readonly PlatformAppConfig _platformAppConfig;
+    private static readonly object _rateLimitLock = new object();
 
     public EmailNotificationService(IMemoryCache cache, PlatformAppConfig platformAppConfig)
     {
@@ -317,28 +318,31 @@ public class EmailNotificationService : IOEliteService
         var hourlyKey = $"email_rate_limit_hourly_{normalizedEmail}";
         var dailyKey = $"email_rate_limit_daily_{normalizedEmail}";
 
-        // Check hourly limit
-        if (_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
+        lock (_rateLimitLock)
         {
-            var cutoff = DateTime.UtcNow.AddHours(-1);
-            // RemoveAll prunes the cached list in place, so the entry shrinks without another Set.
-            hourlyAttempts!.RemoveAll(t => t < cutoff);
-            if (hourlyAttempts.Count >= HOURLY_LIMIT)
+            // Check hourly limit
+            if (_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
             {
-                _platformAppConfig.LogWarning($"Hourly email rate limit exceeded for {emailAddress}");
-                return false;
+                var cutoff = DateTime.UtcNow.AddHours(-1);
+                // RemoveAll prunes the cached list in place, so the entry shrinks without another Set.
+                hourlyAttempts!.RemoveAll(t => t < cutoff);
+                if (hourlyAttempts.Count >= HOURLY_LIMIT)
+                {
+                    _platformAppConfig.LogWarning($"Hourly email rate limit exceeded for {emailAddress}");
+                    return false;
+                }
             }
-        }
 
-        // Check daily limit
-        if (_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
-        {
-            var cutoff = DateTime.UtcNow.AddDays(-1);
-            dailyAttempts!.RemoveAll(t => t < cutoff);
-            if (dailyAttempts.Count >= DAILY_LIMIT)
+            // Check daily limit
+            if (_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
             {
-                _platformAppConfig.LogWarning($"Daily email rate limit exceeded for {emailAddress}");
-                return false;
+                var cutoff = DateTime.UtcNow.AddDays(-1);
+                dailyAttempts!.RemoveAll(t => t < cutoff);
+                if (dailyAttempts.Count >= DAILY_LIMIT)
+                {
+                    _platformAppConfig.LogWarning($"Daily email rate limit exceeded for {emailAddress}");
+                    return false;
+                }
             }
         }
 
@@ -354,28 +358,31 @@ public class EmailNotificationService : IOEliteService
         var normalizedEmail = emailAddress.ToLowerInvariant();
         var now = DateTime.UtcNow;
 
-        // Track hourly attempts
-        var hourlyKey = $"email_rate_limit_hourly_{normalizedEmail}";
-        if (!_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
+        lock (_rateLimitLock)
         {
-            hourlyAttempts = new List<DateTime>();
+            // Track hourly attempts
+            var hourlyKey = $"email_rate_limit_hourly_{normalizedEmail}";
+            if (!_cache.TryGetValue(hourlyKey, out List<DateTime>? hourlyAttempts))
+            {
+                hourlyAttempts = new List<DateTime>();
+            }
+
+            // The list came from the cache, so Add changes it in place. The Set below renews the
+            // expiry to one hour after the latest send; by then every stored timestamp is stale, so
+            // losing the entry loses no count.
+            hourlyAttempts!.Add(now);
+            _cache.Set(hourlyKey, hourlyAttempts, TimeSpan.FromHours(1));
+
+            // Track daily attempts
+            var dailyKey = $"email_rate_limit_daily_{normalizedEmail}";
+            if (!_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
+            {
+                dailyAttempts = new List<DateTime>();
+            }
+
+            dailyAttempts!.Add(now);
+            _cache.Set(dailyKey, dailyAttempts, TimeSpan.FromDays(1));
         }
-
-        // The list came from the cache, so Add changes it in place. The Set below renews the
-        // expiry to one hour after the latest send; by then every stored timestamp is stale, so
-        // losing the entry loses no count.
-        hourlyAttempts!.Add(now);
-        _cache.Set(hourlyKey, hourlyAttempts, TimeSpan.FromHours(1));
-
-        // Track daily attempts
-        var dailyKey = $"email_rate_limit_daily_{normalizedEmail}";
-        if (!_cache.TryGetValue(dailyKey, out List<DateTime>? dailyAttempts))
-        {
-            dailyAttempts = new List<DateTime>();
-        }
-
-        dailyAttempts!.Add(now);
-        _cache.Set(dailyKey, dailyAttempts, TimeSpan.FromDays(1));
 
         await Task.CompletedTask;
     }
