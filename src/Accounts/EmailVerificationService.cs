@@ -24,6 +24,7 @@ public class EmailVerificationService : IOEliteService
     private readonly EmailNotificationService _emailNotificationService;
     private readonly IMemoryCache _cache;
     private readonly PlatformAppConfig _platformAppConfig;
+    private static readonly object _attemptsLock = new();
 
     public EmailVerificationService(AuthCredentialsRepository authCredentialsRepository, ContactService contactService, EmailNotificationService emailNotificationService,
         IMemoryCache cache, PlatformAppConfig platformAppConfig)
@@ -349,10 +350,13 @@ public class EmailVerificationService : IOEliteService
         if (_cache.TryGetValue(cacheKey, out List<DateTime>? attempts))
         {
             var cutoff = DateTime.UtcNow.AddHours(-1);
-            attempts!.RemoveAll(a => a < cutoff);
-            if (attempts.Count >= 3)
+            lock (_attemptsLock)
             {
-                return false;
+                attempts!.RemoveAll(a => a < cutoff);
+                if (attempts.Count >= 3)
+                {
+                    return false;
+                }
             }
         }
 
@@ -384,15 +388,18 @@ public class EmailVerificationService : IOEliteService
 
         // Track verification email attempts
         var attemptsKey = $"email_verification_attempts_{normalizedEmail}";
-        if (!_cache.TryGetValue(attemptsKey, out List<DateTime>? attempts))
+        lock (_attemptsLock)
         {
-            attempts = new List<DateTime>();
-        }
+            if (!_cache.TryGetValue(attemptsKey, out List<DateTime>? attempts))
+            {
+                attempts = new List<DateTime>();
+            }
 
-        attempts!.Add(now);
-        // Renewing the expiry on every send keeps the list until an hour after the latest attempt,
-        // which covers the whole window.
-        _cache.Set(attemptsKey, attempts, TimeSpan.FromHours(1));
+            attempts!.Add(now);
+            // Renewing the expiry on every send keeps the list until an hour after the latest attempt,
+            // which covers the whole window.
+            _cache.Set(attemptsKey, attempts, TimeSpan.FromHours(1));
+        }
 
         // Track last send time for resend rate limiting
         var lastSentKey = $"email_verification_last_sent_{normalizedEmail}";
