@@ -246,7 +246,28 @@ public class NativeAuthService : IOEliteService
         };
 
         await authCredentialsRepository.CreateAsync(authCredentials);
-        return GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
+
+        if (ownerMerchant?.Id.IsNotNullOrEmpty() == true
+            && operatingPlatformRoles?.Count > 0
+            && !ValidateMerchantAccess(contact, ownerMerchant, operatingPlatformRoles ?? new List<PlatformRole>()))
+            throw new UnauthorizedAccessException("Contact not member of the merchant");
+
+        if (authCredentials.TwoFactorEnabled)
+        {
+            platformAppConfig.LogInformation($"2FA is enabled for contact {contact.Id}, awaiting TOTP validation");
+            throw new TwoFactorRequiredException("Two-factor authentication is required")
+            {
+                Data =
+                {
+                    ["contact_id"] = contact.Id.ToString(), ["merchant_id"] = ownerMerchant?.Id.ToString(),
+                    ["requires_2fa"] = true
+                }
+            };
+        }
+
+        var tokenResponse = GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
+        await StoreRefreshToken(authCredentials, tokenResponse.RefreshToken);
+        return tokenResponse;
     }
 
     private AuthTokenResponse GenerateJwtToken(Contact contact, List<PlatformRole>? operatingPlatformRoles,
