@@ -20,6 +20,7 @@ public class NumberGenerationService : IOEliteService
     // Cache key prefixes
     private const string SequenceCachePrefix = "number_sequence_";
     private const int CacheExpirationMinutes = 30;
+    private static readonly SemaphoreSlim SequenceLock = new SemaphoreSlim(1, 1);
 
     /// <summary>
     /// Initializes a new instance of <see cref="NumberGenerationService"/>.
@@ -309,26 +310,34 @@ public class NumberGenerationService : IOEliteService
     {
         var cacheKey = GetSequenceCacheKey(merchantId, pattern, documentType, now);
         
-        // Try to get from cache first
-        if (_cache.TryGetValue(cacheKey, out int cachedSequence))
+        await SequenceLock.WaitAsync();
+        try
         {
-            var nextSequence = cachedSequence + 1;
-            // Each write sets a new 30-minute expiry measured from now. Once an entry expires, the
-            // next number is computed from GetLastSequenceNumberAsync again.
-            _cache.Set(cacheKey, nextSequence, TimeSpan.FromMinutes(CacheExpirationMinutes));
-            return nextSequence;
-        }
+            // Try to get from cache first
+            if (_cache.TryGetValue(cacheKey, out int cachedSequence))
+            {
+                var nextSequence = cachedSequence + 1;
+                // Each write sets a new 30-minute expiry measured from now. Once an entry expires, the
+                // next number is computed from GetLastSequenceNumberAsync again.
+                _cache.Set(cacheKey, nextSequence, TimeSpan.FromMinutes(CacheExpirationMinutes));
+                return nextSequence;
+            }
 
-        // Get last sequence from database
-        var lastSequence = await GetLastSequenceNumberAsync(merchantId, pattern, documentType, now);
-        // StartNumber acts as a floor. With no earlier number recorded (0) and StartNumber 1000,
-        // the first issued value is 1000 and not 1.
-        var nextSeq = Math.Max(lastSequence + 1, pattern.StartNumber);
-        
-        // Cache the result
-        _cache.Set(cacheKey, nextSeq, TimeSpan.FromMinutes(CacheExpirationMinutes));
-        
-        return nextSeq;
+            // Get last sequence from database
+            var lastSequence = await GetLastSequenceNumberAsync(merchantId, pattern, documentType, now);
+            // StartNumber acts as a floor. With no earlier number recorded (0) and StartNumber 1000,
+            // the first issued value is 1000 and not 1.
+            var nextSeq = Math.Max(lastSequence + 1, pattern.StartNumber);
+            
+            // Cache the result
+            _cache.Set(cacheKey, nextSeq, TimeSpan.FromMinutes(CacheExpirationMinutes));
+            
+            return nextSeq;
+        }
+        finally
+        {
+            SequenceLock.Release();
+        }
     }
 
     private async Task<int> GetLastSequenceNumberAsync(DbObjectId merchantId, NumberPattern pattern, DocumentType documentType, DateTime now)
@@ -875,7 +884,7 @@ public static class NumberPatternExamples
                 Template = "INV-{####}",
                 StartNumber = 1,
                 SequenceDigits = 4,
-                ResetAnnually = true,
+                ResetAnnually = false,
                 IsEnabled = true
             }
         };
