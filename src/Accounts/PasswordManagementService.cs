@@ -21,6 +21,7 @@ public class PasswordManagementService: IOEliteService
     private readonly IMemoryCache _cache;
     private readonly PlatformAppConfig _platformAppConfig;
     private readonly PasswordHasher<Contact> _passwordHasher;
+    private static readonly object _resetAttemptsLock = new object();
 
     public PasswordManagementService(
         AuthCredentialsRepository authCredentialsRepository,
@@ -58,10 +59,10 @@ public class PasswordManagementService: IOEliteService
             // Check if user can request password reset (rate limiting)
             if (!await CanRequestPasswordResetAsync(contact.PrimaryEmail))
             {
-                // This false is only reachable for an existing contact, so a false result can show
-                // that the account exists.
+                // A rate-limited request returns true, the same as an unknown account, so the
+                // result does not show that the account exists.
                 _platformAppConfig.LogWarning($"Password reset rate limited for {contact.PrimaryEmail}");
-                return false;
+                return true;
             }
 
             // Get or create auth credentials
@@ -110,7 +111,7 @@ public class PasswordManagementService: IOEliteService
         }
         catch (Exception ex)
         {
-            // Any exception gives false, so the caller cannot tell a failure from a rate limit.
+            // Any exception gives false.
             _platformAppConfig.LogError($"Error requesting password reset for {emailOrUsername}", ex);
             return false;
         }
@@ -469,15 +470,18 @@ public class PasswordManagementService: IOEliteService
 
         // Only entries from the last hour count, and at most 3 are allowed. Expired times are
         // pruned in place on the cached list.
-        if (_cache.TryGetValue(cacheKey, out List<DateTime>? recentAttempts))
+        lock (_resetAttemptsLock)
         {
-            var oneHourAgo = DateTime.UtcNow.AddHours(-1);
-            recentAttempts.RemoveAll(time => time < oneHourAgo);
-
-            // Allow maximum of 3 password reset requests per hour
-            if (recentAttempts.Count >= 3)
+            if (_cache.TryGetValue(cacheKey, out List<DateTime>? recentAttempts))
             {
-                return false;
+                var oneHourAgo = DateTime.UtcNow.AddHours(-1);
+                recentAttempts.RemoveAll(time => time < oneHourAgo);
+
+                // Allow maximum of 3 password reset requests per hour
+                if (recentAttempts.Count >= 3)
+                {
+                    return false;
+                }
             }
         }
 
@@ -492,15 +496,18 @@ public class PasswordManagementService: IOEliteService
 
         var cacheKey = $"password_reset_attempts_{normalizedEmail}";
 
-        if (!_cache.TryGetValue(cacheKey, out List<DateTime>? attempts))
+        lock (_resetAttemptsLock)
         {
-            attempts = new List<DateTime>();
-        }
+            if (!_cache.TryGetValue(cacheKey, out List<DateTime>? attempts))
+            {
+                attempts = new List<DateTime>();
+            }
 
-        attempts.Add(currentTime);
-        // Every new request resets the one-hour expiry on the whole list, so steady requests keep
-        // the entry alive while pruning drops the old times.
-        _cache.Set(cacheKey, attempts, TimeSpan.FromHours(1)); // Keep track for 1 hour
+            attempts.Add(currentTime);
+            // Every new request resets the one-hour expiry on the whole list, so steady requests keep
+            // the entry alive while pruning drops the old times.
+            _cache.Set(cacheKey, attempts, TimeSpan.FromHours(1)); // Keep track for 1 hour
+        }
 
         await Task.CompletedTask;
     }
