@@ -103,9 +103,15 @@ public class ApexM2MClient : IApexM2MClient
             idempotencyKey,
             cancellationToken);
 
-        // Any raw call without a parsed response, including a Failed one from a non-success
-        // status, is reported here as Unavailable. It carries that call's Problem text, which for
-        // an HTTP error is the response body.
+        // A Failed call, such as one from a non-success status, is reported here as Failed; any
+        // other call without a parsed response is reported as Unavailable. Each carries that
+        // call's Problem text, which for an HTTP error is the response body.
+        if (call.Outcome == ApexM2MCallOutcome.Failed)
+        {
+            return ApexM2MCallResult<ApexProvisioningSubmission>.Failed(
+                call.Problem ?? "Apex call failed.");
+        }
+
         if (call.Outcome == ApexM2MCallOutcome.Unavailable || call.Response is null)
         {
             return ApexM2MCallResult<ApexProvisioningSubmission>.Unavailable(
