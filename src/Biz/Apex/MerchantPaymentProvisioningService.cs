@@ -228,9 +228,13 @@ public class MerchantPaymentProvisioningService: IScopedService, IOEliteService
             return null;
         }
 
-        // Only a Provisioning request with a status URL is polled; every other state, including
-        // queued Pending requests, is returned as stored without contacting Apex.
-        if (setup.State == MerchantProvisioningState.Provisioning &&
+        // Only a Validating, Provisioning, ActionRequired or Approved request with a status URL is
+        // polled; every other state, including queued Pending requests, is returned as stored
+        // without contacting Apex.
+        if (setup.State is MerchantProvisioningState.Validating
+                or MerchantProvisioningState.Provisioning
+                or MerchantProvisioningState.ActionRequired
+                or MerchantProvisioningState.Approved &&
             !string.IsNullOrWhiteSpace(setup.StatusUrl) &&
             ApexClient.IsConfigured)
         {
