@@ -201,7 +201,7 @@ public class CampaignSegmentationService : IScopedService
         // formed either way.
         var accountScopeSql = useOrderBasedScope
             ? $"AND c.Id IN (SELECT CustomerId FROM orders WHERE Id IN ({string.Join(", ", accountOrderIds!.Select(id => $"'{EscapeSqlLiteral(id)}'"))})) " +
-              $"-- account {EscapeSqlLiteral(accountId)} via Merchant.Orders"
+              $"/* account {EscapeSqlLiteral(accountId)} via Merchant.Orders */"
             : $"/* account {EscapeSqlLiteral(accountId)}: Merchant.Orders link empty; tenant Region is the account boundary */";
 
         var scopedCustomers = customers
@@ -214,6 +214,12 @@ public class CampaignSegmentationService : IScopedService
             .Where(c => accountCustomerIds == null || accountCustomerIds.Contains(c.Id.ToString()))
             .Where(c => IsSegmentEligible(c, scopedOrders, segmentKey))
             .ToList();
+
+        // Percentile segments keep only the top share of the eligible buyers (ties at the cut included).
+        if (segmentKey.Equals("vip-top-spenders", StringComparison.OrdinalIgnoreCase))
+            eligible = TopShare(eligible, c => (double)c.TotalSpent, 10);
+        else if (segmentKey.Equals("high-aov-buyers", StringComparison.OrdinalIgnoreCase))
+            eligible = TopShare(eligible, c => (double)c.TotalSpent / scopedOrders.Count(o => o.CustomerId == c.Id && o.OrderStatus != OrderStatus.Cancelled), 25);
 
         // Opt-outs are collected from all account customers, not just eligible ones. An email is
         // therefore suppressed if any record sharing it is deleted or inactive, even when another
@@ -289,7 +295,7 @@ public class CampaignSegmentationService : IScopedService
                 return nonCancelled.Count > 0 && customer.TotalSpent > 0;
 
             case "new-customers-30-days":
-                return nonCancelled.Any(o => o.OrderDate >= now.AddDays(-30));
+                return nonCancelled.Count > 0 && nonCancelled.Min(o => o.OrderDate) >= now.AddDays(-30);
 
             // Decided by the newest non-cancelled order date: two orders with the newest 100 days
             // ago qualifies, while the newest 80 days ago does not.
@@ -325,6 +331,14 @@ public class CampaignSegmentationService : IScopedService
 
     private static bool HasNonCancelledOrder(List<Order> orders)
         => orders.Any(o => o.OrderStatus != OrderStatus.Cancelled);
+
+    private static List<Customer> TopShare(List<Customer> customers, Func<Customer, double> metric, int percent)
+    {
+        if (customers.Count == 0) return customers;
+        var ranked = customers.Select(metric).OrderByDescending(v => v).ToList();
+        var cut = ranked[Math.Max(1, (int)Math.Ceiling(ranked.Count * percent / 100.0)) - 1];
+        return customers.Where(c => metric(c) >= cut).ToList();
+    }
 
     /// <summary>
     /// BR-SEG-002: opted-out = the customer is marked deleted OR its status is inactive.
@@ -408,7 +422,7 @@ public class CampaignSegmentationService : IScopedService
             "zero-order-value" =>
                 $"EXISTS (SELECT 1 FROM orders WHERE CustomerId = c.Id) AND NOT EXISTS (SELECT 1 FROM orders WHERE CustomerId = c.Id AND {nonCancelled})",
             "new-customers-30-days" =>
-                $"EXISTS (SELECT 1 FROM orders WHERE CustomerId = c.Id AND OrderDate >= DATE('now','-30 day') AND {nonCancelled})",
+                $"(SELECT MIN(OrderDate) FROM orders WHERE CustomerId = c.Id AND {nonCancelled}) >= DATE('now','-30 day')",
             "at-risk-repeat-buyers" =>
                 $"(SELECT COUNT(*) FROM orders WHERE CustomerId = c.Id AND {nonCancelled}) >= 2 AND (SELECT MAX(OrderDate) FROM orders WHERE CustomerId = c.Id AND {nonCancelled}) <= DATE('now','-90 day')",
             "last-ordered-60-plus" =>
