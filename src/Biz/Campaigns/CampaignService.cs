@@ -52,7 +52,7 @@ public class CampaignService : IScopedService, IOEliteService
 
         // Matching ignores case, so "active" and "Active" give the same value; Enum.TryParse also
         // accepts numeric strings.
-        if (Enum.TryParse<Campaign.CampaignStatus>(newStatus, true, out var parsedStatus))
+        if (Enum.TryParse<Campaign.CampaignStatus>(newStatus, true, out var parsedStatus) && Enum.IsDefined(parsedStatus))
         {
             campaign.Status = parsedStatus;
             return await _repository.UpdateAsync(campaign);
