@@ -114,6 +114,7 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
                     Status = existing.Status.ToString(),
                     EstimatedCompletionUtc = existing.EstimatedCompletionUtc
                 };
+            throw new TorroZoException("requestId is already used for another customer.", "REQUEST_ID_CONFLICT", null, 409);
         }
 
         if (hardDelete)
@@ -287,6 +288,7 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
         job.Status = ErasureJobStatus.Processing;
         job.StartedAtUtc = DateTime.UtcNow;
         await _jobRepo.UpdateAsync(job);
+        var originalEmail = customer.Email;
 
         try
         {
@@ -341,8 +343,8 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
                 try
                 {
                     // At this point customer.Email already holds the anonymised address set in
-                    // step one.
-                    await NotifyOriginAuthAsync(customer.Email, job.RequestId);
+                    // step one, so the address captured before step one is sent.
+                    await NotifyOriginAuthAsync(originalEmail, job.RequestId);
                 }
                 catch (Exception ex)
                 {
@@ -367,10 +369,10 @@ public class CustomerErasureService : IScopedService, IOEliteService, ICustomerE
 
             _logger.LogInformation("Erasure completed for customer {CustomerId}, request {RequestId}", customer.Id, job.RequestId);
         }
-        catch (Exception ex) when (ex is not TorroZoException)
+        catch (Exception)
         {
-            // StepAsync rethrows as TorroZoException, which this filter excludes; only other
-            // exceptions reach this handler, which marks the job Failed and rethrows.
+            // Any exception, including the TorroZoException rethrown by StepAsync, reaches this
+            // handler, which marks the job Failed and rethrows.
             job.Status = ErasureJobStatus.Failed;
             job.CompletedAtUtc = DateTime.UtcNow;
             await _jobRepo.UpdateAsync(job);
