@@ -215,13 +215,16 @@ public class CustomerService : IScopedService, IOEliteService
 
     public async Task<bool> DeleteAsync(string id)
     {
+        var existingCustomer = await _repository.GetByIdAsync(id);
         var result = await _repository.DeleteAsync(id);
-        // Only the by-id key is removed, so a cached by-email entry can outlive the deletion until
-        // it expires.
+        // Both the by-id key and the by-email key are removed, so cached lookups do not return the
+        // deleted customer.
         if (result)
         {
             // Invalidate cache
             await _cache.RemoveAsync(CacheKeys.CustomerByIdKey(id));
+            if (existingCustomer != null && !string.IsNullOrEmpty(existingCustomer.Email))
+                await _cache.RemoveAsync(CacheKeys.CustomerByEmailKey(existingCustomer.Email));
         }
         return result;
     }
