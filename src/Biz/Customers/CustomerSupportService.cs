@@ -19,7 +19,7 @@ public class CustomerSupportService
         return await Task.FromResult(new TicketResponse
         {
             Id = DbObjectId.NewId(),
-            TicketNumber = $"TK-{DateTime.UtcNow.Ticks % 100000}",
+            TicketNumber = $"TK-{Guid.NewGuid():N}",
             Subject = request.Subject,
             Description = request.Description,
             Category = request.Category,
