@@ -89,8 +89,11 @@ public class InventoryService : IScopedService, IOEliteService
         // If inventory doesn't exist, create it
         if (inventory == null)
         {
-            // A first adjustment creates the record with the change as its starting quantity. No
-            // negativity check applies on this path, so a negative first change is stored as is.
+            // A first adjustment creates the record with the change as its starting quantity. A
+            // negative first change would leave negative stock, so it is refused.
+            if (quantityChange < 0)
+                throw new InvalidOperationException($"Insufficient stock. Current: 0, Requested change: {quantityChange}");
+
             var newInventoryItem = new InventoryItem
             {
                 ProductId = new DbObjectId(productId),
@@ -171,9 +174,17 @@ public class InventoryService : IScopedService, IOEliteService
     /// <returns>List of low stock and out of stock items</returns>
     public async Task<List<InventoryItem>> GetLowStockItemsAsync()
     {
-        // Only the first 1000 items are examined, so low-stock items beyond that page are not
-        // returned.
-        var items = await _repository.ListAsync(page: 1, pageSize: 1000, status: null);
-        return items.Where(i => i.IsLowStock || i.IsOutOfStock).ToList();
+        // Items are examined 1000 at a time until every page has been read.
+        var result = new List<InventoryItem>();
+        var page = 1;
+        while (true)
+        {
+            var items = await _repository.ListAsync(page: page, pageSize: 1000, status: null);
+            result.AddRange(items.Where(i => i.IsLowStock || i.IsOutOfStock));
+            if (items.Count < 1000)
+                break;
+            page++;
+        }
+        return result;
     }
 }
