@@ -306,7 +306,8 @@ public class ProductStockService : IOEliteService
             SalesOrderId = salesOrderId,
             ShipmentId = shipmentId,
             OperationType = operationType,
-            Volume = volume
+            Volume = volume,
+            Reason = reason
         };
 
         await _operationLogRepository.CreateAsync(log);

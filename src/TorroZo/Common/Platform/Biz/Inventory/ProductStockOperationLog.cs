@@ -24,4 +24,6 @@ public class ProductStockOperationLog : BaseEntity
     public StockOperationType OperationType { get; set; }
 
     public decimal Volume { get; set; }
+
+    public string? Reason { get; set; }
 }
