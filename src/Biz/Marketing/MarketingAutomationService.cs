@@ -208,6 +208,12 @@ namespace TorroZo.Services.Platform.Biz.Marketing
                 return null; // Automation not active
             }
 
+            var nowUtc = DateTime.UtcNow;
+            if (automation.StartDateUtc > nowUtc || automation.EndDateUtc < nowUtc)
+            {
+                return null; // Outside the configured date window
+            }
+
             // Execute automation logic
             automation.ExecutionCount++;
             automation.LastExecutedUtc = DateTime.UtcNow;
