@@ -91,14 +91,16 @@ public class OrderService : IScopedService, IOEliteService
 
     public async Task<bool> DeleteAsync(string id)
     {
+        var existing = await _repository.GetByIdAsync(id);
         var result = await _repository.DeleteAsync(id);
         
         // Invalidate cache on delete
         if (result)
         {
-            // Only the id key is removed. A cached entry under the order number can remain until
-            // its 5 minutes expire.
+            // Both keys are evicted; the order number is read before the delete.
             await _cache.RemoveAsync(CacheKeys.OrderByIdKey(id));
+            if (existing != null)
+                await _cache.RemoveAsync(CacheKeys.OrderByOrderNumberKey(existing.OrderNumber));
         }
         
         return result;
@@ -132,8 +134,8 @@ public class OrderService : IScopedService, IOEliteService
             await _cache.RemoveAsync(CacheKeys.OrderByOrderNumberKey(order.OrderNumber));
         }
 
-        // The order is returned with Canceled set even when the repository update reports failure.
-        return order;
+        // The order is returned with Canceled set only when the repository update succeeds.
+        return updated ? order : null;
     }
 
     /// <summary>
@@ -161,6 +163,6 @@ public class OrderService : IScopedService, IOEliteService
             await _cache.RemoveAsync(CacheKeys.OrderByOrderNumberKey(order.OrderNumber));
         }
 
-        return order;
+        return updated ? order : null;
     }
 }
