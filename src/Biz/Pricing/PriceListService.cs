@@ -371,7 +371,7 @@ namespace TorroZo.Services.Platform.Biz.Pricing
                 await _auditService.LogAsync(
                     category: AuditCategory,
                     eventType: eventType,
-                    resourceType: ResourcePriceList,
+                    resourceType: eventType is "PriceListAssign" or "PriceListUnassign" ? ResourceAssignment : ResourcePriceList,
                     resourceId: resourceId,
                     action: action,
                     success: success,
