@@ -268,7 +268,16 @@ public class SalesOrderService : IOEliteService
             throw new InvalidOperationException("Cannot delete shipped or delivered orders");
         }
 
-        return await _repository.DeleteAsync(orderId, merchantId);
+        var deleted = await _repository.DeleteAsync(orderId, merchantId);
+
+        // Only a draft still holds the reservation made at creation; confirming commits it and
+        // cancelling releases it.
+        if (deleted && order.OrderStatus == OrderStatus.Draft && order.Items != null && order.Items.Count > 0)
+        {
+            await _stockService.ReleaseStockAsync(orderId, order.Items, merchantId);
+        }
+
+        return deleted;
     }
 }
 
