@@ -311,7 +311,7 @@ public class SupplierPurchaseOrderService
                     // recomputed from the ordered quantity. For example, 50 ordered with 20
                     // received leaves 30 remaining. Receiving 30 more leaves 0.
                     poLine.QuantityReceived += receivedItem.QuantityReceived;
-                    poLine.QuantityRemaining = poLine.QuantityOrdered - poLine.QuantityReceived;
+                    poLine.QuantityRemaining = Math.Max(0, poLine.QuantityOrdered - poLine.QuantityReceived);
                 }
             }
 
