@@ -145,7 +145,7 @@ public class DhlExpressShippingProvider : IShippingProvider
 
         var shipmentBody = new
         {
-            plannedShippingDateAndTime = DateTime.UtcNow.ToString("yyyy-MM-dd"),
+            plannedShippingDateAndTime = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss 'GMT+00:00'", CultureInfo.InvariantCulture),
             productCode = request.ServiceCode,
             customerDetails = new
             {
@@ -420,9 +420,12 @@ public class DhlExpressShippingProvider : IShippingProvider
     private HttpClient CreateTrackingClient(CarrierCredentials credentials)
     {
         var client = _httpClientFactory.CreateClient(TrackingHttpClientName);
+        var trackingId = credentials.Get(TrackingClientIdField);
+        var trackingSecret = credentials.Get(TrackingClientSecretField);
+        var useTracking = !string.IsNullOrWhiteSpace(trackingId) && !string.IsNullOrWhiteSpace(trackingSecret);
         client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
             "Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(
-                $"{credentials.Get(ClientIdField)}:{credentials.Get(ClientSecretField)}")));
+                $"{(useTracking ? trackingId : credentials.Get(ClientIdField))}:{(useTracking ? trackingSecret : credentials.Get(ClientSecretField))}")));
         return client;
     }
 
@@ -461,10 +464,13 @@ public class DhlExpressShippingProvider : IShippingProvider
 
     /// <summary>
     /// The quote item carries two price blocks — the base <c>price</c> and
-    /// <c>dutiesAndTaxes</c>. The locked price is their sum.
+    /// <c>dutiesAndTaxes</c>. The locked price is their sum; without a base price, the first
+    /// amount of <c>totalPrice</c> is taken.
     /// </summary>
     private static decimal TotalPrice(DhlProduct product) =>
-        (product.Price?.Amount ?? 0m) + (product.DutiesAndTaxes?.Amount ?? 0m);
+        product.Price?.Amount is { } amount
+            ? amount + (product.DutiesAndTaxes?.Amount ?? 0m)
+            : product.Prices?.FirstOrDefault(p => p.Amount.HasValue)?.Amount ?? 0m;
 
     private static int EstimatedDeliveryDaysFrom(DateTimeOffset? deliveryTime)
     {
@@ -507,6 +513,12 @@ public class DhlExpressShippingProvider : IShippingProvider
     {
         if (string.IsNullOrWhiteSpace(date)) return DateTime.UtcNow;
         var combined = $"{date}T{(string.IsNullOrWhiteSpace(time) ? "00:00:00" : time)}";
+        if (!string.IsNullOrWhiteSpace(gmtOffset) &&
+            System.DateTimeOffset.TryParseExact(combined + gmtOffset.Trim(), "yyyy-MM-dd'T'HH:mm:sszzz",
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var withOffset))
+        {
+            return withOffset.UtcDateTime;
+        }
         if (System.DateTimeOffset.TryParseExact(combined, "yyyy-MM-dd'T'HH:mm:ss",
                 CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed))
         {
@@ -549,7 +561,9 @@ public class DhlExpressShippingProvider : IShippingProvider
         }
 
         var text = description?.Trim() ?? string.Empty;
-        if (text.Contains("delivered", StringComparison.OrdinalIgnoreCase)) return ShipmentStatus.Delivered;
+        if (text.Contains("delivered", StringComparison.OrdinalIgnoreCase) &&
+            !text.Contains("not delivered", StringComparison.OrdinalIgnoreCase) &&
+            !text.Contains("undelivered", StringComparison.OrdinalIgnoreCase)) return ShipmentStatus.Delivered;
         if (text.Contains("attempted", StringComparison.OrdinalIgnoreCase) ||
             text.Contains("held", StringComparison.OrdinalIgnoreCase) ||
             text.Contains("on hold", StringComparison.OrdinalIgnoreCase) ||
