@@ -697,9 +697,9 @@ public class RoyalMailShippingProvider : IShippingProvider
     }
 
     /// <summary>
-    /// Reads the free-text estimate digit by digit, so each digit is a separate number from 0 to 9.
-    /// With two or more digits the second is returned: "2-3 days" yields 2 and 3 and returns 3. A
-    /// single digit, as in "1 day", returns 1. No digits, as in "Next day", or a blank estimate
+    /// Reads each run of digits in the free-text estimate as one number, so "10" is ten.
+    /// With two or more numbers the second is returned: "2-3 days" yields 2 and 3 and returns 3. A
+    /// single number, as in "1 day", returns 1. No digits, as in "Next day", or a blank estimate
     /// returns 0.
     /// </summary>
     private static int EstimatedDeliveryDaysFrom(string? estimate)
@@ -709,7 +709,8 @@ public class RoyalMailShippingProvider : IShippingProvider
             return 0;
         }
 
-        var digits = estimate.Where(char.IsDigit).Select(c => c.ToString()).ToArray();
+        var digits = new string(estimate.Select(c => char.IsDigit(c) ? c : ' ').ToArray())
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (digits.Length > 1 && int.TryParse(digits[1], out var days))
         {
             return days;
