@@ -78,9 +78,12 @@ public class ShipmentFulfillmentService : IScopedService
             throw new InvalidOperationException(
                 $"Shipment {shipmentId} has no locked carrier; lock a rate before booking (FR-RATE-05)");
 
-        // Only these three statuses count as already booked; Exception, Draft, RateLocked and any
-        // other non-cancelled status fall through to the checks below.
-        if (shipment.ShipmentStatus is ShipmentStatus.Booked or ShipmentStatus.InTransit or ShipmentStatus.Delivered)
+        // These three statuses, and Exception on a shipment that already carries a tracking number,
+        // count as already booked; Draft, RateLocked and any other non-cancelled status fall
+        // through to the checks below.
+        if (shipment.ShipmentStatus is ShipmentStatus.Booked or ShipmentStatus.InTransit or ShipmentStatus.Delivered
+            || (shipment.ShipmentStatus == ShipmentStatus.Exception
+                && !string.IsNullOrWhiteSpace(shipment.TrackingNumber)))
             throw new InvalidOperationException(
                 $"Shipment {shipmentId} is already booked (status {shipment.ShipmentStatus})");
 
