@@ -62,7 +62,7 @@ public static class TaxShippingEngine
 
         // Shipping is taxed only when the chosen result is flagged taxable, and that flag comes
         // from the profile's ShippingTaxable setting.
-        if (shippingResult is { IsTaxable: true } && context.ComputationMode == TaxComputationMode.Real)
+        if (shippingResult is { IsTaxable: true } && context.ComputationMode == TaxComputationMode.Real && !context.CustomerTaxExempt)
         {
             var shippingTax = ComputeShippingTax(items, subtotal, shippingAmount, context, pricingMode, roundingMode);
             totalTax += shippingTax;
