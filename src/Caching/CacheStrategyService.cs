@@ -75,7 +75,8 @@ public class CacheStrategyService : ICacheStrategy, ISingletonService
 
         try
         {
-            // The key passed on includes a "*" wildcard.
+            // The exact key is removed first, then the key passed on includes a "*" wildcard.
+            await _cacheService.RemoveAsync(searchPrefix);
             await _cacheService.RemoveAsync(searchPrefix + ":*");
             // Errors are logged and not rethrown, so callers cannot tell whether anything was
             // removed.
