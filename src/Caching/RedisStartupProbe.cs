@@ -45,16 +45,21 @@ public sealed class RedisStartupProbe
             };
         }
 
+        // This caps the whole probe at DefaultTimeout in total. The reads in ProbeCoreAsync
+        // have no timeout of their own, so this cap, which also cancels the probe's token, is
+        // what ends a probe against a server that accepts the connection but never replies.
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        timeoutSource.CancelAfter(DefaultTimeout);
         try
         {
-            // This caps the whole probe at DefaultTimeout in total. The reads in ProbeCoreAsync
-            // have no timeout of their own, so this cap is what ends a probe against a server that
-            // accepts the connection but never replies.
-            return await ProbeCoreAsync(endpoint, cancellationToken)
+            return await ProbeCoreAsync(endpoint, timeoutSource.Token)
                 .WaitAsync(DefaultTimeout, cancellationToken);
         }
-        catch (TimeoutException)
+        catch (Exception exception)
+            when (exception is TimeoutException ||
+                  (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
         {
+            timeoutSource.Cancel();
             return Fail(endpoint, RedisProbeFailure.Unreachable,
                 $"no PONG within {DefaultTimeout.TotalSeconds:0}s");
         }
