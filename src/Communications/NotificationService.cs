@@ -250,9 +250,10 @@ public class NotificationService : IOEliteService
 
         if (_hubContext != null)
         {
-            // Zero is sent without re-counting and even when nothing was marked. When merchantId
-            // is given, other merchants' unread items still exist, yet the client is told 0.
-            await _hubContext.Clients.User(userId.ToString()).SendAsync("UnreadCountUpdated", 0);
+            // The count is re-read without a merchant filter, so clients receive the user's total
+            // unread count across merchants even when only one merchant was marked.
+            var unreadCount = await GetUnreadCountAsync(userId);
+            await _hubContext.Clients.User(userId.ToString()).SendAsync("UnreadCountUpdated", unreadCount);
         }
 
         return count;
