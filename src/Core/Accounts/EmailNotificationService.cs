@@ -14,6 +14,7 @@ public class EmailNotificationService : IOEliteService
 {
     private readonly IMemoryCache _cache;
     private readonly PlatformAppConfig _platformAppConfig;
+    private static readonly object RateLimitLock = new();
 
     public EmailNotificationService(IMemoryCache cache, PlatformAppConfig platformAppConfig)
     {
@@ -341,6 +342,8 @@ public class EmailNotificationService : IOEliteService
         var hourlyKey = $"email_rate_limit_hourly_{normalizedEmail}";
         var dailyKey = $"email_rate_limit_daily_{normalizedEmail}";
         
+        lock (RateLimitLock)
+        {
         // Check hourly limit (max 10 emails per hour per address)
         if (_cache.TryGetValue<List<DateTime>>(hourlyKey, out var hourlyAttempts))
         {
@@ -372,6 +375,7 @@ public class EmailNotificationService : IOEliteService
             }
         }
         
+        }
         return await Task.FromResult(true);
     }
 
@@ -386,6 +390,8 @@ public class EmailNotificationService : IOEliteService
         var normalizedEmail = emailAddress.ToLowerInvariant();
         var now = DateTime.UtcNow;
         
+        lock (RateLimitLock)
+        {
         // Update hourly tracking
         var hourlyKey = $"email_rate_limit_hourly_{normalizedEmail}";
         if (!_cache.TryGetValue<List<DateTime>>(hourlyKey, out var hourlyAttempts))
@@ -403,6 +409,7 @@ public class EmailNotificationService : IOEliteService
         }
         dailyAttempts!.Add(now);
         _cache.Set(dailyKey, dailyAttempts, TimeSpan.FromDays(1));
+        }
         
         await Task.CompletedTask;
     }
