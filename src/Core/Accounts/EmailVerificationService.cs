@@ -17,6 +17,7 @@ public class EmailVerificationService : IOEliteService
     private readonly EmailNotificationService _emailNotificationService;
     private readonly Microsoft.Extensions.Caching.Memory.IMemoryCache _cache;
     private readonly PlatformAppConfig _platformAppConfig;
+    private static readonly SemaphoreSlim _verificationSendLock = new(1, 1);
 
     public EmailVerificationService(
         AuthCredentialsRepository authCredentialsRepository,
@@ -41,6 +42,7 @@ public class EmailVerificationService : IOEliteService
     /// </summary>
     public async Task<bool> SendEmailVerificationAsync(TorroZo.DbObjectId contactId, string verificationBaseUrl)
     {
+        var verificationLockTaken = false;
         try
         {
             var contact = await _contactService.GetContactAsync(contactId);
@@ -57,6 +59,9 @@ public class EmailVerificationService : IOEliteService
                 _platformAppConfig.LogInformation($"Email already verified for contact {contactId}");
                 return true;
             }
+
+            await _verificationSendLock.WaitAsync();
+            verificationLockTaken = true;
 
             // Rate limiting check
             if (!await CanSendVerificationEmailAsync(contact.PrimaryEmail))
@@ -110,6 +115,13 @@ public class EmailVerificationService : IOEliteService
         {
             _platformAppConfig.LogError($"Error sending email verification for contact {contactId}", ex);
             return false;
+        }
+        finally
+        {
+            if (verificationLockTaken)
+            {
+                _verificationSendLock.Release();
+            }
         }
     }
 
