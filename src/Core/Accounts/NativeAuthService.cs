@@ -303,7 +303,9 @@ public class NativeAuthService : IOEliteService
             throw twoFactorException;
         }
 
-        return GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
+        var tokens = GenerateJwtToken(contact, operatingPlatformRoles, ownerMerchant);
+        await StoreRefreshToken(authCredentials, tokens.RefreshToken);
+        return tokens;
     }
 
 
@@ -738,6 +740,7 @@ public class NativeAuthService : IOEliteService
     private async Task RecordFailedLoginAttempt(AuthCredentials authCredentials)
     {
         await _authCredentialsRepo.RecordFailedLoginAttemptAsync(authCredentials.Id, authCredentials.AccessFailedCount);
+        authCredentials.AccessFailedCount++;
     }
 
     /// <summary>
@@ -898,7 +901,7 @@ public class NativeAuthService : IOEliteService
     {
         var tokenHandler = new JwtSecurityTokenHandler();
         var jwtSecret = configuration["TorroZo:Auth:JwtSecret"] ??
-                        "your-super-secret-jwt-key-that-should-be-in-config-not-hardcoded";
+                        throw new InvalidOperationException("JWT secret is not configured");
         var key = Encoding.UTF8.GetBytes(jwtSecret);
 
         var tokenClaims = claims.Select(kvp => new Claim(kvp.Key, kvp.Value?.ToString() ?? "")).ToList();
@@ -925,7 +928,7 @@ public class NativeAuthService : IOEliteService
         {
             var tokenHandler = new JwtSecurityTokenHandler();
             var jwtSecret = configuration["TorroZo:Auth:JwtSecret"] ??
-                            "your-super-secret-jwt-key-that-should-be-in-config-not-hardcoded";
+                            throw new InvalidOperationException("JWT secret is not configured");
             var key = Encoding.UTF8.GetBytes(jwtSecret);
 
             var validationParameters = new TokenValidationParameters
