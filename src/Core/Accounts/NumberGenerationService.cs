@@ -27,6 +27,9 @@ public class NumberGenerationService : IOEliteService
     /// </summary>
     private const string SequenceCachePrefix = "number_sequence_";
 
+    // Serialises the read-increment-write of sequence values held in the shared cache.
+    private static readonly SemaphoreSlim SequenceLock = new SemaphoreSlim(1, 1);
+
     public NumberGenerationService(
         MerchantRepository merchantRepository,
         SalesOrderRepository salesOrderRepository,
@@ -142,7 +145,7 @@ public class NumberGenerationService : IOEliteService
                 _logger.LogWarning("Deterministic order number {OrderNumber} already exists for merchant {MerchantId}. This should not happen.", deterministicNumber, merchantId);
 
                 // Append a discriminator to ensure uniqueness
-                deterministicNumber = $"{deterministicNumber}-{sourceEntityId.Substring(Math.Max(0, sourceEntityId.Length - 4))}";
+                deterministicNumber = await EnsureUniquenessAsync(merchantId, $"{deterministicNumber}-{sourceEntityId.Substring(Math.Max(0, sourceEntityId.Length - 4))}", DocumentType.SalesOrder);
             }
 
             return deterministicNumber;
@@ -250,25 +253,33 @@ public class NumberGenerationService : IOEliteService
         // entry and restarts from the lower bound below.
         var cacheKey = GetSequenceCacheKey(merchantId, pattern, documentType, now);
 
-        // Try to get from cache first
-        if (_cache.TryGetValue(cacheKey, out int lastSequence))
+        await SequenceLock.WaitAsync();
+        try
         {
-            var nextSequence = lastSequence + 1;
-            // Each hit rewrites the value with a fresh 30-minute expiry. A period in steady use
-            // therefore keeps counting in memory, while an idle one falls back to the lookup
-            // below.
-            _cache.Set(cacheKey, nextSequence, TimeSpan.FromMinutes(CacheExpirationMinutes));
-            return nextSequence;
+            // Try to get from cache first
+            if (_cache.TryGetValue(cacheKey, out int lastSequence))
+            {
+                var nextSequence = lastSequence + 1;
+                // Each hit rewrites the value with a fresh 30-minute expiry. A period in steady use
+                // therefore keeps counting in memory, while an idle one falls back to the lookup
+                // below.
+                _cache.Set(cacheKey, nextSequence, TimeSpan.FromMinutes(CacheExpirationMinutes));
+                return nextSequence;
+            }
+
+            // Need to check database for existing sequences
+            var dbSequence = await GetLastSequenceNumberAsync(merchantId, pattern, documentType, now);
+            // The result is never below StartNumber. For example, a stored last value of 0 with
+            // StartNumber 1 gives 1, and with StartNumber 100 gives 100.
+            var startNumber = Math.Max(dbSequence + 1, pattern.StartNumber);
+
+            _cache.Set(cacheKey, startNumber, TimeSpan.FromMinutes(CacheExpirationMinutes));
+            return startNumber;
         }
-
-        // Need to check database for existing sequences
-        var dbSequence = await GetLastSequenceNumberAsync(merchantId, pattern, documentType, now);
-        // The result is never below StartNumber. For example, a stored last value of 0 with
-        // StartNumber 1 gives 1, and with StartNumber 100 gives 100.
-        var startNumber = Math.Max(dbSequence + 1, pattern.StartNumber);
-
-        _cache.Set(cacheKey, startNumber, TimeSpan.FromMinutes(CacheExpirationMinutes));
-        return startNumber;
+        finally
+        {
+            SequenceLock.Release();
+        }
     }
 
     private async Task<int> GetLastSequenceNumberAsync(
