@@ -83,8 +83,10 @@ public class CategoryService<T> : IOEliteService
         // Update fields
         category.Name = updates.Name ?? category.Name;
         category.SortOrder = updates.SortOrder;
-        // ParentId is set here without the descendant check MoveCategoryAsync performs, so this
-        // path does not guard against cycles.
+        // ParentId gets the same descendant check MoveCategoryAsync performs, to avoid cycles.
+        if (updates.ParentId is not null && !updates.ParentId.Value.IsNullOrEmpty()
+            && (await _categoryRepository.GetDescendantsAsync(categoryId, merchantId)).Any(d => d.Id == updates.ParentId.Value))
+            throw new InvalidOperationException("Cannot move category under its own descendant");
         category.ParentId = updates.ParentId;
         category.Purpose = updates.Purpose ?? category.Purpose;
         category.CategoryData = updates.CategoryData ?? category.CategoryData;
