@@ -181,7 +181,7 @@ public class OriginAuthClient(
         {
             throw new TorroZoException(
                 "Origin Auth base URL is not configured (nexus:originAuth:baseUrl).",
-                "SANDBOX_MODE_LIMIT", null, (int)HttpStatusCode.InternalServerError);
+                "ORIGIN_AUTH_UNCONFIGURED", null, (int)HttpStatusCode.InternalServerError);
         }
 
         if (string.IsNullOrWhiteSpace(config.ProvisioningToken))
