@@ -237,9 +237,13 @@ public abstract class BaseProductFeedAdapter : IProductFeedAdapter
     /// </summary>
     protected virtual void ConfigureHttpClient(ProductFeedApiConfig apiConfig)
     {
-        HttpClient.BaseAddress = new Uri(apiConfig.BaseUrl);
+        var baseAddress = new Uri(apiConfig.BaseUrl);
+        if (HttpClient.BaseAddress != baseAddress)
+            HttpClient.BaseAddress = baseAddress;
         // TimeoutSeconds becomes the timeout for every request made through this client.
-        HttpClient.Timeout = TimeSpan.FromSeconds(apiConfig.TimeoutSeconds);
+        var timeout = TimeSpan.FromSeconds(apiConfig.TimeoutSeconds);
+        if (HttpClient.Timeout != timeout)
+            HttpClient.Timeout = timeout;
             
         // Clear existing headers
         HttpClient.DefaultRequestHeaders.Clear();
