@@ -537,7 +537,7 @@ public class PermissionBootstrapService : IOEliteService
                 DisplayName = "Delete Campaigns",
                 Description = "Remove marketing campaigns",
                 Category = "Marketing",
-                Module = "ecommerce",                
+                Module = "marketing",                
                 ProtectionLevel = PermissionProtectionLevel.PublicAssignable,
                 Metadata = new Dictionary<string, object>
                 {
