@@ -58,10 +58,10 @@ public class PermissionService : IOEliteService
 		DbObjectId contactId,
 		PlatformRole role)
 	{
-		// The cache key holds only the contact id, not the role, so a call with a different role
-		// within 15 minutes gets the permissions computed for the first role seen. Role template
+		// The cache key holds both the contact id and the role, so a call with a different role
+		// computes its own permission set. Role template
 		// edits are not reflected until the entry expires.
-		var cacheKey = $"{CacheKeyUserPermissions}{contactId}";
+		var cacheKey = $"{CacheKeyUserPermissions}{contactId}:{role}";
 
 		// Try to get from cache
 		return await _cache.GetOrCreateAsync(cacheKey, async entry =>
@@ -583,8 +583,11 @@ public class PermissionService : IOEliteService
 	{
 		// Must match the key format used when caching effective permissions, or removal silently
 		// misses.
-		var cacheKey = $"{CacheKeyUserPermissions}{contactId}";
-		_cache.Remove(cacheKey);
+		foreach (PlatformRole role in Enum.GetValues(typeof(PlatformRole)))
+		{
+			var cacheKey = $"{CacheKeyUserPermissions}{contactId}:{role}";
+			_cache.Remove(cacheKey);
+		}
 	}
 
 	/// <summary>
