@@ -30,6 +30,9 @@ public sealed class ClientIpResolver
     /// </summary>
     private readonly IPAddress[]? _trustedNetworks;
 
+    /// <summary>Prefix length for each entry of <see cref="_trustedNetworks"/>, index for index.</summary>
+    private readonly int[]? _trustedPrefixLengths;
+
     /// <summary>Constructs the resolver from the supplied options.</summary>
     public ClientIpResolver(
         AuthenticationRateLimitOptions   options,
@@ -39,6 +42,7 @@ public sealed class ClientIpResolver
         if (logger   == null) throw new ArgumentNullException(nameof(logger));
 
         _trustedNetworks = ParseTrustedNetworks(options.TrustedProxyNetworks);
+        _trustedPrefixLengths = ParsePrefixLengths(options.TrustedProxyNetworks);
     }
 
     /// <summary>
@@ -91,12 +95,12 @@ public sealed class ClientIpResolver
 
     private bool IsTrusted(IPAddress address)
     {
-        if (_trustedNetworks == null) return false;
-        foreach (var prefix in _trustedNetworks)
+        if (_trustedNetworks == null || _trustedPrefixLengths == null) return false;
+        for (var i = 0; i < _trustedNetworks.Length; i++)
         {
-            // Matching is exact address equality with no prefix or range matching, so every proxy
-            // address must be listed individually.
-            if (prefix.Equals(address))
+            // Matching compares the leading prefix bits; an entry without a prefix length must
+            // match the address exactly.
+            if (IsInNetwork(address, _trustedNetworks[i], _trustedPrefixLengths[i]))
                 return true;
         }
         return false;
@@ -107,12 +111,59 @@ public sealed class ClientIpResolver
         if (networks == null || networks.Length == 0) return null;
         var parsed = networks
             .Where(s => !string.IsNullOrWhiteSpace(s))
-            .Select(s => IPAddress.TryParse(s.Trim(), out var ip) ? ip : null)
+            .Select(s => TryParseNetwork(s, out var ip, out _) ? ip : null)
             .Where(ip => ip != null)
             .Cast<IPAddress>()
             .ToArray();
         // Returns null instead of an empty array, so Resolve's single null-or-empty check covers
         // both cases.
         return parsed.Length > 0 ? parsed : null;
+    }
+
+    private static int[]? ParsePrefixLengths(string[]? networks)
+    {
+        if (networks == null || networks.Length == 0) return null;
+        return networks
+            .Where(s => !string.IsNullOrWhiteSpace(s))
+            .Select(s => TryParseNetwork(s, out _, out var len) ? len : -1)
+            .Where(len => len >= 0)
+            .ToArray();
+    }
+
+    private static bool TryParseNetwork(string s, out IPAddress? address, out int prefixLength)
+    {
+        prefixLength = -1;
+        var parts = s.Trim().Split('/');
+        if (parts.Length > 2 || !IPAddress.TryParse(parts[0].Trim(), out address))
+        {
+            address = null;
+            return false;
+        }
+        var max = address.GetAddressBytes().Length * 8;
+        if (parts.Length == 1)
+        {
+            prefixLength = max;
+            return true;
+        }
+        if (!int.TryParse(parts[1].Trim(), out var len) || len < 0 || len > max)
+        {
+            address = null;
+            return false;
+        }
+        prefixLength = len;
+        return true;
+    }
+
+    private static bool IsInNetwork(IPAddress address, IPAddress network, int prefixLength)
+    {
+        if (address.AddressFamily != network.AddressFamily) return false;
+        var a = address.GetAddressBytes();
+        var n = network.GetAddressBytes();
+        for (var i = 0; i < a.Length && prefixLength > 0; i++, prefixLength -= 8)
+        {
+            var mask = prefixLength >= 8 ? 0xFF : 0xFF << (8 - prefixLength);
+            if ((a[i] & mask) != (n[i] & mask)) return false;
+        }
+        return true;
     }
 }
