@@ -55,6 +55,7 @@ public sealed class RedisRateLimitCounterStore : IRateLimitCounterStore, ISingle
 
             lock (_gate)
             {
+                if (_disposed) throw new ObjectDisposedException(nameof(RedisRateLimitCounterStore));
                 // The first access connects synchronously while holding the lock; a failed connect
                 // throws and leaves the field null, so the next access tries again.
                 _connection ??= ConnectionMultiplexer.Connect(
