@@ -61,6 +61,7 @@ public class RoleTemplateService : IOEliteService
             PermissionIds = permissionIds,
             Description   = description ?? $"Permissions for {role} role",
             IsActive      = true,
+            CreatedBy     = createdBy,
             CreatedOnUtc  = DateTime.UtcNow,
             ModifiedOnUtc = DateTime.UtcNow
         };
@@ -140,6 +141,7 @@ public class RoleTemplateService : IOEliteService
             PermissionIds = new List<DbObjectId>(sourceTemplate.PermissionIds),
             Description   = description ?? $"Duplicated from {sourceRole}",
             IsActive      = true,
+            CreatedBy     = createdBy,
             CreatedOnUtc  = DateTime.UtcNow,
             ModifiedOnUtc = DateTime.UtcNow
         };

@@ -44,6 +44,7 @@ public class RolePermissionTemplate : BaseEntity
     public List<DbObjectId> PermissionIds { get; set; } = new();
     public string Description { get; set; } = string.Empty;
     public bool IsActive { get; set; } = true;
+    public DbObjectId? CreatedBy { get; set; }
     public DbObjectId? ModifiedBy { get; set; }
 }
 
