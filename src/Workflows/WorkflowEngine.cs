@@ -178,17 +178,9 @@ public class WorkflowEngine : IOEliteService
         var toState = definition.States.FirstOrDefault(s => s.StateId == toStateId)
             ?? throw new InvalidOperationException($"Target state {toStateId} not found in workflow definition");
 
-        // Queue OnExit actions for current state
-        await QueueStateActionsAsync(instance, definition, fromStateId, WorkflowActionTrigger.OnExit);
-
-        // Find and execute transition actions
+        // Find the transition whose actions are queued once the new state is stored
         var transition = definition.Transitions
             .FirstOrDefault(t => t.FromStateId == fromStateId && t.ToStateId == toStateId);
-
-        if (transition != null)
-        {
-            await QueueTransitionActionsAsync(instance, definition, transition.TransitionId);
-        }
 
         // Update instance state
         instance.CurrentStateId = toStateId;
@@ -215,16 +207,31 @@ public class WorkflowEngine : IOEliteService
         {
             instance.Status = WorkflowInstanceStatus.Completed;
             instance.CompletedOnUtc = DateTime.UtcNow;
-            await QueueCompletionActionsAsync(instance, definition);
         }
         else if (toState.Type == WorkflowStateType.Error)
         {
             instance.Status = WorkflowInstanceStatus.Failed;
             instance.CompletedOnUtc = DateTime.UtcNow;
-            await QueueErrorActionsAsync(instance, definition);
         }
 
         await _workflowInstanceRepository.UpdateAsync(instance);
+
+        // Queue OnExit actions for the previous state
+        await QueueStateActionsAsync(instance, definition, fromStateId, WorkflowActionTrigger.OnExit);
+
+        if (transition != null)
+        {
+            await QueueTransitionActionsAsync(instance, definition, transition.TransitionId);
+        }
+
+        if (instance.Status == WorkflowInstanceStatus.Completed)
+        {
+            await QueueCompletionActionsAsync(instance, definition);
+        }
+        else if (instance.Status == WorkflowInstanceStatus.Failed)
+        {
+            await QueueErrorActionsAsync(instance, definition);
+        }
 
         _logger.LogInformation(
             "Transitioned workflow instance {InstanceId} from {FromState} to {ToState}",
