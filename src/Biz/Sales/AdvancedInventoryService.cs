@@ -109,7 +109,7 @@ public class AdvancedInventoryService
         var transfer = new StockTransferResponse
         {
             Id = DbObjectId.NewId(),
-            TransferNumber = $"TRF-{DateTime.UtcNow:yyyyMMdd}-{DateTime.UtcNow.Ticks % 10000}",
+            TransferNumber = $"TRF-{Guid.NewGuid():N}",
             ProductId = new DbObjectId(request.ProductId),
             ProductName = "Sample Product",
             Sku = "SKU-" + (DateTime.UtcNow.Ticks % 10000),

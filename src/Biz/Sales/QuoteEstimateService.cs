@@ -26,11 +26,10 @@ public class QuoteEstimateService
         var tax = subtotal * 0.10m; // 10% tax
         var total = subtotal + tax;
 
-        // The number suffix is Ticks % 10000, a value from 0 to 9999 with no zero padding.
         var quote = new QuoteResponse
         {
             Id = DbObjectId.NewId(),
-            QuoteNumber = $"QT-{DateTime.UtcNow:yyyyMMdd}-{DateTime.UtcNow.Ticks % 10000}",
+            QuoteNumber = $"QT-{Guid.NewGuid():N}",
             CustomerId = new DbObjectId(request.CustomerId),
             CustomerName = "Sample Customer",
             Status = QuoteStatus.Draft,

@@ -27,7 +27,7 @@ public class ReturnsRefundsService
         var returnRequest = new ReturnResponse
         {
             Id = DbObjectId.NewId(),
-            RmaNumber = $"RMA-{DateTime.UtcNow:yyyyMMdd}-{DateTime.UtcNow.Ticks % 10000}",
+            RmaNumber = $"RMA-{Guid.NewGuid():N}",
             OrderId = new DbObjectId(request.OrderId),
             OrderNumber = $"ORD-{DateTime.UtcNow:yyyyMMdd}-{DateTime.UtcNow.Ticks % 10000}",
             Status = ReturnStatus.Requested,

@@ -176,12 +176,10 @@ public class SupplierPurchaseOrderService
         var tax = subtotal * 0.1m; // 10% tax
         var total = subtotal + tax;
 
-        // The order number suffix is the current ticks modulo 10000. It runs from 0 to 9999 and is
-        // not zero-padded, so two orders created on the same day can share a number.
         var purchaseOrder = new PurchaseOrderResponse
         {
             Id = DbObjectId.NewId(),
-            OrderNumber = $"PO-{DateTime.UtcNow:yyyyMMdd}-{DateTime.UtcNow.Ticks % 10000}",
+            OrderNumber = $"PO-{Guid.NewGuid():N}",
             SupplierId = new DbObjectId(request.SupplierId),
             SupplierName = "Tech Supplies Inc.",
             WarehouseId = string.IsNullOrEmpty(request.WarehouseId) ? null : new DbObjectId(request.WarehouseId),
