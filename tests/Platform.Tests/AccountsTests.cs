@@ -154,8 +154,8 @@ public class AccountsTests
         Assert.NotNull(await legacyUsers.AuthenticateLegacyUserAsync("olduser", "legacy-pass"));
 
         var contact = await services.GetRequiredService<ContactService>().CreateContactAsync(new Contact { PrimaryEmail = "old@shop.test" });
-        Assert.NotNull(await services.GetRequiredService<NativeAuthService>().AuthenticateAsync("old@shop.test", "legacy-pass"));
-        Assert.NotNull(await services.GetRequiredService<AuthCredentialsRepository>().GetByContactIdAsync(contact.Id));
+        var tokens = (await services.GetRequiredService<NativeAuthService>().AuthenticateAsync("old@shop.test", "legacy-pass"))!;
+        Assert.Equal(contact.Id, (await services.GetRequiredService<NativeAuthService>().ValidateRefreshTokenAsync(tokens.RefreshToken))!.ContactId);
         Assert.NotNull(await services.GetRequiredService<NativeAuthService>().AuthenticateAsync("old@shop.test", "legacy-pass"));
     }
 

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -82,6 +83,9 @@ public class CustomersTests
         Assert.Equal(("Completed", 100, false), (status.Status, status.ProgressPercent, status.OriginAuthNotificationFailed));
         Assert.Equal(["anonymize_pii", "withdraw_consents", "revoke_sessions_and_mfa", "notify_origin_auth"], status.Steps.Where(s => s.Success).Select(s => s.Step));
         Assert.Equal("Completed", (await erasure.InitiateErasureAsync(customer.Id, requestId, "dpo", false, ErasureLegalBasis.ConsentWithdrawn)).Status);
+        var notice = await services.GetRequiredService<IHttpClientFactory>().CreateClient("OriginAuth")
+            .PostAsJsonAsync("/v1.0/security/gdpr", new { action = "erase", email = "x", requestId });
+        Assert.Contains(customer.Email, await notice.Content.ReadAsStringAsync());
 
         var erased = (await services.GetRequiredService<CustomerService>().GetByIdAsync(customer.Id))!;
         Assert.Equal(("Deleted User", $"deleted-{customer.Id}@anonymous.nexus", null, false), (erased.FirstName, erased.Email, erased.Phone, erased.Preferences!.NewsletterOptIn));

@@ -31,6 +31,7 @@ public class OrdersTests
         Assert.Equal(25, (await orders.GetByOrderNumberAsync(number))!.TotalAmount);
         Assert.True(await orders.DeleteAsync(order.Id.ToString()));
         Assert.Null(await orders.GetByIdAsync(order.Id.ToString()));
+        Assert.Null(await orders.GetByOrderNumberAsync(number));
     }
 
     [Theory]

@@ -50,6 +50,7 @@ public class PermissionTests
         var manageRoles = await CodeAsync(services, "admin:manage_roles");
 
         Assert.True(await permissions.UserHasPermissionAsync(contact.Id, PlatformRole.Customer, "orders:view"));
+        Assert.True(await permissions.UserHasPermissionAsync(contact.Id, PlatformRole.Merchant, "products:create"));
         await permissions.GrantPermissionsToUserAsync(contact.Id, [manageRoles.Id], reason: "support");
         await permissions.RevokePermissionsFromUserAsync(contact.Id, [ordersView.Id]);
 

@@ -59,6 +59,9 @@ public class SalesTests
         Assert.True(await orders.DeleteAsync(second.Id, shop.Merchant));
         Assert.Equal([order.Id], (await orders.SearchOrdersAsync(new SalesOrderSearchParams(), shop.Merchant)).Select(o => o.Id));
         Assert.Equal((7m, 0m), await StockAsync(shop));
+
+        Assert.True(await orders.DeleteAsync((await orders.CreateAsync(Order(shop, 2), shop.Merchant)).Id, shop.Merchant));
+        Assert.Equal((7m, 0m), await StockAsync(shop));
     }
 
     [Fact]

@@ -20,6 +20,7 @@ public class StockTests
         await inventory.AdjustStockAsync(other, 5, "receipt");
         Assert.Equal(15, (await inventory.AdjustStockAsync(product, -5, "damage")).Quantity);
         await Assert.ThrowsAsync<InvalidOperationException>(() => inventory.AdjustStockAsync(product, -16, "too many"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => inventory.AdjustStockAsync(DbObjectId.NewId().ToString(), -1, "shrink"));
 
         Assert.True(await inventory.ReserveStockAsync(product, 6, "r1"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => inventory.ReserveStockAsync(product, 10, "r2"));

@@ -52,13 +52,13 @@ public class TaxShippingTests
         ];
         var profile = new TaxProfile { PricingMode = pricing, ShippingTaxable = true };
 
-        var result = TaxShippingEngine.Recompute(Items,
-            new TaxShippingContext(London, TaxComputationMode.Real, profile, rates, methods, [country, london]),
-            [new OrderFee { Amount = 1.50m }], [new OrderDiscount { Amount = 5m }]);
+        var context = new TaxShippingContext(London, TaxComputationMode.Real, profile, rates, methods, [country, london]);
+        var result = TaxShippingEngine.Recompute(Items, context, [new OrderFee { Amount = 1.50m }], [new OrderDiscount { Amount = 5m }]);
 
         Assert.Equal(("Zoned", 5.50m, london.Id.ToString(), ShippingRateSource.ZoneRate), (result.AppliedShipping!.MethodName,
             result.ShippingAmount, result.AppliedShipping.ZoneId, result.AppliedShipping.RateSource));
         Assert.Equal(((decimal)tax, (decimal)total), (result.TaxAmount, result.TotalAmount));
         Assert.Equal(["TaxClass=Exempt"], result.LineTaxes.Values.Select(t => t.ExemptionReason).OfType<string>());
+        Assert.Equal(0m, TaxShippingEngine.Recompute(Items, context with { CustomerTaxExempt = true }).TaxAmount);
     }
 }
