@@ -99,8 +99,8 @@ public class CategoryService<T> : IOEliteService
     {
         // Only direct children are checked; a category with any subcategory cannot be deleted, so
         // a subtree must be removed leaf first.
-        var hasChildren = await _categoryRepository.GetByParentIdAsync(merchantId, categoryId, null);
-        if (hasChildren.Any())
+        var children = await _categoryRepository.GetByParentIdAsync(merchantId, categoryId, null);
+        if (children.Any())
         {
             throw new InvalidOperationException("Cannot delete category with subcategories");
         }

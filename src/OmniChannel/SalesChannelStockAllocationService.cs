@@ -359,8 +359,8 @@ namespace TorroZo.Services.Platform.OmniChannel
             // Efficiency is the share of the allocation still available, not the share used. For
             // example, with 50 available out of 200 allocated it is 25. A zero allocation returns
             // 0 above, so the division never sees a zero divisor.
-            var utilizationRate = allocation.AvailableQuantity / allocation.AllocationQuantity;
-            return utilizationRate * 100;
+            var availableShare = allocation.AvailableQuantity / allocation.AllocationQuantity;
+            return availableShare * 100;
         }
 
         private decimal CalculateOptimalQuantity(SalesChannelStockAllocation allocation)

@@ -69,10 +69,10 @@ public class PermissionService : IOEliteService
 			entry.AbsoluteExpirationRelativeToNow = CacheDuration;
 
 			// 1. Get role permission templates
-			var rolePermissions = await this._roleTemplateRepo.GetByRoleAsync(role);
+			var roleTemplate = await this._roleTemplateRepo.GetByRoleAsync(role);
 			// A role with no template contributes nothing rather than failing, leaving only the
 			// user's own grants.
-			var rolePermissionIds = rolePermissions?.PermissionIds ?? new List<DbObjectId>();
+			var rolePermissionIds = roleTemplate?.PermissionIds ?? new List<DbObjectId>();
 
 			// 2. Get user's AuthCredentials with granted/revoked permissions
 			var authCredentials = await _authCredentialsRepo.GetByContactIdAsync(contactId);

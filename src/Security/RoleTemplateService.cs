@@ -155,8 +155,8 @@ public class RoleTemplateService : IOEliteService
     /// </summary>
     private async Task ValidateGlobalAdminPermissions(List<DbObjectId> permissionIds)
     {
-        var allPermissions         = await _permissionRepository.GetByIdsAsync(permissionIds);
-        var protectedPermissionIds = allPermissions.Where(p => p.IsAssignmentProtected).ToList();
+        var requestedPermissions          = await _permissionRepository.GetByIdsAsync(permissionIds);
+        var requestedProtectedPermissions = requestedPermissions.Where(p => p.IsAssignmentProtected).ToList();
 
         var allProtectedPermissions = (await _permissionRepository.GetAllActiveAsync())
                                      .Where(p => p.IsAssignmentProtected)

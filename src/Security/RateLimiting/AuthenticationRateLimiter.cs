@@ -88,7 +88,7 @@ public sealed class AuthenticationRateLimiter
             var accountKey = BuildAccountKey(canonicalAccountIdentifier, tenantId);
             // When the resolver returns null (no context or no remote address), all such requests
             // share the single "unknown" address bucket.
-            var ipKey = (_ipResolver.Resolve(context)?.ToString()) ?? "unknown";
+            var clientIp = (_ipResolver.Resolve(context)?.ToString()) ?? "unknown";
 
             // ── Account-bucket check ───────────────────────────────────────
             var accountCount = await _store.GetAsync(accountKey);
@@ -103,13 +103,13 @@ public sealed class AuthenticationRateLimiter
             }
 
             // ── Source-IP bucket check (sustained) ─────────────────────────
-            var ipCount = await _store.GetAsync(BuildIpKey(ipKey));
+            var ipCount = await _store.GetAsync(BuildIpKey(clientIp));
             // The address counter covers failures against every account from this address; it is
             // read only after the account check passes, so a request over both limits is reported
             // as "account".
             if (ipCount >= _options.IpMaxAttempts)
             {
-                var ttl = await _store.GetTtlSecondsAsync(BuildIpKey(ipKey));
+                var ttl = await _store.GetTtlSecondsAsync(BuildIpKey(clientIp));
                 return AuthenticationRateLimitDecision.Deny("ip", ttl);
             }
 
@@ -118,10 +118,10 @@ public sealed class AuthenticationRateLimiter
             {
                 // Read only when the burst tier is enabled; the defaults of 10 in 60 seconds cap
                 // fast bursts inside the sustained 30 in 900 seconds.
-                var burstCount = await _store.GetAsync(BuildIpBurstKey(ipKey));
+                var burstCount = await _store.GetAsync(BuildIpBurstKey(clientIp));
                 if (burstCount >= _options.IpBurstMaxAttempts)
                 {
-                    var ttl = await _store.GetTtlSecondsAsync(BuildIpBurstKey(ipKey));
+                    var ttl = await _store.GetTtlSecondsAsync(BuildIpBurstKey(clientIp));
                     return AuthenticationRateLimitDecision.Deny("ip-burst", ttl);
                 }
             }
@@ -151,18 +151,18 @@ public sealed class AuthenticationRateLimiter
         try
         {
             var accountKey = BuildAccountKey(canonicalAccountIdentifier, tenantId);
-            var ipKey = (_ipResolver.Resolve(context)?.ToString()) ?? "unknown";
+            var clientIp = (_ipResolver.Resolve(context)?.ToString()) ?? "unknown";
 
             // Sequential increments.
             await _store.IncrementAsync(accountKey, _options.AccountWindow);
             // Each increment is a separate store call, so if one throws, the later ones are
             // skipped while the earlier ones stay counted, for example account incremented but
             // address not.
-            await _store.IncrementAsync(BuildIpKey(ipKey),    _options.IpWindow);
+            await _store.IncrementAsync(BuildIpKey(clientIp),    _options.IpWindow);
             // The burst counter is incremented under the same condition that CheckAsync uses to
             // read it.
             if (_options.IpBurstEnabled)
-                await _store.IncrementAsync(BuildIpBurstKey(ipKey), _options.IpBurstWindow);
+                await _store.IncrementAsync(BuildIpBurstKey(clientIp), _options.IpBurstWindow);
         }
         catch (Exception ex)
         {
