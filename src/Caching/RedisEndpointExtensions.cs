@@ -13,7 +13,7 @@ public static class RedisEndpointExtensions
         out RedisEndpoint endpoint, out string error)
     {
         // Both outputs are set first, so every false return leaves a defined placeholder endpoint.
-        endpoint = new RedisEndpoint(string.Empty, 6379, null);
+        endpoint = new RedisEndpoint(string.Empty, RedisEndpoint.DefaultPort, null);
         error = string.Empty;
 
         var cs = connectionString?.Trim();
@@ -55,7 +55,7 @@ public static class RedisEndpointExtensions
 
         // Parse host:port from first segment.
         var host = hostSegment;
-        var port = 6379;
+        var port = RedisEndpoint.DefaultPort;
         var lastColon = hostSegment.LastIndexOf(':');
         // A colon at index 0 is not treated as a port separator. Example: cache:6380,password=x
         // gives host cache and port 6380, while a port outside 1 to 65535 fails.

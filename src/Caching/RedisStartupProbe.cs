@@ -39,7 +39,7 @@ public sealed class RedisStartupProbe
             return new RedisProbeResult
             {
                 Healthy = false,
-                Endpoint = new RedisEndpoint(string.Empty, 6379, null),
+                Endpoint = new RedisEndpoint(string.Empty, RedisEndpoint.DefaultPort, null),
                 Failure = RedisProbeFailure.Misconfigured,
                 FailureReason = configurationError
             };
