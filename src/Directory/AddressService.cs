@@ -34,22 +34,19 @@ public class AddressService : IOEliteService
     /// </summary>
     public async Task<List<Address>> GetAddressesByContactIdAsync(DbObjectId contactId, DbObjectId merchantId)
     {
-        var addresses = await _addressRepository.GetByContactIdAsync(contactId, merchantId);
-        return addresses;
+        return await _addressRepository.GetByContactIdAsync(contactId, merchantId);
     }
 
     public async Task<List<Address>> GetAddressesByCustomerIdAsync(DbObjectId customerId, DbObjectId merchantId)
     {
-        var addresses = await _addressRepository.GetByCustomerIdAsync(customerId, merchantId);
-        return addresses;
+        return await _addressRepository.GetByCustomerIdAsync(customerId, merchantId);
     }
 
     public async Task<List<Address>> GetAddressesByPurposeAsync(DbObjectId ownerId, 
         AddressPurpose purpose, 
         DbObjectId merchantId)
     {
-        var addresses = await _addressRepository.GetByPurposeAsync(ownerId, purpose, merchantId);
-        return addresses;
+        return await _addressRepository.GetByPurposeAsync(ownerId, purpose, merchantId);
     }
 
     public async Task<Address> CreateAddressAsync(Address address, DbObjectId merchantId)
@@ -58,8 +55,7 @@ public class AddressService : IOEliteService
         // address carried, so a client cannot create addresses for another merchant.
         address.OwnerMerchantId = merchantId;
         address.CreatedOnUtc = DateTime.UtcNow;
-        var created = await _addressRepository.CreateAsync(address);
-        return created;
+        return await _addressRepository.CreateAsync(address);
     }
 
     /// <summary>
@@ -91,8 +87,7 @@ public class AddressService : IOEliteService
         address.Country = updates.Country;
         address.AddressPurpose = updates.AddressPurpose;
 
-        var result = await _addressRepository.SaveAsync(address);
-        return result;
+        return await _addressRepository.SaveAsync(address);
     }
 
     public async Task<bool> DeleteAddressAsync(DbObjectId addressId, DbObjectId merchantId)

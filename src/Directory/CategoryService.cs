@@ -47,20 +47,17 @@ public class CategoryService<T> : IOEliteService
 
     public async Task<Category<T>?> GetCategoryByIdAsync(DbObjectId categoryId, DbObjectId merchantId)
     {
-        var category = await _categoryRepository.GetByIdAsync(categoryId, merchantId);
-        return category;
+        return await _categoryRepository.GetByIdAsync(categoryId, merchantId);
     }
 
     public async Task<List<Category<T>>> GetCategoryWithAncestorsAsync(DbObjectId categoryId, DbObjectId merchantId)
     {
-        var ancestors = await _categoryRepository.GetCategoryWithAncestorsAsync(categoryId, merchantId);
-        return ancestors;
+        return await _categoryRepository.GetCategoryWithAncestorsAsync(categoryId, merchantId);
     }
 
     public async Task<List<Category<T>>> GetDescendantsAsync(DbObjectId categoryId, DbObjectId merchantId)
     {
-        var descendants = await _categoryRepository.GetDescendantsAsync(categoryId, merchantId);
-        return descendants;
+        return await _categoryRepository.GetDescendantsAsync(categoryId, merchantId);
     }
 
     public async Task<Category<T>> CreateCategoryAsync(Category<T> category, DbObjectId merchantId)
@@ -91,8 +88,7 @@ public class CategoryService<T> : IOEliteService
         category.Purpose = updates.Purpose ?? category.Purpose;
         category.CategoryData = updates.CategoryData ?? category.CategoryData;
 
-        var result = await _categoryRepository.UpdateAsync(category);
-        return result;
+        return await _categoryRepository.UpdateAsync(category);
     }
 
     public async Task<bool> DeleteCategoryAsync(DbObjectId categoryId, DbObjectId merchantId)
@@ -129,8 +125,7 @@ public class CategoryService<T> : IOEliteService
         // The category itself as its new parent is not among its descendants here, so that case
         // depends on what GetDescendantsAsync returns.
         category.ParentId = newParentId;
-        var updated = await _categoryRepository.UpdateAsync(category);
-        return updated;
+        return await _categoryRepository.UpdateAsync(category);
     }
 
     #endregion
