@@ -14,7 +14,7 @@ namespace TorroZo.Services.Platform.Caching;
 /// <summary>
 /// The durable cache-key composition and the mechanical grammar it is held to.
 ///
-/// A key is <c>"{prefix}" + id0 + ':' + id1 …</c>, with every identifier segment percent-escaped so
+/// A key is <c>"{prefix}" + id0 + ':' + id1 …</c>, with every identifier segment backslash-escaped so
 /// that <c>:</c> and <c>\</c> can only separate.
 ///
 /// The escape makes the composition <em>injective</em>: a key whose segment could contain a separator

@@ -25,8 +25,7 @@ using TorroZo.Data.Platform.Biz.Slm;
 namespace TorroZo.Services.Platform.Security;
 
 /// <summary>
-/// NEXUS-SEC-001 Block B (P.1.166) — validates storefront/runtime JWTs signed by Origin
-/// (doc 7.11 / P.1.161-G.4). Validation is:
+/// Validates storefront/runtime JWTs signed by Origin (doc 7.11). Validation is:
 /// <list type="number">
 ///   <item><description>Origin JWKS signature (<see cref="OriginAuthConfig.JwksUrl"/>,
 ///   fetched and cached via <see cref="IMemoryCache"/>, invalidated on key-not-found so the
@@ -34,8 +33,8 @@ namespace TorroZo.Services.Platform.Security;
 ///   <item><description>issuer = <see cref="OriginAuthConfig.JwtIssuer"/>,
 ///   audience = requested merchant tenant, `tenant_id` claim = same, `exp` enforced
 ///   (doc 7.11 "Required token semantics", doc 14d §"Browser token scope").</description></item>
-///   <item><description>Durable principal-revocation gate (P.1.161-G.7
-///   <see cref="ISlmOriginRevocationRepository.IsRevokedAsync"/>): a valid-signature token
+///   <item><description>Durable principal-revocation gate
+///   (<see cref="ISlmOriginRevocationRepository.IsRevokedAsync"/>): a valid-signature token
 ///   whose subject is recorded as revoked is REJECTED with code `REVOKED_PRINCIPAL`.</description></item>
 /// </list>
 /// </summary>
@@ -169,7 +168,7 @@ public class StorefrontTokenValidator : IStorefrontTokenValidator, IScopedServic
                     "INVALID_TOKEN", "Token lacks a subject claim for revocation lookup.");
             }
 
-            // P.1.161-G.7: durable revocation gate keyed by the token subject.
+            // Durable revocation gate keyed by the token subject.
             if (await _revocationRepository.IsRevokedAsync(originPrincipalId))
             {
                 _logger.LogWarning(

@@ -20,7 +20,7 @@ using TorroZo.Biz.Slm;
 using TorroZo.Common.Infrastructure;
 
 /// <summary>
-/// Slm Block A.3 — <see cref="IHostedService"/> implementing doc 21 A.4 / doc 20 §3 fail-closed
+/// <see cref="IHostedService"/> implementing doc 21 A.4 / doc 20 §3 fail-closed
 /// startup config validation.
 ///
 /// <para>At host startup it reads the Nexus <see cref="SlmConfig"/> and VALIDATES it; any missing

@@ -3,7 +3,7 @@ using TorroZo.Biz.OmniChannel;
 namespace TorroZo.Services.Platform.Biz.Finance;
 
 /// <summary>
-/// The outcome of calculating a commission on one sale through the Phase-17 resolver (BR-17-001,
+/// The outcome of calculating a commission on one sale through the resolver (BR-17-001,
 /// BR-17-002, BR-17-004): the effective <see cref="CommissionRate"/> applied, the
 /// <see cref="CommissionAmount"/> charged on that rate, the sub-source-decided
 /// <see cref="AttributionClass"/>, and the <see cref="RateBasis"/> that explains how the rate was

@@ -9,7 +9,7 @@ using TorroZo.Biz.Pricing;
 namespace TorroZo.Services.Platform.Biz.Finance;
 
 /// <summary>
-/// Phase 17 pure commission calculator (BR-17-001, BR-17-002, BR-17-004, TR-17-001).
+/// Pure commission calculator (BR-17-001, BR-17-002, BR-17-004, TR-17-001).
 ///
 /// This class provides the deterministic <b>sales-commission</b> model for the omni-channel: given a
 /// channel, sub-source, and sale amount it selects the effective rate (via
@@ -19,7 +19,7 @@ namespace TorroZo.Services.Platform.Biz.Finance;
 public class CommissionCalculationService(CommissionRateResolver resolver) : IScopedService
 {
     /// <summary>
-    /// Calculates the commission for one sale. Composes the two Phase-17 business rules:
+    /// Calculates the commission for one sale. Composes the two business rules:
     /// <list type="bullet">
     ///   <item><b>Rate selection (BR-17-002):</b> the channel family default, overridden by a
     ///         deterministic promotion-state derivation when <paramref name="promotionState"/> is

@@ -20,7 +20,7 @@ using TorroZo.DTOs.Finance;
 namespace TorroZo.Services.Platform.Biz.Finance;
 
 /// <summary>
-/// Phase 17 commission decay/escalation service (BR-17-005..010) — the tenant-side authoritative
+/// Commission decay/escalation service (BR-17-005..010) — the tenant-side authoritative
 /// orchestrator for the decay counters.
 /// </summary>
 /// <remarks>
@@ -261,7 +261,7 @@ public class CommissionStateService : IScopedService
 
     /// <summary>
     /// Decay/escalation applies only to the promotion charge base — the Marketplace OmniChannel
-    /// channel with the Phase-17 <c>promotion</c> sub-source (BR-17-004 sub-source decision,
+    /// channel with the <c>promotion</c> sub-source (BR-17-004 sub-source decision,
     /// BR-17-006, BR-17-008, BR-17-010). Any other channel/sub-source/organic sale is refused.
     /// </summary>
     private void EnsurePromotionSale(string channelText, string subSource)

@@ -25,8 +25,8 @@ using TorroZo.Biz.Shipping;
 namespace TorroZo.Services.Platform.Biz.Shipping;
 
 /// <summary>
-/// Royal Mail shipping integration (issue #16 Phase 1, TRK-16-002,
-/// BR-16-011). Further carriers remain Phase 2; the abstraction layer here
+/// Royal Mail shipping integration (TRK-16-002,
+/// BR-16-011). Further carriers may follow; the abstraction layer here
 /// keeps them a clean swap.
 ///
 /// The provider talks to Royal Mail Pro Shipping v3
@@ -599,7 +599,7 @@ public class RoyalMailShippingProvider : IShippingProvider
     }
 
     /// <summary>
-    /// Return-label booking is a Phase 2 follow-up; the operation stays
+    /// Return-label booking is a later follow-up; the operation stays
     /// unsupported until then.
     /// </summary>
     public Task<BookingResult> CreateReturnAsync(ReturnBookingRequest request, CancellationToken ct)
@@ -607,7 +607,7 @@ public class RoyalMailShippingProvider : IShippingProvider
             "Royal Mail return labels are Phase 2 (not part of the Phase-1 track surface); tracked as remaining work on issue #105 scope 1.");
 
     /// <summary>
-    /// Manifesting is a Phase 2 follow-up; the operation stays unsupported
+    /// Manifesting is a later follow-up; the operation stays unsupported
     /// until then.
     /// </summary>
     public Task<ManifestResult> ManifestAsync(IEnumerable<string> carrierShipmentIds, CancellationToken ct)

@@ -8,7 +8,7 @@ using TorroZo.Common.Platform.Tenancy;
 namespace TorroZo.Biz.Billing;
 
 /// <summary>
-/// P.1.119-B Block B / P.1.119-P — outcome of a fail-closed entitlement check, per Nexus
+/// Outcome of a fail-closed entitlement check, per Nexus
 /// doc 15d §6.6 (hard ceilings enforced server-side, fail-closed) and iGOT
 /// §7.3 (hard ceilings). A <see cref="EntitlementState.Denied"/> result must
 /// cause the caller to refuse the write; a <see cref="EntitlementState.Unknown"/>
@@ -36,7 +36,7 @@ public sealed record EntitlementCheckResult(
     public bool IsUnknown => State == EntitlementState.Unknown;
 
     /// <summary>
-    /// P.1.164-R Block F — set when this check crosses the positive spend-alert threshold
+    /// Set when this check crosses the positive spend-alert threshold
     /// (80% of the tier cap, per iGOT §3.7 / doc 17 §"Spend alerts"). Powers the
     /// positive-spend-trigger fire MicroDpgRuntimeEntitlementGuard.RecordAndPushUsageAsync
     /// sends to MicroDpgSpendAlertService.TriggerIfThresholdAsync (doc 16d §5.3: notification
