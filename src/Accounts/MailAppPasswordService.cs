@@ -15,7 +15,7 @@ namespace TorroZo.Services.Platform.Accounts;
 
 public class MailAppPasswordService : IOEliteService
 {
-    private readonly PlatformAppConfig _pAppConfig;
+    private readonly PlatformAppConfig _platformAppConfig;
     private readonly AuthCredentialsRepository _authCredentialsRepository;
     private readonly ContactService _contactService;
     private readonly PasswordHasher<object> _passwordHasher;
@@ -33,7 +33,7 @@ public class MailAppPasswordService : IOEliteService
         AuthCredentialsRepository authCredentialsRepository,
         ContactService contactService)
     {
-        _pAppConfig = platformAppConfig;
+        _platformAppConfig = platformAppConfig;
         _authCredentialsRepository = authCredentialsRepository;
         _contactService = contactService;
         _passwordHasher = new PasswordHasher<object>();
@@ -118,7 +118,7 @@ public class MailAppPasswordService : IOEliteService
             // single update.
             await _authCredentialsRepository.UpdateAsync(authCredentials);
 
-            _pAppConfig.LogInformation($"Generated new app password for contact {contactId}, label: {label}");
+            _platformAppConfig.LogInformation($"Generated new app password for contact {contactId}, label: {label}");
 
             // This result is the only place the plain password leaves the service. Only its hash
             // is stored, so it cannot be read back later.
@@ -135,7 +135,7 @@ public class MailAppPasswordService : IOEliteService
         }
         catch (Exception ex)
         {
-            _pAppConfig.LogError($"Error generating app password for contact {contactId}", ex);
+            _platformAppConfig.LogError($"Error generating app password for contact {contactId}", ex);
             return new MailAppPasswordCreationResult
             {
                 Success = false,
@@ -159,7 +159,7 @@ public class MailAppPasswordService : IOEliteService
             var authCredentials = await _authCredentialsRepository.GetByContactIdAsync(contactId);
             if (authCredentials == null)
             {
-                _pAppConfig.LogWarning($"No auth credentials found for contact {contactId} during legacy import");
+                _platformAppConfig.LogWarning($"No auth credentials found for contact {contactId} during legacy import");
                 return false;
             }
 
@@ -196,12 +196,12 @@ public class MailAppPasswordService : IOEliteService
             authCredentials.AllowAppPasswordAuth = true;
             await _authCredentialsRepository.UpdateAsync(authCredentials);
 
-            _pAppConfig.LogInformation($"Imported legacy app password for contact {contactId}, label: {label}");
+            _platformAppConfig.LogInformation($"Imported legacy app password for contact {contactId}, label: {label}");
             return true;
         }
         catch (Exception ex)
         {
-            _pAppConfig.LogError($"Error importing legacy app password for contact {contactId}", ex);
+            _platformAppConfig.LogError($"Error importing legacy app password for contact {contactId}", ex);
             return false;
         }
     }
@@ -236,7 +236,7 @@ public class MailAppPasswordService : IOEliteService
         }
         catch (Exception ex)
         {
-            _pAppConfig.LogError($"Error getting app passwords for contact {contactId}", ex);
+            _platformAppConfig.LogError($"Error getting app passwords for contact {contactId}", ex);
             return new List<MailAppPasswordInfo>();
         }
     }
@@ -263,12 +263,12 @@ public class MailAppPasswordService : IOEliteService
             // hides it from listing and login.
             appPassword.IsActive = false;
             await _authCredentialsRepository.UpdateAsync(authCredentials);
-            _pAppConfig.LogInformation($"Revoked app password {appPasswordId} for contact {contactId}");
+            _platformAppConfig.LogInformation($"Revoked app password {appPasswordId} for contact {contactId}");
             return true;
         }
         catch (Exception ex)
         {
-            _pAppConfig.LogError($"Error revoking app password {appPasswordId} for contact {contactId}", ex);
+            _platformAppConfig.LogError($"Error revoking app password {appPasswordId} for contact {contactId}", ex);
             return false;
         }
     }
@@ -300,7 +300,7 @@ public class MailAppPasswordService : IOEliteService
         }
         catch (Exception ex)
         {
-            _pAppConfig.LogError($"Error updating last used for app password {appPasswordId}", ex);
+            _platformAppConfig.LogError($"Error updating last used for app password {appPasswordId}", ex);
             return false;
         }
     }
@@ -367,7 +367,7 @@ public class MailAppPasswordService : IOEliteService
                     // Update last used
                     await UpdateAppPasswordLastUsedAsync(contact.Id, appPassword.Id, ipAddress);
 
-                    _pAppConfig.LogInformation($"App password authentication successful for {email}, protocol: {protocol}");
+                    _platformAppConfig.LogInformation($"App password authentication successful for {email}, protocol: {protocol}");
 
                     return new MailAppPasswordValidationResult
                     {
@@ -379,7 +379,7 @@ public class MailAppPasswordService : IOEliteService
                     };
                 }
             }
-            _pAppConfig.LogWarning($"App password authentication failed for {email}, protocol: {protocol}");
+            _platformAppConfig.LogWarning($"App password authentication failed for {email}, protocol: {protocol}");
             return new MailAppPasswordValidationResult
             {
                 IsValid = false,
@@ -388,7 +388,7 @@ public class MailAppPasswordService : IOEliteService
         }
         catch (Exception ex)
         {
-            _pAppConfig.LogError($"Error validating app password for {email}", ex);
+            _platformAppConfig.LogError($"Error validating app password for {email}", ex);
             return new MailAppPasswordValidationResult
             {
                 IsValid = false,

@@ -345,7 +345,7 @@ public class CommissionStateService : IScopedService
         try
         {
             await _auditService.LogAsync(
-                category: "Finance",
+                category: AuditCategory,
                 eventType: eventType,
                 resourceType: "CommissionSaleState",
                 resourceId: resourceId,

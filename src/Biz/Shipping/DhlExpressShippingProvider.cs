@@ -356,7 +356,7 @@ public class DhlExpressShippingProvider : IShippingProvider
 
     #endregion
 
-#region Private: Tracking API (Method 3, reconciliation only - DQ-16-019)
+#region Private: Tracking API (Method 3, reconciliation only)
 
     /// <summary>
     /// Resolves freight-item tracking events through DHL Express's
