@@ -71,9 +71,8 @@ public class NativeAuthService : IOEliteService
         var authCredentials = await authCredentialsRepository.GetByContactIdAsync(contact.Id);
         if (authCredentials == null)
         {
-            var legacyUser = await AttemptLegacyUserMigration(emailOrUsername, password, contact, ownerMerchant,
+            return await AttemptLegacyUserMigration(emailOrUsername, password, contact, ownerMerchant,
                 operatingPlatformRoles);
-            return legacyUser;
         }
 
         // Check if account is locked out

@@ -155,7 +155,6 @@ public class ShippingProviderService : IOEliteService
 
         // Flat rate plus a per-kilogram rate; for example, base 5.00 and 2.50 per kg at 3 kg gives
         // 5.00 + 7.50 = 12.50. Weight is not validated, so a negative weight lowers the cost.
-        var cost = provider.BaseRate + (orderWeight * provider.RatePerKg);
-        return cost;
+        return provider.BaseRate + (orderWeight * provider.RatePerKg);
     }
 }

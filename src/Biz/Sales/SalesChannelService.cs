@@ -186,7 +186,7 @@ public class SalesChannelService : IOEliteService
 
         var pagedResult = await _repository.GetSalesChannelsAsync(query);
 
-        var performances = pagedResult.Select(sc => new SalesChannelPerformanceResponse
+        return pagedResult.Select(sc => new SalesChannelPerformanceResponse
         {
             ChannelId = sc.Id,
             ChannelName = sc.Name,
@@ -195,7 +195,5 @@ public class SalesChannelService : IOEliteService
             AverageOrderValue = sc.TotalOrders > 0 ? sc.TotalRevenue / sc.TotalOrders : 0,
             ConversionRate = 0
         }).ToList();
-
-        return performances;
     }
 }

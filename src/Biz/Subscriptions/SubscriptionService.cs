@@ -326,8 +326,7 @@ public class SubscriptionService : IOEliteService
         // as of another moment.
         var checkDate = asOfDate ?? DateTime.UtcNow;
         
-        var allSubs = await _subscriptionRepository.GetSubscriptionsDueForBillingAsync(checkDate);
-        return allSubs;
+        return await _subscriptionRepository.GetSubscriptionsDueForBillingAsync(checkDate);
     }
 
     /// <summary>
