@@ -223,6 +223,7 @@ public class ShippingTests
         static string Sign(string payload) => "sha256=" + Convert.ToHexString(HMACSHA256.HashData("dhl-webhook"u8, Encoding.UTF8.GetBytes(payload)));
         const string inTransit = """{"trackingNumber":"1234567890","status":"InTransit","location":"Leipzig"}""";
         const string booked = """{"trackingNumber":"1234567890","status":"Booked"}""";
+        const string early = """{"trackingNumber":"5550001111","status":"InTransit"}""";
 
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => webhooks.IngestAsync("dhl", inTransit, Sign(booked)));
         Assert.Equal("Leipzig", (await webhooks.IngestAsync(" DHL ", inTransit, Sign(inTransit))).Location);
@@ -233,6 +234,11 @@ public class ShippingTests
         Assert.Equal(ShipmentStatus.InTransit, stored.ShipmentStatus);
         Assert.Equal([ShipmentStatus.InTransit, ShipmentStatus.Booked], stored.Events.Select(e => e.Status));
         await Assert.ThrowsAsync<InvalidOperationException>(() => webhooks.IngestAsync("royalmail", booked, Sign(booked)));
+
+        // A delivery that arrives before its shipment is stored is taken when the carrier retries it.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => webhooks.IngestAsync("dhl", early, Sign(early)));
+        await CreateShipmentAsync(services, "dhl", "P", "5550001111", ShipmentStatus.Booked);
+        Assert.Equal(ShipmentStatus.InTransit, (await webhooks.IngestAsync("dhl", early, Sign(early))).Status);
     }
 
     [Fact]

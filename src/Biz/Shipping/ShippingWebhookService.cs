@@ -3,7 +3,8 @@
  * IngestAsync follows a fixed order: normalize the carrier code, decrypt that carrier's webhook
  * secret, verify the HMAC signature over the raw body, parse the JSON, claim a replay key, find
  * the shipment by tracking number, apply the event and save. The signature is checked before any
- * parsing, and the replay key is claimed before any shipment is read or written. Every rejection
+ * parsing, and the replay key is claimed before any shipment is read or written (and given back
+ * when the event is not saved, so the carrier's retry is taken). Every rejection
  * is recorded by audit helpers that catch their own failures. ApplyEvent is static and internal
  * and is also used by the polling path.
  */
@@ -237,6 +238,7 @@ public class ShippingWebhookService : IScopedService
         catch (Exception ex)
         {
             await LogPayloadRejectedAsync(normalizedCarrierCode);
+            await ReleaseReplayKeyAsync(normalizedCarrierCode, replayKey);
 
             _logger.LogError(ex,
                 "Failed to resolve shipping webhook shipment for carrier {Carrier}",
@@ -247,6 +249,7 @@ public class ShippingWebhookService : IScopedService
         if (shipment == null)
         {
             await LogPayloadRejectedAsync(normalizedCarrierCode);
+            await ReleaseReplayKeyAsync(normalizedCarrierCode, replayKey);
 
             throw new InvalidOperationException(
                 $"No shipment found for tracking number {notification.TrackingNumber}");
@@ -277,6 +280,7 @@ public class ShippingWebhookService : IScopedService
         catch (Exception ex)
         {
             await LogPayloadRejectedAsync(normalizedCarrierCode);
+            await ReleaseReplayKeyAsync(normalizedCarrierCode, replayKey);
 
             _logger.LogError(ex,
                 "Failed to persist shipping webhook event for carrier {Carrier}",
@@ -287,6 +291,7 @@ public class ShippingWebhookService : IScopedService
         if (!persisted)
         {
             await LogPayloadRejectedAsync(normalizedCarrierCode);
+            await ReleaseReplayKeyAsync(normalizedCarrierCode, replayKey);
 
             throw new InvalidOperationException(
                 $"Failed to persist webhook event onto shipment {shipment.Id}");
@@ -425,6 +430,20 @@ public class ShippingWebhookService : IScopedService
             _logger.LogError(ex,
                 "Failed to record {EventType} security audit event for carrier {Carrier}",
                 eventType, carrierCode);
+        }
+    }
+
+    private async Task ReleaseReplayKeyAsync(string carrierCode, string replayKey)
+    {
+        // Like the audit helpers, a failure here is only logged, so the delivery's own error is
+        // the one the caller sees.
+        try
+        {
+            await _replayRepository.ReleaseAsync(carrierCode, replayKey);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to release shipping webhook replay key for carrier {Carrier}", carrierCode);
         }
     }
 

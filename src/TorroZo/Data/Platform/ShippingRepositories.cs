@@ -125,6 +125,8 @@ public interface IShippingWebhookSignatureRepository
 {
     /// <summary>Claims the key; false when it was claimed before.</summary>
     Task<bool> MarkProcessedAsync(string carrierCode, string replayKey, DateTime processedAtUtc);
+    /// <summary>Gives the key back, so a retry of a delivery that was not applied is taken.</summary>
+    Task ReleaseAsync(string carrierCode, string replayKey);
 }
 
 public class ShippingWebhookSignatureRepository(PlatformDb db)
@@ -138,4 +140,7 @@ public class ShippingWebhookSignatureRepository(PlatformDb db)
         await CreateAsync(new ShippingWebhookSignature { CarrierCode = carrierCode, ReplayKey = replayKey, ProcessedAtUtc = processedAtUtc });
         return true;
     }
+
+    public async Task ReleaseAsync(string carrierCode, string replayKey)
+        => await Db.GetQuery<ShippingWebhookSignature>().Where(s => s.CarrierCode == carrierCode && s.ReplayKey == replayKey).DeleteAsync();
 }
