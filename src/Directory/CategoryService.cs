@@ -158,7 +158,11 @@ public class CategoryService<T> : IOEliteService
             children.Sort((a, b) => a.SortOrder.CompareTo(b.SortOrder));
         }
 
-        return rootCategories;
+        foreach (var category in allCategories)
+            category.Children = childrenByParent.GetValueOrDefault(category.Id);
+
+        // The roots are handed back as their copies in the tree, which carry the children.
+        return rootCategories.Select(r => categoryDict.GetValueOrDefault(r.Id, r)).ToList();
     }
 
     #endregion

@@ -21,7 +21,9 @@ public class DirectoryTests
         var linen = await Add("Linen", shirts);
         await Add("Garden");
 
-        Assert.Equal(["Home", "Clothes", "Garden"], (await categories.GetCategoriesAsync(merchant)).Select(c => c.Name));
+        var roots = await categories.GetCategoriesAsync(merchant);
+        Assert.Equal(["Home", "Clothes", "Garden"], roots.Select(c => c.Name));
+        Assert.Equal(("Shirts", "Linen"), (roots[1].Children!.Single().Name, roots[1].Children![0].Children!.Single().Name));
         Assert.Empty(await categories.GetCategoriesAsync(DbObjectId.NewId()));
         Assert.Equal(["Shirts"], (await categories.GetCategoriesAsync(merchant, clothes.Id)).Select(c => c.Name));
         Assert.Equal(["Clothes", "Shirts", "Linen"], (await categories.GetCategoryWithAncestorsAsync(linen.Id, merchant)).Select(c => c.Name));

@@ -20,4 +20,7 @@ public class Category<T> : BaseEntity where T : CategoryData
     public string? Purpose { get; set; }
 
     public T? CategoryData { get; set; }
+
+    /// <summary>The child categories by sort order, filled when the tree is listed; null for a leaf.</summary>
+    public List<Category<T>>? Children { get; set; }
 }
