@@ -36,13 +36,13 @@ public class DashboardTests
 
         var stats = await dashboard.GetDashboardStatsAsync();
         Assert.Equal((60m, 4, 3, 3, 1, 2), (stats.TotalRevenue, stats.TotalOrders, stats.TotalCustomers, stats.TotalProducts, stats.PendingOrders, stats.LowStockProducts));
-        Assert.Equal([(today.ToString("yyyy-MM-dd"), 90m)], (await dashboard.GetRevenueTrendAsync()).Select(r => (r.Date, r.Revenue)));
+        Assert.Equal([(today.ToString("yyyy-MM-dd"), 40m)], (await dashboard.GetRevenueTrendAsync()).Select(r => (r.Date, r.Revenue)));
         Assert.Equal([("Pending", 1, 25m), ("Paid", 1, 25m), ("Fulfilled", 1, 25m)],
             (await dashboard.GetOrderStatusBreakdownAsync()).Take(3).Select(s => (s.Status, s.Count, s.Percentage)));
-        Assert.Equal([("ink", 6, 60m), ("pen", 5, 50m)], (await dashboard.GetTopProductsAsync()).Select(p => (p.Name, p.QuantitySold, p.Revenue)));
+        Assert.Equal([("pen", 5, 50m), ("ink", 1, 10m)], (await dashboard.GetTopProductsAsync()).Select(p => (p.Name, p.QuantitySold, p.Revenue)));
         Assert.Equal([(today.ToString("yyyy-MM-dd"), 2)], (await dashboard.GetCustomerGrowthAsync(7)).Select(g => (g.Date, g.NewCustomers)));
         Assert.Equal([("Ann Lee", 30m, "1"), ("Bo", 10m, "0")], (await dashboard.GetRecentOrdersAsync(2)).Select(o => (o.CustomerName, o.TotalAmount, o.Status)));
         var analytics = await dashboard.GetAnalyticsAsync();
-        Assert.Equal((4L, 60m, 1, 1, 15m), (analytics.TotalOrders, analytics.TotalRevenue, analytics.PendingOrders, analytics.CancelledOrders, analytics.AverageOrderValue));
+        Assert.Equal((4L, 60m, 1, 1, 20m), (analytics.TotalOrders, analytics.TotalRevenue, analytics.PendingOrders, analytics.CancelledOrders, analytics.AverageOrderValue));
     }
 }

@@ -67,11 +67,12 @@ public class DashboardService : IScopedService, IOEliteService
         {
             new()
             {
-                // Filtering before grouping keeps orders outside the window out of the daily sums.
-                // The filter does not exclude cancelled orders.
+                // Filtering before grouping keeps orders outside the window, and cancelled orders
+                // (as in the total revenue), out of the daily sums.
                 ["$match"] = new Dictionary<string, object>
                 {
-                    ["CreatedAt"] = new Dictionary<string, object> { ["$gte"] = fromDate }
+                    ["CreatedAt"] = new Dictionary<string, object> { ["$gte"] = fromDate },
+                    ["Status"] = new Dictionary<string, object> { ["$ne"] = OrderStatus.Cancelled.GetHashCode() }
                 }
             },
             new()
@@ -164,6 +165,14 @@ public class DashboardService : IScopedService, IOEliteService
 
         var pipeline = new List<Dictionary<string, object>>
         {
+            new()
+            {
+                // Cancelled orders sold nothing, as in the total revenue.
+                ["$match"] = new Dictionary<string, object>
+                {
+                    ["Status"] = new Dictionary<string, object> { ["$ne"] = OrderStatus.Cancelled.GetHashCode() }
+                }
+            },
             new()
             {
                 // Unwinding produces one document per order item. Orders whose Items array is
@@ -316,9 +325,9 @@ public class DashboardService : IScopedService, IOEliteService
         var pendingOrders = await this._dbCentre.GetQuery<TorroZo.Biz.Orders.Order>().Query(x => x.Status == OrderStatus.Pending).CountAsync();
         var cancelledOrders = await this._dbCentre.GetQuery<TorroZo.Biz.Orders.Order>().Query(x => x.Status == OrderStatus.Cancelled).CountAsync();
         var totalRevenue = await GetTotalRevenueAsync();
-        // Revenue excludes cancelled orders, but the divisor counts all orders. For example, 900
-        // revenue over 10 orders gives 90. With no orders the average is 0.
-        var averageOrderValue = totalOrders > 0 ? totalRevenue / totalOrders : 0;
+        // Revenue excludes cancelled orders, and so does the divisor. For example, 900 revenue over
+        // 10 orders, one of them cancelled, gives 100. With no such orders the average is 0.
+        var averageOrderValue = totalOrders > cancelledOrders ? totalRevenue / (totalOrders - cancelledOrders) : 0;
 
         var result = new DashboardAnalyticsDto
         {
