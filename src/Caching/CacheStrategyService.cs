@@ -20,12 +20,6 @@ public class CacheStrategyService : ICacheStrategy, ISingletonService
     private readonly ILogger<CacheStrategyService> _logger;
     private readonly ConcurrentDictionary<Type, TimeSpan> _ttlOverrides;
 
-    /// <summary>
-    /// This constant is separate from CacheOptions.KeyPrefix, so changing one does not change the
-    /// other.
-    /// </summary>
-    private const string KeyPrefix = "helios_core";
-
     public CacheStrategyService(
         PlatformCacheService cacheService,
         ILogger<CacheStrategyService> logger)
@@ -38,9 +32,10 @@ public class CacheStrategyService : ICacheStrategy, ISingletonService
     public string GetKey<T>(params string[] keyParts)
     {
         var entityName = GetEntityName<T>();
-        // Null or empty parts are dropped, so GetKey<Order>("number", "") gives
-        // "helios_core:order:number" and not "...:number:".
-        var allParts = new[] { KeyPrefix, entityName }.Concat(keyParts).Where(p => !string.IsNullOrEmpty(p));
+        // Null or empty parts are dropped, so GetKey<Order>("number", "") gives "order:number" and
+        // not "...:number:". PlatformCacheService adds its configured prefix, as it does to the
+        // CacheKeys keys.
+        var allParts = new[] { entityName }.Concat(keyParts).Where(p => !string.IsNullOrEmpty(p));
         return string.Join(":", allParts);
     }
 
@@ -70,8 +65,8 @@ public class CacheStrategyService : ICacheStrategy, ISingletonService
     public async Task InvalidateAsync<T>(string partialKey)
     {
         var entityName = GetEntityName<T>();
-        // For Order and partialKey "A1" the pattern is "helios_core:order:A1:*".
-        var searchPrefix = $"{KeyPrefix}:{entityName}:{partialKey}";
+        // For Order and partialKey "A1" the pattern is "order:A1:*".
+        var searchPrefix = $"{entityName}:{partialKey}";
 
         try
         {
@@ -91,7 +86,7 @@ public class CacheStrategyService : ICacheStrategy, ISingletonService
     public async Task InvalidateAllAsync<T>()
     {
         var entityName = GetEntityName<T>();
-        var searchPrefix = $"{KeyPrefix}:{entityName}:*";
+        var searchPrefix = $"{entityName}:*";
 
         try
         {

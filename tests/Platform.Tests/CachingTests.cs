@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Biz.Customers;
 using TorroZo.Biz.Inventory;
 using TorroZo.Biz.Orders;
 using TorroZo.Biz.Products;
@@ -54,10 +55,10 @@ public class CachingTests
         var cache = services.GetRequiredService<IPlatformCacheService>();
         var orderId = Guid.NewGuid().ToString();
 
-        Assert.Equal($"helios_core:order:{orderId}", strategy.OrderKey(orderId));
-        Assert.Equal("helios_core:order:number", strategy.GetKey<Order>("number", ""));
-        Assert.Equal("helios_core:inventory:p1", strategy.InventoryKey("p1"));
-        Assert.Equal("helios_core:item:x", strategy.GetKey<Item>("x"));
+        Assert.Equal(CacheKeys.OrderByIdKey(orderId), strategy.OrderKey(orderId));
+        Assert.Equal("order:number", strategy.GetKey<Order>("number", ""));
+        Assert.Equal("inventory:p1", strategy.InventoryKey("p1"));
+        Assert.Equal("item:x", strategy.GetKey<Item>("x"));
         Assert.Equal(TimeSpan.FromMinutes(5), strategy.GetTtl<InventoryItem>());
         Assert.Equal(TimeSpan.FromMinutes(30), strategy.GetTtl<Item>());
         strategy.RegisterTtl<Product>(TimeSpan.FromSeconds(7));
@@ -65,6 +66,9 @@ public class CachingTests
 
         await cache.SetAsync(strategy.OrderKey(orderId), new Item("order"));
         await cache.SetAsync(strategy.ProductKey(orderId), new Item("product"));
+        await cache.SetAsync(CacheKeys.CustomerByIdKey(orderId), new Item("customer"));
+        await strategy.InvalidateAsync<Customer>(orderId);
+        Assert.Null(await cache.GetAsync<Item>(CacheKeys.CustomerByIdKey(orderId)));
         await strategy.InvalidateAllAsync<Order>();
 
         Assert.Null(await cache.GetAsync<Item>(strategy.OrderKey(orderId)));
