@@ -60,8 +60,8 @@ public class PdfGenerationQueueService : IOEliteService
 			RetryCount = job.RetryCount
 		};
 
-		// The record is stored before publishing and nothing below changes it. A failed or skipped
-		// publish therefore still leaves a Queued record under this job id.
+		// The record is stored before publishing. A publish the queue refuses marks it Failed (so
+		// it can be retried) and throws; a skipped one, with no queue set up, leaves it Queued.
 		await _resultRepository!.CreateAsync(result);
 
 		// Publish to RabbitMQ queue if available
@@ -82,9 +82,7 @@ public class PdfGenerationQueueService : IOEliteService
 					autoCreateExchange: true,
 					autoCreateQueue: false);
 
-				// Anything but true, including null, is logged as a failure. The job id is
-				// returned either way, so callers cannot tell from the result whether publishing
-				// succeeded.
+				// Anything but true, including null, is a failure.
 				if (published == true)
 				{
 					_logger.LogInformation(
@@ -96,6 +94,9 @@ public class PdfGenerationQueueService : IOEliteService
 					_logger.LogError(
 						"Failed to queue PDF generation job {JobId}",
 						job.JobId);
+					result.Status = PdfGenerationStatus.Failed;
+					await _resultRepository.UpdateAsync(result);
+					throw new InvalidOperationException($"PDF generation job {job.JobId} could not be queued");
 				}
 			}
 			else

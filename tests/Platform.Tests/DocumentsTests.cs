@@ -54,4 +54,30 @@ public class DocumentsTests
         Assert.Equal(($"{jobId}-retry-1", PdfGenerationStatus.Queued, 1, 1), (retryId, retry.Status, retry.RetryCount, retry.OriginalJob!.RetryCount));
         Assert.Equal(2, ((MemoryQueueProvider)services.GetRequiredService<IQueueProvider>()).Messages("pdf.generate").Count);
     }
+
+    [Fact]
+    public async Task A_job_the_queue_refuses_is_reported_and_marked_failed_for_a_retry()
+    {
+        var services = PlatformTestHost.Start(s => s.AddSingleton<IRestme>(new RestmeProviders(("default", new RefusingQueue()))));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            services.GetRequiredService<PdfGenerationQueueService>().GenerateContractPdfAsync("c1", new { }, DbObjectId.NewId().ToString()));
+
+        var record = (await services.GetRequiredService<TorroZo.Data.Platform.PlatformDb>().GetQuery<PdfGenerationResult>().ToListAsync()).Single();
+        Assert.Equal(PdfGenerationStatus.Failed, record.Status);
+    }
+
+    /// <summary>A broker that takes no message.</summary>
+    private sealed class RefusingQueue : IQueueProvider
+    {
+        public Task PublishAsync<T>(T message, string queueName, string? uid, string? routingKey, bool durable, bool exclusive,
+            bool autoDelete, string type, bool passive) => throw new NotSupportedException();
+
+        public Task<bool> PublishAsync<T>(T message, string queueName, string? routingKey, string? exchangeName, bool persistMessages,
+            bool createQueueIfNotExist, bool createExchangeIfNotExist, string exchangeType, bool jsonSerialiseAllStringValues,
+            CancellationToken cancellation) => Task.FromResult(false);
+
+        public Task<bool?> QueuemeAsync<T>(T message, string queueName, string? routingKey, string? exchangeName,
+            bool autoCreateExchange, bool autoCreateQueue) => Task.FromResult<bool?>(false);
+    }
 }
