@@ -91,6 +91,7 @@ public class SalesTests
         Assert.Equal([created[2].Id, created[1].Id], newestFirst.Select(o => o.Id));
         var byNumber = await orders.SearchOrdersAsync(new SalesOrderSearchParams { SortBy = "order_number", SortOrder = "asc", Page = 2, PageSize = 2 }, shop.Merchant);
         Assert.Equal([created.MaxBy(o => o.OrderNumber)!.Id], byNumber.Select(o => o.Id));
+        Assert.Equal([created[1].Id], (await orders.SearchOrdersAsync(new SalesOrderSearchParams { Search = created[1].OrderNumber }, shop.Merchant)).Select(o => o.Id));
         var other = await shop.Services.GetRequiredService<TorroZo.Data.Platform.ICustomerRepository>()
             .CreateAsync(new Customer { Email = "cy@mail.example", OwnerMerchantId = shop.Merchant });
         var otherOrder = Order(shop, 1);

@@ -34,6 +34,7 @@ public class SalesOrderService : IOEliteService
         var query = new SalesOrderQuery
         {
             MerchantId = merchantId,
+            Search = searchParams.Search,
             CustomerId = searchParams.CustomerId,
             CustomerName = searchParams.CustomerName,
             CustomerContactEmail = searchParams.CustomerContactEmail,

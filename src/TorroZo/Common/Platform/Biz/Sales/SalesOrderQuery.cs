@@ -6,6 +6,9 @@ public class SalesOrderQuery
     public DbObjectId? CustomerId { get; set; }
     public DbObjectId MerchantId { get; set; }
 
+    /// <summary>Free text: part of the order number or of the customer's name, ignoring case.</summary>
+    public string? Search { get; set; }
+
     /// <summary>Part of the customer's name, ignoring case.</summary>
     public string? CustomerName { get; set; }
 

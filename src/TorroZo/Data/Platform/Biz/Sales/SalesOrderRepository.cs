@@ -15,6 +15,7 @@ public class SalesOrderRepository(PlatformDb db) : PlatformRepository<SalesOrder
         var orders = Db.GetQuery<SalesOrder>()
             .Where(o => (query.CustomerId == null || query.CustomerId == DbObjectId.Empty || o.CustomerId == query.CustomerId)
                         && (query.MerchantId == DbObjectId.Empty || o.OwnerMerchantId == query.MerchantId)
+                        && Matches(query.Search, o.OrderNumber, o.CustomerName)
                         && Matches(query.CustomerName, o.CustomerName)
                         && (customerIds == null || customerIds.Contains(o.CustomerId))
                         && (query.SalesChannelId == null || o.SalesChannelId == query.SalesChannelId)
