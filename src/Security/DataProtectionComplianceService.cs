@@ -631,7 +631,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete merchant contacts for {MerchantId}", merchantId);
-            return 0;
+            throw;
         }
     }
     
@@ -646,7 +646,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete merchant auth credentials for {MerchantId}", merchantId);
-            return 0;
+            throw;
         }
     }
     
@@ -660,7 +660,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete merchant addresses for {MerchantId}", merchantId);
-            return 0;
+            throw;
         }
     }
     private async Task<int> DeleteCustomerContactsAsync(DbObjectId customerId, DbObjectId merchantId)
@@ -674,7 +674,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete customer contacts for {CustomerId}", customerId);
-            return 0;
+            throw;
         }
     }
 
@@ -690,7 +690,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete customer addresses for {CustomerId}", customerId);
-            return 0;
+            throw;
         }
     }
 
@@ -706,7 +706,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete customer orders for {CustomerId}", customerId);
-            return 0;
+            throw;
         }
     }
 
@@ -721,7 +721,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete customer payments for {CustomerId}", customerId);
-            return 0;
+            throw;
         }
     }
 
@@ -735,7 +735,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete customer subscriptions for {CustomerId}", customerId);
-            return 0;
+            throw;
         }
     }
 
@@ -752,7 +752,7 @@ public class DataProtectionComplianceService : IOEliteService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to delete customer segments for {CustomerId}", customerId);
-            return 0;
+            throw;
         }
     }
 
